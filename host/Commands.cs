@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace ProjectDual.Host
 {
@@ -38,7 +39,11 @@ namespace ProjectDual.Host
         }
 
         /// <summary>A touch/click this frame, at no object.</summary>
-        public static void Tap() => InputState.Press(new Vector2(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f));
+        public static void Tap()
+        {
+            EventSystem.PointerOverUI = null;
+            InputState.Press(new Vector2(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f));
+        }
 
         /// <summary>Finds an active object by name, path (Parent/Child) and #N (1-based) among same-named ones.</summary>
         public static GameObject Find(string name)
@@ -69,7 +74,7 @@ namespace ProjectDual.Host
             if (click != null || down != null || up != null)
             {
                 var pos = (Vector2)go.transform.position;
-                EventSystem.PointerOverUI = true;
+                EventSystem.PointerOverUI = go;
                 InputState.Press(pos);
                 var ev = new PointerEventData(EventSystem.current) { position = pos, button = PointerEventData.InputButton.Left, pointerPress = go };
                 down?.OnPointerDown(ev);
@@ -80,7 +85,7 @@ namespace ProjectDual.Host
             var collider = go.GetComponentInChildren<Collider>();
             if (collider != null)
             {
-                EventSystem.PointerOverUI = false;
+                EventSystem.PointerOverUI = null;
                 InputState.Press(collider.transform.position, collider);
                 return $"[Host] pointer pressed on {name}";
             }

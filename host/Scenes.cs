@@ -1,7 +1,9 @@
 // The scene builders: the root objects each scene has, in place of the absent scene files.
 // Placeholders (stubs/UnityEngine/Placeholders.cs) fill the fields these roots leave empty.
 using ProjectDual.App;
+using ProjectDual.Audio;
 using ProjectDual.Backend;
+using ProjectDual.Net;
 using UnityEngine;
 
 namespace ProjectDual.Host
@@ -10,29 +12,27 @@ namespace ProjectDual.Host
     {
         public static void Register()
         {
-            EngineLoop.RegisterScene(SceneRouter.BootSceneName, BuildBoot);
-            EngineLoop.RegisterScene(SceneRouter.TitleSceneName, BuildTitle);
-            EngineLoop.RegisterScene(SceneRouter.LobbySceneName, BuildLobby);
-            EngineLoop.RegisterScene(SceneRouter.BattleSceneName, BuildBattle);
+            EngineLoop.RegisterScene("Boot", BuildBoot);
+            EngineLoop.RegisterScene("Title", BuildTitle);
+            EngineLoop.RegisterScene("Lobby", BuildLobby);
+            EngineLoop.RegisterScene("Battle", BuildBattle);
         }
 
         /// <summary>AppRoot with its services as children.</summary>
         private static void BuildBoot()
         {
             var root = new GameObject("AppRoot");
-            Child<SceneRouter>(root);
+            Child<AddressablesBootstrap>(root);
+            Child<NetRunnerController>(root);
+            Child<AudioManager>(root);
             Child<FirebaseManager>(root);
-            Child<AuthManager>(root);
+            Child<UserDataManager>(root);
             Child<VersionChecker>(root);
-            Child<GameConfigManager>(root);
-            Child<MatchmakingManager>(root);
             Child<SceneTransitionManager>(root);
-            root.AddComponent<AppRoot>();
         }
 
         private static void BuildTitle()
         {
-            new GameObject("TitleScreen").AddComponent<TitleScreenController>();
         }
 
         private static void BuildLobby()

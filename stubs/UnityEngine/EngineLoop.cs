@@ -43,6 +43,8 @@ namespace UnityEngine
         internal static event Action Resetting;
 
         public static bool QuitRequested { get; internal set; }
+        /// <summary>Counts the starts (Reset calls): the stand-in stores reload their files on a new one.</summary>
+        public static int Generation { get; private set; }
         public static string DataPath { get; private set; }
         public static bool InTick { get; private set; }
 
@@ -66,6 +68,7 @@ namespace UnityEngine
             _pendingScene = null; _firstSceneLoaded = false; QuitRequested = false; Building = false; CreatingAsset = false;
             _sync.Clear();
             DataPath = dataPath;
+            Generation++;
             System.IO.Directory.CreateDirectory(dataPath);
             Time.Reset();
             PlayerPrefs.Load();

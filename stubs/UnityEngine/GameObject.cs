@@ -72,6 +72,10 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type)) return _transform;
+            // Components a script requires are added first, as the engine does.
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var t in req.Types)
+                    if (GetComponent(t) == null) AddComponent(t);
             var c = (Component)Activator.CreateInstance(type, true);
             AttachComponent(c);
             EngineLoop.ComponentAdded(c);

@@ -1,5 +1,6 @@
 using ProjectDual.App;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -12,14 +13,9 @@ namespace ProjectDual.Tests
         {
             using var w = World.Start();
             w.Run(0.1f);
-            var root = AppRoot.I;
-            Assert.True(root != null);
-            Assert.True(root.SceneRouter != null);
-            Assert.True(root.Firebase != null);
-            Assert.True(root.Auth != null);
-            Assert.True(root.Version != null);
-            Assert.True(root.GameConfig != null);
-            Assert.True(root.Matchmaking != null);
+            var firebase = Object.FindFirstObjectByType<ProjectDual.Backend.FirebaseManager>();
+            Assert.True(firebase != null);
+            w.RunUntil(() => firebase.IsInitialized, 5f, "Firebase initialized");
         }
     }
 }

@@ -1,11 +1,5 @@
 using Fusion;
-using Game.Core;
-using ProjectDual.APIs.Firebase;
 using ProjectDual.Cards;
-using ProjectDual.Combat.Modifiers;
-using ProjectDual.Core;
-using ProjectDual.GameLogic.Dual.Net;
-using ProjectDual.Identity;
 using DG.Tweening;
 using System;
 using System.Linq;

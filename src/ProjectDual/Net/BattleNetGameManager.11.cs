@@ -5,13 +5,8 @@ using Fusion;
 using ProjectDual.ActionQueue;
 using ProjectDual.ActionQueue.Client;
 using ProjectDual.ActionQueue.Stream;
-using ProjectDual.ActionQueue.Transport;
-using ProjectDual.Board;
 using ProjectDual.Cards;
-using ProjectDual.Common;
-using ProjectDual.CriticalPlay;
 using ProjectDual.Data;
-using ProjectDual.Fatigue;
 using ProjectDual.UI;
 
 namespace ProjectDual.Net

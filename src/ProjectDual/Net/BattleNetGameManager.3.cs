@@ -9,7 +9,6 @@ using ProjectDual.Cards;
 using ProjectDual.Units;
 using ProjectDual.UI;
 using UnityEngine;
-using ProjectDual.ActionQueue.Messages;
 
 namespace ProjectDual.Net
 {

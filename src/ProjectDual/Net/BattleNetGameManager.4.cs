@@ -4,14 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Fusion;
 using ProjectDual.Cards;
-using ProjectDual.Shop;
-using ProjectDual.Core;
-using ProjectDual.Port;
-using ProjectDual.Board;
-using ProjectDual.Codex;
 using ProjectDual.ActionQueue;
-using ProjectDual.Sets;
-using ProjectDual.Tilemap;
 
 namespace ProjectDual.Net
 {

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using ProjectDual.Cards;
-using ProjectDual.Core;
 using ProjectDual.Audio;
 
 namespace ProjectDual.Net

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using ProjectDual.Units;
-using ProjectDual.Core;
 
 namespace ProjectDual.UI.Battle
 {

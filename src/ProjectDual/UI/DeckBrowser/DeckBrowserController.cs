@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using TMPro;
 using ProjectDual.Backend;
 using ProjectDual.Cards;
-using ProjectDual.UI.Login;
 
 namespace ProjectDual.UI.DeckBrowser
 {

@@ -4,7 +4,6 @@ using TMPro;
 using ProjectDual.App;
 using ProjectDual.Net;
 using ProjectDual.Backend;
-using ProjectDual.Progression;
 using ProjectDual.UI.DeckBrowser;
 using ProjectDual.UI.DeckManager;
 using ProjectDual.Cards;

@@ -5,7 +5,6 @@ using ProjectDual.Audio;
 using ProjectDual.Backend;
 using ProjectDual.Cards;
 using ProjectDual.Gacha;
-using ProjectDual.UI.Component;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
