@@ -82,7 +82,7 @@ namespace ProjectDual.Backend
         // STATE
         // ----------------------------------------------------------------
 
-        public AuthState State { get; private set; } = AuthState.Initializing;
+        public AuthState State { get; private set; } = AuthState.NotInitialized;
         public FirebaseUser CurrentUser => _currentUser;
         public bool IsSignedIn => _currentUser != null;
         public bool IsAnonymous => _currentUser?.IsAnonymous ?? false;
