@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using ProjectDual.Net;
-using ProjectDual.Client.Helpers;
+using ProjectDual.Units;
 
 /// <summary>
 /// Builds a fixed 12-cell grid (3 rows × 4 columns) as child buttons and redraws a cell only when
@@ -505,9 +505,9 @@ public class BoardView : MonoBehaviour
     {
         switch (unitType)
         {
-            case (int)SummonUnitType.SOLDIER:   return "S";
-            case (int)SummonUnitType.TANK:      return "T";
-            case (int)SummonUnitType.ARCHER:    return "A";
+            case UnitId.Swordsman:              return "S";
+            case UnitId.Tank:                   return "T";
+            case UnitId.Archer:                 return "A";
             default:                            return "?";
         }
     }

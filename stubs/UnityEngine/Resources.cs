@@ -210,7 +210,7 @@ namespace UnityEngine
     }
     public class Font : Object { }
     public class Motion : Object { }
-    public class AnimationClip : Motion { public float length { get; set; } = 1f; public bool legacy { get; set; } }
+    public class AnimationClip : Motion { public float length { get; set; } = 1f; public float frameRate { get; set; } = 60f; public bool legacy { get; set; } }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips => Array.Empty<AnimationClip>(); }
     public class AnimatorOverrideController : RuntimeAnimatorController
     {

@@ -338,6 +338,6 @@ namespace ProjectDual.Net
         [SerializeField] private float drawAnimationDuration = 1.0f;
         [SerializeField] private float mulliganTimeLimit = 60.0f;
         [SerializeField] private float mulliganDisplayDelay = 0.5f;
-        [Networked] private int FirstPlayerSide { get; set; } = -1; // 0=Player0, 1=Player1
+        [Networked] public int FirstPlayerSide { get; private set; } = -1; // 0=Player0, 1=Player1
     }
 }

@@ -20,7 +20,7 @@ namespace ProjectDual.Net
             // ushort, even if the card could not be placed in the hand.
             var cell = GetCellInternal(side, index);
             if (!IsOccupied(cell)) return -1;
-            byte unitType = cell.unitType;
+            ushort unitType = cell.unitType;
             CardId cardId = CardContent.GetCardIdByUnitType(unitType);
             // The cell is cleared before the hand is checked, so with a full hand the unit is
             // removed and the card is lost.

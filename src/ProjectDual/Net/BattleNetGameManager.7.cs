@@ -164,7 +164,7 @@ namespace ProjectDual.Net
             // LocalPlayerState, the lobby fallback runs.
             if (localState != null && !localState.IsMatchEnded)
             {
-                localState.NotifyMatchEnded(amIWinner: true);
+                localState.NotifyMatchEnded(didIWin: true);
             }
             else
             {

@@ -140,6 +140,7 @@ namespace ProjectDual.Net
             if (CurrentPhase != GamePhase.Mulligan) return;
 
             PlayerRef sender = info.Source;
+            if (sender == PlayerRef.None && Runner != null) sender = Runner.LocalPlayer;
             int side = GetSideOfPlayer(sender);
 
             if (side == 0 && Mulligan0Done) return;

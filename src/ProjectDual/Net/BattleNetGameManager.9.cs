@@ -396,9 +396,6 @@ namespace ProjectDual.Net
 
         // ── 이벤트 ──
         public event System.Action<byte, ushort, byte> CardSearchedFx;
-        public event System.Action<byte, byte, ushort, byte> SummonedFx;
-        public event System.Action<byte, ushort> DiscardRemovedFx;
-        public event System.Action<byte, string> SearchFailedFx;
 
         // ════════════════════════════════════════════════════════════════
         // 덱에서 카드 탐색

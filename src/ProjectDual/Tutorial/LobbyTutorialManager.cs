@@ -148,7 +148,7 @@ namespace ProjectDual.Tutorial
                 {
                     // Steps end only through OnManualAdvance, via the wait loop below.
                     overlayUI.Show(step.text, step.subText, step.highlight,
-                        autoDuration: -1, showContinueButton: true);
+                        targetIndex: 0, isManual: true);
                 }
 
                 Debug.Log($"[LobbyTutorial] Step {i}: {step.text}");

@@ -216,7 +216,7 @@ namespace ProjectDual.UI.Battle
         /// <summary>
         /// 캠페인 결과 패널 표시 (스테이지 클리어 / 패배)
         /// </summary>
-        public void ShowCampaign(bool isVictory, Campaign.StageResult result, string stageDisplayName = null)
+        public void ShowCampaign(bool isVictory, ProjectDual.Campaign.StageResult result, string stageDisplayName = null)
         {
             if (_isShowing) return;
             _isShowing = true;
@@ -270,7 +270,7 @@ namespace ProjectDual.UI.Battle
         }
 
         /// <summary>★ Campaign 결과 표시 설정</summary>
-        private void SetupCampaignDisplay(bool isVictory, Campaign.StageResult result, string stageDisplayName)
+        private void SetupCampaignDisplay(bool isVictory, ProjectDual.Campaign.StageResult result, string stageDisplayName)
         {
             // 부제목: 스테이지 이름 + 결과
             if (resultSubtitleText != null)

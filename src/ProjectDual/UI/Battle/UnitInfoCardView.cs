@@ -665,7 +665,7 @@ namespace ProjectDual.UI.Battle
 
                     // Single-target effects get no suffix; others append the pattern name in
                     // brackets, e.g. "Deal 2 [Row]".
-                    if (effect.pattern != TargetPattern.Single)
+                    if (effect.pattern != PatternId.Single)
                     {
                         string patternName = PatternResolver.GetPatternDisplayName(effect.pattern);
                         sb.Append($" [{patternName}]");
@@ -688,7 +688,7 @@ namespace ProjectDual.UI.Battle
 
                         sb.Append(effect.GetDescription());
 
-                        if (effect.pattern != TargetPattern.Single)
+                        if (effect.pattern != PatternId.Single)
                         {
                             string patternName = PatternResolver.GetPatternDisplayName(effect.pattern);
                             sb.Append($" [{patternName}]");
