@@ -857,13 +857,13 @@ namespace ProjectDual.ActionQueue
                 // A fresh summon always starts at its base stats: current HP = max HP and current
                 // ATK = base ATK.
                 unit.Setup(
-                    artwork: sprite,
-                    maxHp: unitDef.maxHp, 
+                    sprite: sprite,
+                    hp: unitDef.maxHp, 
                     atk: unitDef.atk, 
-                    currentHp: unitDef.maxHp, 
-                    currentAtk: unitDef.atk,
-                    speed: 100f,  // Default speed
-                    animatorOverride: animOverride
+                    baseHp: unitDef.maxHp, 
+                    baseAtk: unitDef.atk,
+                    spriteCellSize: 100f,  // Default cell size
+                    animOverride: animOverride
                 );
                 unit.Show();
                 
@@ -1131,13 +1131,13 @@ namespace ProjectDual.ActionQueue
                 target.SetSourceCardId(cardId);
                 
                 target.Setup(
-                    artwork: newDef.sprite,
-                    maxHp: newDef.maxHp,
+                    sprite: newDef.sprite,
+                    hp: newDef.maxHp,
                     atk: newDef.atk,
-                    currentHp: newDef.maxHp,
-                    currentAtk: newDef.atk,
-                    speed: 100f,
-                    animatorOverride: newDef.animatorOverride
+                    baseHp: newDef.maxHp,
+                    baseAtk: newDef.atk,
+                    spriteCellSize: 100f,
+                    animOverride: newDef.animatorOverride
                 );
                 target.Show();
                 
