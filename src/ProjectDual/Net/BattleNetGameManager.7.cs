@@ -575,10 +575,11 @@ namespace ProjectDual.Net
                 ProcessAITurnIfNeeded();
             }
 
-            // A timer that was never started never ends the turn.
+            // A timer that was never started never ends the turn; once the timeout has queued the
+            // TurnEnd, the transition waits for the queue instead of queueing it again each tick.
             if (TurnTimer.RemainingTicks(Runner).HasValue)
             {
-                if (TurnTimer.Expired(Runner))
+                if (TurnTimer.Expired(Runner) && !_pendingTurnTransition)
                 {
                     // 플레이어 턴 타이머 만료 시 턴 종료
                     EndTurnInternal(timeout: true, timeoutPlayer: ActivePlayer);
