@@ -393,7 +393,7 @@ namespace ProjectDual.ActionQueue
         public static GameAction Summon(int side, int cellIndex, int unitType, int cardId = 0,
             int selectedTargetSide = -1, int selectedTargetIndex = -1)
         {
-            return new GameAction(GameActionType.Summon)
+            return new GameAction(GameActionType.SummonUnit)
             {
                 SourceSide = side,
                 SourceIndex = cellIndex,

@@ -19,7 +19,6 @@ namespace ProjectDual.ActionQueue
         PlayCard,
         CardEffect,
         Effect,
-        Summon,
         SummonUnit,
         SpawnVisual,
 
