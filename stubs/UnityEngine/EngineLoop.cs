@@ -55,6 +55,9 @@ namespace UnityEngine
         /// <summary>Registers the code that builds a scene's root objects, by scene name.</summary>
         public static void RegisterScene(string sceneName, Action build) => _sceneBuilders[sceneName] = build;
 
+        /// <summary>For scene builders: the serialized field stays empty (no scene placeholder), as the scene file leaves it.</summary>
+        public static void LeaveUnassigned(Object target, string fieldName) => Placeholders.LeaveUnassigned(target, fieldName);
+
         /// <summary>Clears the world and points the data folder (PlayerPrefs, stand-in stores) at dataPath.</summary>
         public static void Reset(string dataPath)
         {
@@ -65,6 +68,7 @@ namespace UnityEngine
             }
             _objects.Clear(); _behaviours.Clear(); _startQueue.Clear(); _coroutines.Clear();
             _destroyQueue.Clear(); _delayedDestroys.Clear(); _invokes.Clear(); _pendingBuild.Clear(); _pendingOps.Clear();
+            Placeholders.ClearUnassigned();
             _pendingScene = null; _firstSceneLoaded = false; QuitRequested = false; Building = false; CreatingAsset = false;
             _sync.Clear();
             DataPath = dataPath;
@@ -304,6 +308,7 @@ namespace UnityEngine
             finally { Building = false; }
             var pending = _pendingBuild.ToArray();
             _pendingBuild.Clear();
+            Placeholders.ClearUnassigned();
             foreach (var b in pending)
                 if (!b._destroyed && b.gameObject.activeInHierarchy) Wake(b);
             data.isLoaded = true;

@@ -2,7 +2,8 @@
 // of it that holds a GameObject or component and is null gets a blank placeholder (a child named
 // after the field with that component); a script type already in the scene is reused so panels that
 // point at each other meet; *Prefab/*Template fields get a placeholder outside the scene (an asset);
-// a ScriptableObject field is read from Resources/Assets/<TypeName>.json where that file ships.
+// a ScriptableObject field is read from Resources/Assets/<TypeName>.json where that file ships; a field
+// the builder marks with EngineLoop.LeaveUnassigned stays empty, as a scene file can leave it.
 // Also the cloning behind Object.Instantiate.
 using System;
 using System.Collections;
@@ -16,6 +17,20 @@ namespace UnityEngine
     {
         private static readonly Assembly StubAssembly = typeof(Object).Assembly;
 
+        private static readonly List<(Object target, string field)> _unassigned = new List<(Object, string)>();
+
+        /// <summary>A field the scene file leaves empty: no placeholder is made for it.</summary>
+        internal static void LeaveUnassigned(Object target, string field) => _unassigned.Add((target, field));
+
+        internal static void ClearUnassigned() => _unassigned.Clear();
+
+        private static bool IsUnassigned(Object target, string field)
+        {
+            foreach (var (t, f) in _unassigned)
+                if (ReferenceEquals(t, target) && f == field) return true;
+            return false;
+        }
+
         internal static bool IsPrefabField(string name)
             => name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase) || name.EndsWith("Template", StringComparison.OrdinalIgnoreCase);
 
@@ -28,6 +43,7 @@ namespace UnityEngine
             foreach (var f in JsonUtility.SerializedFields(b.GetType()))
             {
                 if (f.DeclaringType.Assembly == StubAssembly || f.GetCustomAttribute<HideInInspector>() != null) continue;
+                if (IsUnassigned(b, f.Name)) continue;
                 var t = f.FieldType;
                 if (!(f.GetValue(b) is Object current) || Object.IsNull(current))
                 {
