@@ -2556,7 +2556,7 @@ namespace ProjectDual.ActionQueue
 
         /// <summary>
         /// ★ 마법 시전 시 OnSpellCast 트리거 처리
-        /// 마법 카드 (EffectSource.Spell)가 발동되면 시전자 측 유닛들의 트리거 실행
+        /// 마법 카드 (EffectSource.Card)가 발동되면 시전자 측 유닛들의 트리거 실행
         /// </summary>
         private void TriggerOnSpellCast(GameAction parentAction, int casterSide)
         {
@@ -2725,7 +2725,7 @@ namespace ProjectDual.ActionQueue
             }
 
             // ★ OnSpellCast 트리거 처리 (마법 시전자 측 유닛들)
-            if (action.EffectSource == EffectSource.Spell)
+            if (action.EffectSource == EffectSource.Card)
             {
                 TriggerOnSpellCast(action, side);
                 if (log) Debug.Log($"[ActionQueue] OnSpellCast triggered for side {side}");

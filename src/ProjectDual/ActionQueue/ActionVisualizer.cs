@@ -190,9 +190,9 @@ namespace ProjectDual.ActionQueue
             var boards = FindObjectsByType<BoardWorldView>(FindObjectsSortMode.None);
             foreach (var b in boards)
             {
-                // The first Self board found becomes board0 and the first Enemy board becomes
+                // The first Local board found becomes board0 and the first Enemy board becomes
                 // board1. Any extra boards are ignored.
-                if (b.Side == BoardSide.Self && _boardView0 == null) _boardView0 = b;
+                if (b.Side == BoardSide.Local && _boardView0 == null) _boardView0 = b;
                 else if (b.Side == BoardSide.Enemy && _boardView1 == null) _boardView1 = b;
             }
             

@@ -283,7 +283,7 @@ namespace ProjectDual.ActionQueue
         {
             // Play and Testament keep the unit's cell as SourceIndex. Spell, below, uses -1
             // because it has no caster cell.
-            return CardEffect(EffectSource.Play, side, cellIndex, cardId,
+            return CardEffect(EffectSource.Unit, side, cellIndex, cardId,
                 selectedTargetSide, selectedTargetIndex);
         }
 
@@ -292,7 +292,7 @@ namespace ProjectDual.ActionQueue
         /// </summary>
         public static GameAction Testament(int side, int cellIndex, int cardId)
         {
-            return CardEffect(EffectSource.Testament, side, cellIndex, cardId);
+            return CardEffect(EffectSource.Trigger, side, cellIndex, cardId);
         }
 
         /// <summary>
@@ -308,7 +308,7 @@ namespace ProjectDual.ActionQueue
             // is summoning into SummonIndex.
             return new GameAction(GameActionType.PlayCard)
             {
-                EffectSource = EffectSource.Spell,
+                EffectSource = EffectSource.Card,
                 SourceSide = casterSide,
                 SourceIndex = -1,
                 CardId = cardId,
@@ -325,7 +325,7 @@ namespace ProjectDual.ActionQueue
             int selectedTargetSide = -1, int selectedTargetIndex = -1)
         {
             // The -1 source index marks a caster with no board cell.
-            return CardEffect(EffectSource.Spell, casterSide, -1, cardId,
+            return CardEffect(EffectSource.Card, casterSide, -1, cardId,
                 selectedTargetSide, selectedTargetIndex);
         }
         
@@ -349,8 +349,8 @@ namespace ProjectDual.ActionQueue
                 EffectTrigger = effect.trigger,
                 EffectValue = effect.value,
                 EffectValue2 = effect.value2,
-                CardId = source == EffectSource.Spell ? sourceId : 0,
-                UnitType = source != EffectSource.Spell ? sourceId : 0,
+                CardId = source == EffectSource.Card ? sourceId : 0,
+                UnitType = source != EffectSource.Card ? sourceId : 0,
                 TargetSide = targetSide,
                 TargetIndex = targetIndex
             };

@@ -230,8 +230,8 @@ namespace ProjectDual.Cards
             if (effects == null) yield break;
             for (int i = 0; i < effects.Count; i++)
             {
-                // Only OnCast effects are returned; other triggers are skipped.
-                if (effects[i].trigger != EffectTrigger.OnCast) continue;
+                // Only OnPlay effects are returned; other triggers are skipped.
+                if (effects[i].trigger != EffectTrigger.OnPlay) continue;
                 yield return effects[i];
             }
         }

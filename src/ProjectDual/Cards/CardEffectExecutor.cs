@@ -68,12 +68,12 @@ namespace ProjectDual.Cards
             finalResult.damagedPositions = new List<(int, int)>();
             finalResult.healedPositions = new List<(int, int)>();
             
-            // 即時発動（PlayOnly）効果を順次実行
+            // 即時発動（OnPlay）効果を順次実行
             foreach (CardEffectEntry entry in def.effects)
             {
-                // Only PlayOnly entries run when a card is played; other triggers go through
+                // Only OnPlay entries run when a card is played; other triggers go through
                 // ExecuteTriggerEffects.
-                if (!entry.IsValid || entry.trigger != EffectTrigger.PlayOnly) continue;
+                if (!entry.IsValid || entry.trigger != EffectTrigger.OnPlay) continue;
                 
                 EffectResult entryResult = ExecuteEffect(entry, casterSide, selectedCell, selectedSide, context, log);
                 
@@ -497,7 +497,7 @@ namespace ProjectDual.Cards
                     if (selectedCell >= 0 && selectedCell < context.CellCount)
                     {
                         // もしパターンが指定されていたら、選択セルを中心にパターンを拡大
-                        if (effect.pattern != PatternId.None)
+                        if (effect.pattern != PatternId.Single)
                         {
                             // With a pattern, the selected side is ignored; the filter decides
                             // which side's cells are taken.
@@ -530,7 +530,7 @@ namespace ProjectDual.Cards
                     
                 case TargetingMode.All:
                     // 指定された全ての対象
-                    if (effect.pattern != PatternId.None && selectedCell >= 0)
+                    if (effect.pattern != PatternId.Single && selectedCell >= 0)
                     {
                         ResolvePatternTargets(effect.targetFilter, effect.pattern, casterSide, selectedCell, context);
                     }

@@ -282,7 +282,7 @@ namespace ProjectDual.Cards
                 request.targetCell,
                 request.targetSide,
                 _context,
-                verbose: _log,
+                log: _log,
                 casterCell: request.casterCell 
             );
 

@@ -4,20 +4,6 @@ using UnityEngine;
 namespace ProjectDual.Cards
 {
     /// <summary>
-    /// 보상 종류 — 업적/캠페인/시즌패스에서 공통 사용
-    /// </summary>
-    public enum RewardType
-    {
-        Gold,       // 골드
-        Dust,       // 더스트
-        Gems,       // 젬 (유료 재화)
-        Card,       // 카드
-        Pack,       // 카드 팩
-        Icon,       // 프로필 아이콘
-        Title       // 칭호
-    }
-
-    /// <summary>
     /// 보상 하나를 정의하는 구조체.
     /// 업적 완료, 캠페인 클리어, 시즌패스 티어 등에서 사용합니다.
     /// </summary>
@@ -27,9 +13,6 @@ namespace ProjectDual.Cards
         [Tooltip("보상 종류")]
         public RewardType type;
 
-        /// <summary>
-        /// Title rewards are not listed here; amount means nothing for them.
-        /// </summary>
         [Tooltip("수량 (Gold/Dust/Gems/Pack) 또는 무시 (Card/Icon)")]
         public int amount;
 

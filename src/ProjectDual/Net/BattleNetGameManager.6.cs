@@ -267,7 +267,7 @@ namespace ProjectDual.Net
 
         private void ProcessCombatByMode(int attackerSide)
         {
-            if (attackMode == AttackMode.RowCol)
+            if (attackMode == AttackMode.Auto)
             {
                 ResolveCombat_RowCol(attackerSide);
             }

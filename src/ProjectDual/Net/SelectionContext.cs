@@ -16,17 +16,6 @@ namespace ProjectDual.Net
     public class SelectionContext
     {
         // ============================================
-        // 상태 열거
-        // ============================================
-        public enum SelectionType
-        {
-            None,           // 아무것도 선택 안 됨
-            CardSelected,   // 핸드에서 카드 선택됨
-            Targeting,      // 타겟 지정 모드 (play 또는 spell)
-            AttackReady     // 공격자 선택됨
-        }
-
-        // ============================================
         // 선택 상태
         // ============================================
         [SerializeField] private SelectionType _type;

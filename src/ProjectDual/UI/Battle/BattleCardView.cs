@@ -466,9 +466,8 @@ namespace ProjectDual.UI.Battle
             switch (effect.trigger)
             {
                 case EffectTrigger.OnPlay:
-                // Triggering on an attack against the player shares the same icon as on-play
-                // effects.
-                case EffectTrigger.OnAttackPlayer:
+                // Triggering on an attack shares the same icon as on-play effects.
+                case EffectTrigger.OnAttack:
                     if (!hasPlay && iconPlay != null)
                     {
                         hasPlay = true;

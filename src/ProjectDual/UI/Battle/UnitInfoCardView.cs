@@ -665,7 +665,7 @@ namespace ProjectDual.UI.Battle
 
                     // Single-target effects get no suffix; others append the pattern name in
                     // brackets, e.g. "Deal 2 [Row]".
-                    if (effect.pattern != TargetPattern.Single)
+                    if (effect.pattern != PatternId.Single)
                     {
                         string patternName = PatternResolver.GetPatternDisplayName(effect.pattern);
                         sb.Append($" [{patternName}]");
@@ -688,7 +688,7 @@ namespace ProjectDual.UI.Battle
 
                         sb.Append(effect.GetDescription());
 
-                        if (effect.pattern != TargetPattern.Single)
+                        if (effect.pattern != PatternId.Single)
                         {
                             string patternName = PatternResolver.GetPatternDisplayName(effect.pattern);
                             sb.Append($" [{patternName}]");
@@ -783,9 +783,9 @@ namespace ProjectDual.UI.Battle
                     if (!effect.IsValid || effect.type == EffectType.Summon)
                         continue;
 
-                    // OnPlay and OnSummon share one icon, and each icon is added at most once
+                    // OnPlay and OnSummoned share one icon, and each icon is added at most once
                     // across card and unit effects.
-                    if (effect.trigger == EffectTrigger.OnPlay || effect.trigger == EffectTrigger.OnSummon)
+                    if (effect.trigger == EffectTrigger.OnPlay || effect.trigger == EffectTrigger.OnSummoned)
                     {
                         if (!hasPlayIcon && iconPlay != null)
                         {
@@ -816,7 +816,7 @@ namespace ProjectDual.UI.Battle
                         if (!effect.IsValid || effect.type == EffectType.Summon)
                             continue;
 
-                        if (effect.trigger == EffectTrigger.OnPlay || effect.trigger == EffectTrigger.OnSummon)
+                        if (effect.trigger == EffectTrigger.OnPlay || effect.trigger == EffectTrigger.OnSummoned)
                         {
                             if (!hasPlayIcon && iconPlay != null)
                             {
