@@ -2,6 +2,7 @@
 // Placeholders (stubs/UnityEngine/Placeholders.cs) fill the fields these roots leave empty.
 using ProjectDual.App;
 using ProjectDual.Backend;
+using ProjectDual.Localization;
 using UnityEngine;
 
 namespace ProjectDual.Host
@@ -27,6 +28,7 @@ namespace ProjectDual.Host
             Child<GameConfigManager>(root);
             Child<MatchmakingManager>(root);
             Child<SceneTransitionManager>(root);
+            Child<LocaleManager>(root);
             root.AddComponent<AppRoot>();
         }
 
