@@ -435,7 +435,7 @@ namespace ProjectDual.UI.Shop
                 return;
             }
 
-            UnitType unitType = cardDef.SummonUnitType;
+            int unitType = cardDef.SummonUnitType;
             // A summon card whose unit definition cannot be found hides the stats panel instead of
             // showing stale numbers.
             if (UnitContent.TryGetDef(unitType, out var unitDef))
