@@ -3,6 +3,7 @@
 using ProjectDual.App;
 using ProjectDual.Audio;
 using ProjectDual.Backend;
+using ProjectDual.Localization;
 using ProjectDual.Net;
 using UnityEngine;
 
@@ -29,6 +30,7 @@ namespace ProjectDual.Host
             Child<UserDataManager>(root);
             Child<VersionChecker>(root);
             Child<SceneTransitionManager>(root);
+            Child<LocaleManager>(root);
         }
 
         private static void BuildTitle()

@@ -783,9 +783,9 @@ namespace ProjectDual.UI.Battle
                     if (!effect.IsValid || effect.type == EffectType.Summon)
                         continue;
 
-                    // OnPlay and OnSummon share one icon, and each icon is added at most once
+                    // OnPlay and OnSummoned share one icon, and each icon is added at most once
                     // across card and unit effects.
-                    if (effect.trigger == EffectTrigger.OnPlay || effect.trigger == EffectTrigger.OnSummon)
+                    if (effect.trigger == EffectTrigger.OnPlay || effect.trigger == EffectTrigger.OnSummoned)
                     {
                         if (!hasPlayIcon && iconPlay != null)
                         {
@@ -816,7 +816,7 @@ namespace ProjectDual.UI.Battle
                         if (!effect.IsValid || effect.type == EffectType.Summon)
                             continue;
 
-                        if (effect.trigger == EffectTrigger.OnPlay || effect.trigger == EffectTrigger.OnSummon)
+                        if (effect.trigger == EffectTrigger.OnPlay || effect.trigger == EffectTrigger.OnSummoned)
                         {
                             if (!hasPlayIcon && iconPlay != null)
                             {
