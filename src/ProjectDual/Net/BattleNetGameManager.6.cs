@@ -411,18 +411,18 @@ namespace ProjectDual.Net
             // Guards against loading the lobby twice; shared with LoadLobbyLocal, so whichever
             // runs first wins and the flag is never reset here.
             if (_loadingLobby) return;
-            _loadingLobby = true;
 
             if (log) Debug.Log("[BattleNetGameManager] RequestLeaveToLobby()");
 
             if (Runner != null)
             {
                 // With a runner the scene is not loaded here; loading is left to the shutdown
-                // path.
+                // path (OnShutdown -> LoadLobbyLocal), which sets the flag.
                 Runner.Shutdown(destroyGameObject: true, shutdownReason: ShutdownReason.Ok);
                 return;
             }
 
+            _loadingLobby = true;
             SceneManager.LoadScene(lobbySceneBuildIndex);
         }
 
