@@ -27,6 +27,7 @@ namespace ProjectDual.Host
             Child<NetRunnerController>(root);
             Child<AudioManager>(root);
             Child<FirebaseManager>(root);
+            Child<AuthManager>(root);
             Child<UserDataManager>(root);
             Child<VersionChecker>(root);
             Child<SceneTransitionManager>(root);
