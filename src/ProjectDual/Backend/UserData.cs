@@ -10,7 +10,7 @@ using ProjectDual.Cards;
 namespace ProjectDual.Backend
 {
     /// <summary>
-    /// 유저 프로필 데이터 (Firestore users/{uid}/profile 문서)
+    /// 유저 프로필 데이터 (Firestore users/{uid}/data/profile 문서)
     /// </summary>
     [FirestoreData]
     public class UserProfileData
@@ -275,7 +275,7 @@ namespace ProjectDual.Backend
     // ============================================================
 
     /// <summary>
-    /// 유저 컬렉션 데이터 (Firestore users/{uid}/collection 문서)
+    /// 유저 컬렉션 데이터 (Firestore users/{uid}/data/collection 문서)
     /// Cards Dictionary: key = cardId (string), value = 보유 수량
     /// </summary>
     [FirestoreData]

@@ -7,7 +7,7 @@ namespace ProjectDual.Backend
 {
     /// <summary>
     /// Tracks player match statistics for battle mechanics analysis.
-    /// Stored at: /users/{userId}/stats
+    /// Stored at: /users/{userId}/data/stats
     /// </summary>
     [FirestoreData]
     public class UserStatsData

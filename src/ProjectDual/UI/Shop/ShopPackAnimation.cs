@@ -303,14 +303,14 @@ namespace ProjectDual.UI.Shop
             }
             else if (GachaSystem.CanAffordGold())
             {
-                bool deducted = await udm.SpendGoldAsync(GachaSystem.PackCostGold);
+                bool deducted = await udm.SpendGoldAsync(GachaSystem.PackPrice);
                 if (!deducted)
                 {
                     _isPurchasing = false;
                     SetPurchaseButtonState(true);
                     return;
                 }
-                if (logStatus) Debug.Log($"[ShopAnim] 골드 차감: -{GachaSystem.PackCostGold}");
+                if (logStatus) Debug.Log($"[ShopAnim] 골드 차감: -{GachaSystem.PackPrice}");
             }
             else
             {
@@ -645,7 +645,7 @@ namespace ProjectDual.UI.Shop
                 if (GachaSystem.HasFreePacks())
                     purchaseButtonText.text = Loc.Format("shop.free_open", GachaSystem.FreePackCount);
                 else
-                    purchaseButtonText.text = $"{GachaSystem.PackCostGold}G";
+                    purchaseButtonText.text = $"{GachaSystem.PackPrice}G";
             }
         }
 
