@@ -93,7 +93,7 @@ namespace ProjectDual.Tests
                 var deck = Wait(w, u.CreateDeckAsync("Mine"));
                 deck.Cards.AddRange(u.Decks[0].Cards.Take(30));
                 Assert.True(Wait(w, u.SaveDeckAsync(deck)));
-                u.SetSelectedDeck(deck.Id);
+                u.SetSelectedDeck(deck.Id, true);
                 var extra = Wait(w, u.CreateDeckAsync("Gone"));
                 Assert.True(Wait(w, u.DeleteDeckAsync(extra.Id)));
                 w.Run(0.1f);

@@ -216,7 +216,7 @@ namespace ProjectDual.Backend
         // ==========================================
 
         /// <summary>선택 덱 변경. saveToServer=false면 메모리만 (다음 프로필 저장 때 함께 저장)</summary>
-        public void SetSelectedDeck(string deckId, bool saveToServer = true)
+        public void SetSelectedDeck(string deckId, bool saveToServer)
         {
             if (Profile == null) return;
             Profile.SelectedDeckId = deckId ?? "";
