@@ -225,20 +225,8 @@ namespace ProjectDual.Backend
 
         public async Task<DeckData> CreateDeckAsync(string name)
         {
-            if (!IsLoaded) return null;
             var deck = DeckData.CreateNew(name);
-            try
-            {
-                await DecksCollection.Document(deck.Id).SetAsync(deck);
-            }
-            catch (Exception e)
-            {
-                Debug.LogError($"[UserDataManager] CreateDeck failed: {e.Message}");
-                return null;
-            }
-            Decks.Add(deck);
-            if (logStatus) Debug.Log($"[UserDataManager] Deck created: {deck.Name} ({deck.Id})");
-            return deck;
+            return await SaveDeckAsync(deck) ? deck : null;
         }
 
         public async Task<bool> SaveDeckAsync(DeckData deck)
@@ -473,8 +461,11 @@ namespace ProjectDual.Backend
             if (starterDeckConfig == null)
                 throw new InvalidOperationException("StarterDeckConfig not assigned");
 
-            // 카드: 모든 스타터덱을 만들 수 있는 수량 + 기본덱
-            var amounts = starterDeckConfig.GetCardGrantAmounts();
+            // 카드: 모든 스타터덱을 만들 수 있는 수량
+            foreach (var kvp in starterDeckConfig.GetCardGrantAmounts())
+                Collection.AddCard(kvp.Key, kvp.Value);
+
+            // 덱: 기본덱 + 선택 속성 덱 (덱의 카드는 모두 보유하도록 부족분 지급)
             var grantedDecks = new List<StarterDeckEntry>();
             if (starterDeckConfig.HasValidBasicDeck && !Profile.BasicDeckGranted)
                 grantedDecks.Add(starterDeckConfig.BasicDeck);
@@ -484,23 +475,14 @@ namespace ProjectDual.Backend
 
             foreach (var entry in grantedDecks)
             {
-                var countPerDeck = new Dictionary<int, int>();
-                foreach (var id in entry.cardIds)
-                    countPerDeck[id] = countPerDeck.TryGetValue(id, out int c) ? c + 1 : 1;
-                foreach (var kvp in countPerDeck)
-                    if (!amounts.TryGetValue(kvp.Key, out int have) || have < kvp.Value)
-                        amounts[kvp.Key] = kvp.Value;
-            }
-            foreach (var kvp in amounts)
-                Collection.AddCard(kvp.Key, kvp.Value);
-
-            // 덱
-            foreach (var entry in grantedDecks)
-            {
                 var deck = DeckData.CreateNew(entry.deckName);
                 deck.Cards = new List<int>(entry.cardIds);
-                await DecksCollection.Document(deck.Id).SetAsync(deck);
-                Decks.Add(deck);
+                foreach (int cardId in entry.UniqueCardIds)
+                {
+                    int missing = deck.GetCardCount(cardId) - Collection.GetCardCount(cardId);
+                    if (missing > 0) Collection.AddCard(cardId, missing);
+                }
+                await SaveDeckAsync(deck);
                 if (entry == starterDeckConfig.BasicDeck) Profile.BasicDeckGranted = true;
                 // 선택 속성 덱이 있으면 그 덱, 없으면 기본덱 선택
                 Profile.SelectedDeckId = deck.Id;
@@ -512,9 +494,8 @@ namespace ProjectDual.Backend
             Profile.Gems += starterDeckConfig.StarterGems;
             Profile.StarterDeckGranted = true;
 
-            await DataDoc("collection").SetAsync(Collection);
-            await DataDoc("profile").SetAsync(Profile);
-            OnProfileUpdated?.Invoke(Profile);
+            await SaveCollectionAsync();
+            await SaveProfileAsync();
             if (logStatus)
                 Debug.Log($"[UserDataManager] Starter content granted: element='{selectedElement}' " +
                           $"Cards={Collection.TotalCardCount} Decks={Decks.Count} Gold={Profile.Gold}");
