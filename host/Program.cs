@@ -74,7 +74,7 @@ namespace ProjectDual.Host
         {
             EngineLoop.Reset(dataFolder);
             Scenes.Register();
-            EngineLoop.Start("Boot", typeof(App.AddressablesBootstrap).Assembly);
+            EngineLoop.Start(App.SceneRouter.BootSceneName, typeof(App.AppRoot).Assembly);
         }
     }
 }

@@ -13,16 +13,17 @@ namespace ProjectDual.Host
     {
         public static void Register()
         {
-            EngineLoop.RegisterScene("Boot", BuildBoot);
-            EngineLoop.RegisterScene("Title", BuildTitle);
-            EngineLoop.RegisterScene("Lobby", BuildLobby);
-            EngineLoop.RegisterScene("Battle", BuildBattle);
+            EngineLoop.RegisterScene(SceneRouter.BootSceneName, BuildBoot);
+            EngineLoop.RegisterScene(SceneRouter.TitleSceneName, BuildTitle);
+            EngineLoop.RegisterScene(SceneRouter.LobbySceneName, BuildLobby);
+            EngineLoop.RegisterScene(SceneRouter.BattleSceneName, BuildBattle);
         }
 
         /// <summary>AppRoot with its services as children.</summary>
         private static void BuildBoot()
         {
             var root = new GameObject("AppRoot");
+            Child<SceneRouter>(root);
             Child<AddressablesBootstrap>(root);
             Child<NetRunnerController>(root);
             Child<AudioManager>(root);
@@ -30,12 +31,16 @@ namespace ProjectDual.Host
             Child<AuthManager>(root);
             Child<UserDataManager>(root);
             Child<VersionChecker>(root);
+            Child<GameConfigManager>(root);
+            Child<MatchmakingManager>(root);
             Child<SceneTransitionManager>(root);
             Child<LocaleManager>(root);
+            root.AddComponent<AppRoot>();
         }
 
         private static void BuildTitle()
         {
+            new GameObject("TitleScreen").AddComponent<TitleScreenController>();
         }
 
         private static void BuildLobby()
