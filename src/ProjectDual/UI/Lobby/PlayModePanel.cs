@@ -60,7 +60,7 @@ namespace ProjectDual.UI.Lobby
         public void RefreshUnlockStatus()
         {
             // PVE 버튼 잠금
-            var campaignMgr = Campaign.CampaignManager.Instance;
+            var campaignMgr = ProjectDual.Campaign.CampaignManager.Instance;
             // With no campaign manager present, both modes count as unlocked.
             bool pveUnlocked = campaignMgr == null || campaignMgr.IsFreePveUnlocked;
 
@@ -119,7 +119,7 @@ namespace ProjectDual.UI.Lobby
         private void SetPvpAvailable(bool available, string scheduleInfo)
         {
             // Campaign Unlock: IsPvpUnlocked도 AND 조건에 포함
-            var campaignMgr = Campaign.CampaignManager.Instance;
+            var campaignMgr = ProjectDual.Campaign.CampaignManager.Instance;
             bool campaignUnlocked = campaignMgr == null || campaignMgr.IsPvpUnlocked;
 
             if (pvpButton != null)
