@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using TMPro;
 using DG.Tweening;
 using ProjectDual.Cards;
-using ProjectDual.Shared;
 
 namespace ProjectDual.UI.DeckBuilder
 {
