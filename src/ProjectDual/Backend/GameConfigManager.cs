@@ -139,8 +139,9 @@ namespace ProjectDual.Backend
         {
             bool found = await CheckForPatchAsync();
             // With autoApplyOnBoot off, the patch is only detected, and the caller has to call
-            // ApplyPatch itself.
-            if (found && autoApplyOnBoot)
+            // ApplyPatch itself. Card and unit defs load from Resources on every start, so a patch
+            // applied on an earlier start is applied again whenever its overrides are known.
+            if (autoApplyOnBoot && (found || CardOverrides.Count > 0 || UnitOverrides.Count > 0))
                 ApplyPatch();
             return found;
         }
