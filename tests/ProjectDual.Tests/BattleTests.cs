@@ -1,0 +1,355 @@
+using ProjectDual.ActionQueue;
+using ProjectDual.AI;
+using ProjectDual.App;
+using ProjectDual.Audio;
+using ProjectDual.Backend;
+using ProjectDual.Cards;
+using ProjectDual.Host;
+using ProjectDual.Net;
+using ProjectDual.UI.Battle;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ProjectDual.Tests
+{
+    /// <summary>
+    /// A single-player match started with the calls the lobby's StartAIMatch makes, played through
+    /// the battle screen (typed commands) and BattleNetGameManager's Request* methods. The AI side
+    /// makes no moves of its own; its units are put on the board with the game's summon call.
+    /// </summary>
+    public class BattleTests
+    {
+        private const int CrimsonBlade = 102;  // 2 cost, 2/2
+        private const int SteelShield = 103;   // taunt, 1/3
+        private const int Ironhide = 105;      // 4 cost
+        private const int RedFang = 113;       // charge, 3/2
+        private const int GhostHound = 114;    // stealth, 3/2
+        private const int CourageFire = 1059;  // spell: 3 damage to a chosen enemy unit
+
+        // ---------------------------------------------------------------- helpers
+
+        private static BattleNetGameManager StartAIMatch(World w)
+        {
+            w.RunUntil(() => AppRoot.I != null && SceneManager.GetActiveScene().name == "Title", 20f, "title");
+            var start = AppRoot.I.Net.StartSinglePlayerAsync();
+            w.RunUntil(() => start.IsCompleted, 5f, "runner started");
+            Assert.True(start.Result);
+            MatchContext.SetSinglePlayerContext(
+                playerName: "Tester", localProfileIconId: 0, avatarIndex: 0, aiDeckElement: "Fire", aiSkillLevel: 0.5f,
+                isOpponentFirst: false, aiDifficulty: 1, aiDeckIdOverride: "", aiStrategyOverride: AIStrategyType.Basic,
+                aiRatingOverride: 0, isSpeedMode: false);
+            AppRoot.I.SceneRouter.LoadBattle();
+            BattleNetGameManager gm = null;
+            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 5f, "battle spawned");
+            return gm;
+        }
+
+        private static void ConfirmMulligan(World w)
+        {
+            w.RunUntil(() => Commands.Find("mulliganCardPrefab(Clone)") != null, 15f, "mulligan cards shown");
+            w.Do("click mulliganConfirmButton");
+        }
+
+        /// <summary>Through the mulligan to the local player's turn, with the board ready for input (the AI's turns end by the timer).</summary>
+        private static BattleNetGameManager StartAndReachMyTurn(World w)
+        {
+            var gm = StartAIMatch(w);
+            ConfirmMulligan(w);
+            WaitForMyTurn(w, gm);
+            return gm;
+        }
+
+        private static void WaitForMyTurn(World w, BattleNetGameManager gm)
+            => w.RunUntil(() => gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing && gm.IsLocalPlayerTurn && !gm.IsQueueProcessing
+                && BattleStateManager.Instance.CurrentMode == BattleStateManager.InputMode.Ready, 40f, "my turn");
+
+        private static void Settle(World w, BattleNetGameManager gm)
+        {
+            w.Run(0.2f);
+            w.RunUntil(() => !gm.IsQueueProcessing, 10f, "queue drained");
+        }
+
+        private static void Summon(BattleNetGameManager gm, int side, int cell, int unitType)
+            => ((IActionQueueContext)gm).SummonUnitForQueue(side, cell, unitType);
+
+        /// <summary>The hand slot showing the card, after giving it to the player.</summary>
+        private static int GiveCard(World w, BattleNetGameManager gm, int cardId)
+        {
+            Assert.True(gm.TryAddGeneratedCardToHandIfAuthority(0, (CardId)cardId));
+            w.Run(0.2f);
+            return FindCard(cardId);
+        }
+
+        private static int FindCard(int cardId)
+        {
+            for (int i = 0; i < BattleStateManager.MaxHandSize; i++)
+                if ((int)BattleStateManager.Instance.GetCard(i) == cardId) return i;
+            return -1;
+        }
+
+        /// <summary>The object name of a cell by its data index (the enemy board is shown mirrored).</summary>
+        private static string Cell(string board, int dataIndex)
+        {
+            var view = GameObject.Find(board).GetComponent<BoardWorldView>();
+            return $"{board}/PlaneRoot/Cell_{view.GetViewIndexFromData(dataIndex):00}";
+        }
+
+        private static string Text(string name) => Commands.Find(name)?.GetComponent<TMP_Text>().text;
+
+        // ---------------------------------------------------------------- jobs
+
+        [Fact]
+        public void AIMatchLoadsBattleDealsFlipsTheCoinAndRunsTheMulligan()
+        {
+            using var w = World.Start();
+            var gm = StartAIMatch(w);
+            Assert.Equal("Battle", SceneManager.GetActiveScene().name);
+            Assert.True(gm.HasStateAuthority);
+            Assert.NotEqual(Fusion.PlayerRef.None, gm.Player1);
+
+            var coin = Object.FindFirstObjectByType<CoinFlipEffect>();
+            w.RunUntil(() => coin.IsPlaying, 10f, "coin flip");
+            Assert.InRange(gm.FirstPlayerSide, 0, 1);
+            Assert.Equal(6, BattleStateManager.Instance.HandCount);  // dealt before the flip: side 0 gets the first hand
+            Assert.Equal(5, gm.GetHandCount(1));
+
+            ConfirmMulligan(w);
+            w.RunUntil(() => gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing, 5f, "playing");
+            Assert.True(gm.Mulligan0Done && gm.Mulligan1Done);
+            Assert.Equal(gm.FirstPlayerSide == 0, gm.IsLocalPlayerTurn);
+        }
+
+        [Fact]
+        public void PlayingAUnitCardSummonsItToTheChosenCell()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+            gm.GainEnergy(0, 2);
+            int slot = GiveCard(w, gm, CrimsonBlade);
+            int energy = gm.Energy0, hand = BattleStateManager.Instance.HandCount;
+
+            w.Do($"click HandView/HandCard_{slot}/button");
+            w.Do($"click {Cell("LocalBoard", 5)}");
+            Settle(w, gm);
+
+            Assert.Equal(CrimsonBlade, gm.GetCell(0, 5).unitType);
+            Assert.Equal(energy - 2, gm.Energy0);
+            Assert.Equal(hand - 1, BattleStateManager.Instance.HandCount);
+            Assert.Equal("2", Text("LocalBoard/PlaneRoot/Cell_05/Unit/hpText"));
+        }
+
+        [Fact]
+        public void CastingASpellOnAnEnemyUnitDamagesIt()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+            Summon(gm, 1, 2, CrimsonBlade);
+            gm.GainEnergy(0, 2);
+            int slot = GiveCard(w, gm, CourageFire);
+            int energy = gm.Energy0;
+
+            w.Do($"click HandView/HandCard_{slot}/button");
+            w.Do($"click {Cell("EnemyBoard", 2)}");
+            Settle(w, gm);
+
+            Assert.False(gm.IsOccupied(1, 2));
+            Assert.Equal(energy - 2, gm.Energy0);
+            Assert.Equal(-1, FindCard(CourageFire));
+        }
+
+        [Fact]
+        public void AUnitAttacksAnEnemyUnitAndAnotherTheEnemyBase()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+            Summon(gm, 0, 4, RedFang);     // row 1
+            Summon(gm, 0, 0, RedFang);     // row 0
+            Summon(gm, 1, 5, CrimsonBlade); // row 1
+            Settle(w, gm);
+
+            w.Do($"click {Cell("LocalBoard", 4)}");
+            w.Do($"click {Cell("EnemyBoard", 5)}");
+            w.Do($"click {Cell("EnemyBoard", 5)}");
+            Settle(w, gm);
+            Assert.False(gm.IsOccupied(1, 5));   // 3 damage on 2 HP
+            Assert.False(gm.IsOccupied(0, 4));   // 2 back on 2 HP: both fall
+
+            int hp = gm.BaseHP1;
+            w.Do($"click {Cell("LocalBoard", 0)}");
+            w.Do("click enemyBaseButton");
+            Settle(w, gm);
+            Assert.Equal(hp - 3, gm.BaseHP1);
+        }
+
+        [Fact]
+        public void EndTurnPassesTheTurnToTheAIAndTheTimerEndsItsIdleTurn()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+            int turn = gm.TurnCount;
+
+            w.Do("click endTurnButton");
+            w.RunUntil(() => gm.ActivePlayer == gm.Player1, 5f, "AI turn");
+            Assert.Equal(turn + 1, gm.TurnCount);
+
+            w.Run(gm.TurnDurationSeconds - 1f);
+            Assert.Equal(gm.Player1, gm.ActivePlayer);
+            w.RunUntil(() => gm.IsLocalPlayerTurn, 5f, "the timer ends the idle turn");
+            Assert.Equal(turn + 2, gm.TurnCount);
+            Assert.Equal(System.Math.Min(10, gm.EnergyCap0), gm.Energy0);
+        }
+
+        [Fact]
+        public void SettingsPanelChangesTheVolumeAndLeavesToTheLobby()
+        {
+            using var w = World.Start();
+            StartAndReachMyTurn(w);
+
+            w.Do("click settingsButton");
+            Commands.Find("bgmSlider").GetComponent<Slider>().value = 0.4f;
+            Assert.Equal(0.4f, AudioManager.Instance.BGMVolume, 3);
+            Assert.Equal("40%", Text("bgmValueText"));
+            w.Do("click sfxMuteToggle");
+            Assert.True(AudioManager.Instance.IsSFXMuted);
+
+            w.Do("click leaveButton");
+            w.Do("click confirmYesButton");
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
+        }
+
+        [Fact]
+        public void SurrenderEndsTheMatchAsALossAndRecordsIt()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+
+            gm.RequestSurrender();
+            w.RunUntil(() => Text("resultTitleText") == "DEFEAT", 5f, "defeat shown");
+            Assert.Equal(gm.Player1, gm.Winner);
+            Assert.Equal(1, UserDataManager.Instance.Profile.Losses);
+            Assert.Equal("0W / 1L (0.0%)", Text("recordText"));
+        }
+
+        // ---------------------------------------------------------------- rule refusals
+
+        [Fact]
+        public void PlaysAreRefusedWithoutEnoughEnergyOrOnAnOccupiedCell()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+            Summon(gm, 0, 3, CrimsonBlade);
+            Settle(w, gm);
+
+            int expensive = GiveCard(w, gm, Ironhide);
+            gm.SpendEnergy(0, gm.Energy0 - 1);
+            gm.RequestPlayCardWithPlay(Ironhide, 6, (byte)expensive, 255, 255);
+            Settle(w, gm);
+            Assert.False(gm.IsOccupied(0, 6));
+            Assert.Equal(1, gm.Energy0);
+            Assert.Equal(expensive, FindCard(Ironhide));
+
+            gm.GainEnergy(0, 5);
+            int cheap = GiveCard(w, gm, CrimsonBlade);
+            int energy = gm.Energy0;
+            gm.RequestPlayCardWithPlay(CrimsonBlade, 3, (byte)cheap, 255, 255);
+            Settle(w, gm);
+            Assert.Equal(energy, gm.Energy0);
+            Assert.Equal(cheap, FindCard(CrimsonBlade));
+        }
+
+        [Fact]
+        public void AttacksOnATauntShieldedOrStealthedUnitAreRefused()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+            Summon(gm, 0, 4, RedFang);
+            Summon(gm, 1, 6, SteelShield);  // taunt at column 2 shields column 1
+            Summon(gm, 1, 5, CrimsonBlade);
+            Summon(gm, 1, 9, GhostHound);
+            Settle(w, gm);
+            Assert.True(gm.IsCellProtectedByTaunt(1, 5));
+            Assert.True(gm.IsCellStealthed(1, 9));
+
+            gm.RequestAttack(4, 5);
+            Settle(w, gm);
+            gm.RequestAttack(4, 9);
+            Settle(w, gm);
+            Assert.Equal(2, gm.GetCell(1, 5).hp);
+            Assert.Equal(2, gm.GetCell(1, 9).hp);
+            Assert.True(gm.CanUnitAttack(0, 4));
+
+            gm.RequestAttack(4, 6);  // the taunt unit itself may be attacked
+            Settle(w, gm);
+            Assert.Equal(0, gm.GetCell(1, 6).unitType);
+        }
+
+        [Fact]
+        public void NothingIsAcceptedFromThePlayerOnTheAIsTurn()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+            Summon(gm, 0, 4, RedFang);
+            Summon(gm, 1, 4, CrimsonBlade);
+            int slot = GiveCard(w, gm, CrimsonBlade);
+            w.Do("click endTurnButton");
+            w.RunUntil(() => gm.ActivePlayer == gm.Player1 && !gm.IsQueueProcessing, 5f, "AI turn");
+            gm.GainEnergy(0, 5);
+            int turn = gm.TurnCount, energy = gm.Energy0;
+
+            gm.RequestAttack(4, 4);
+            gm.RequestPlayCardWithPlay(CrimsonBlade, 7, (byte)FindCard(CrimsonBlade), 255, 255);
+            gm.RequestEndTurn();
+            Settle(w, gm);
+
+            Assert.Equal(2, gm.GetCell(1, 4).hp);
+            Assert.False(gm.IsOccupied(0, 7));
+            Assert.Equal(energy, gm.Energy0);
+            Assert.Equal(turn, gm.TurnCount);
+            Assert.Equal(gm.Player1, gm.ActivePlayer);
+        }
+
+        // ---------------------------------------------------------------- end of match
+
+        [Fact]
+        public void WhenTheEnemyBaseFallsTheWinIsShownSavedAndThePlayerReturnsToTheLobby()
+        {
+            string data;
+            using (var w = World.Start())
+            {
+                data = w.DataFolder;
+                var gm = StartAndReachMyTurn(w);
+                Summon(gm, 0, 0, RedFang);
+                gm.DamageBase(1, gm.BaseHP1 - 2);
+                Settle(w, gm);
+
+                w.Do($"click {Cell("LocalBoard", 0)}");
+                w.Do("click enemyBaseButton");
+                w.RunUntil(() => gm.MatchEnded, 5f, "match end");
+                Assert.Equal(0, gm.BaseHP1);
+                Assert.Equal(gm.Player0, gm.Winner);
+
+                w.RunUntil(() => Text("resultTitleText") == "VICTORY!", 5f, "victory shown");
+                Assert.Equal("1W / 0L (100.0%)", Text("recordText"));
+                Assert.Equal("+50 Gold", Text("goldRewardText"));
+                Assert.Equal("0", Text("ratingValueText"));
+                gm.RequestAttack(0, -1);
+                gm.RequestEndTurn();
+                Assert.Equal(0, gm.BaseHP1);
+
+                w.Do("click confirmButton");
+                w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
+            }
+
+            using (var w = World.Start(data))
+            {
+                w.RunUntil(() => UserDataManager.Instance != null && UserDataManager.Instance.IsLoaded, 20f, "data loaded");
+                Assert.Equal(1, UserDataManager.Instance.Profile.Wins);
+                Assert.Equal(50, UserDataManager.Instance.Profile.Gold);
+            }
+        }
+    }
+}
