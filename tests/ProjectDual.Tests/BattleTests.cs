@@ -143,7 +143,7 @@ namespace ProjectDual.Tests
         }
 
         [Fact]
-        public void CastingASpellOnAnEnemyUnitDamagesIt()
+        public void CastingASpellOnAChosenEnemyUnitKillsIt()
         {
             using var w = World.Start();
             var gm = StartAndReachMyTurn(w);
