@@ -22,10 +22,10 @@ namespace ProjectDual.Host
     {
         public static void Register()
         {
-            EngineLoop.RegisterScene("Boot", BuildBoot);
-            EngineLoop.RegisterScene("Title", BuildTitle);
-            EngineLoop.RegisterScene("Lobby", BuildLobby);
-            EngineLoop.RegisterScene("Battle", BuildBattle);
+            EngineLoop.RegisterScene(SceneRouter.BootSceneName, BuildBoot);
+            EngineLoop.RegisterScene(SceneRouter.TitleSceneName, BuildTitle);
+            EngineLoop.RegisterScene(SceneRouter.LobbySceneName, BuildLobby);
+            EngineLoop.RegisterScene(SceneRouter.BattleSceneName, BuildBattle);
         }
 
         /// <summary>AppRoot with its services as children.</summary>
@@ -49,6 +49,7 @@ namespace ProjectDual.Host
 
         private static void BuildTitle()
         {
+            new GameObject("TitleScreen").AddComponent<TitleScreenController>();
         }
 
         private static void BuildLobby()
