@@ -18,8 +18,8 @@ namespace ProjectDual.Tests
 {
     /// <summary>
     /// A single-player match started with the calls the lobby's StartAIMatch makes, played through
-    /// the battle screen (typed commands) and BattleNetGameManager's Request* methods. The AI side
-    /// makes no moves of its own; its units are put on the board with the game's summon call.
+    /// the battle screen (typed commands) and BattleNetGameManager's Request* methods. The AI's
+    /// units a case needs are put on the board with the game's summon call.
     /// </summary>
     public class BattleTests
     {
@@ -54,7 +54,7 @@ namespace ProjectDual.Tests
             w.Do("click mulliganConfirmButton");
         }
 
-        /// <summary>Through the mulligan to the local player's turn, with the board ready for input (the AI's turns end by the timer).</summary>
+        /// <summary>Through the mulligan to the local player's turn, with the board ready for input.</summary>
         private static BattleNetGameManager StartAndReachMyTurn(World w)
         {
             var gm = StartAIMatch(w);
@@ -186,7 +186,7 @@ namespace ProjectDual.Tests
         }
 
         [Fact]
-        public void EndTurnPassesTheTurnToTheAIAndTheTimerEndsItsIdleTurn()
+        public void EndTurnPassesTheTurnToTheAIAndTheTimerEndsAnIdleTurn()
         {
             using var w = World.Start();
             var gm = StartAndReachMyTurn(w);
@@ -195,12 +195,14 @@ namespace ProjectDual.Tests
             w.Do("click endTurnButton");
             w.RunUntil(() => gm.ActivePlayer == gm.Player1, 5f, "AI turn");
             Assert.Equal(turn + 1, gm.TurnCount);
-
-            w.Run(gm.TurnDurationSeconds - 1f);
-            Assert.Equal(gm.Player1, gm.ActivePlayer);
-            w.RunUntil(() => gm.IsLocalPlayerTurn, 5f, "the timer ends the idle turn");
+            WaitForMyTurn(w, gm);
             Assert.Equal(turn + 2, gm.TurnCount);
             Assert.Equal(System.Math.Min(10, gm.EnergyCap0), gm.Energy0);
+
+            w.Run(gm.TurnDurationSeconds - 3f);
+            Assert.True(gm.IsLocalPlayerTurn);
+            w.RunUntil(() => gm.ActivePlayer == gm.Player1, 5f, "the timer ends the idle turn");
+            Assert.Equal(turn + 3, gm.TurnCount);
         }
 
         [Fact]

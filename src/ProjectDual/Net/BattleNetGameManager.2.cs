@@ -381,6 +381,8 @@ namespace ProjectDual.Net
             int atk = (int)attacker.atk;
             ProjectDual.ActionQueue.GameAction act = ProjectDual.ActionQueue.GameAction.Attack(attackerSide, attackerIndex, targetSide, targetIndex, atk);
             _actionQueue.EnqueueAction(act);
+            BoardCell target = GetCellInternal(targetSide, targetIndex);
+            RPC_AttackFx((byte)attackerSide, (byte)attackerIndex, (byte)targetSide, (byte)targetIndex, (byte)Mathf.Clamp(atk, 0, 255), target.hp <= atk, (byte)target.unitType);
 
             if (log)
                 Debug.Log($"[GM] ★ Attack enqueued: ({attackerSide},{attackerIndex}) -> ({targetSide},{targetIndex}) dmg={atk}");

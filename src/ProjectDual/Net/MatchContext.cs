@@ -24,6 +24,14 @@ namespace ProjectDual.Net
         public static string AiDeckId { get; private set; } = "";
         /// <summary>The challenge difficulty (1..3); 0 for matches that are not a chosen challenge.</summary>
         public static int AiDifficulty { get; private set; }
+        /// <summary>The AI's skill (0 = random, 1 = best play each time).</summary>
+        public static float AiSkillLevel { get; private set; }
+        public static AIStrategyType AiStrategy { get; private set; }
+        /// <summary>The player's rating the AI plays up to (PvP fallback); 0 when not given.</summary>
+        public static int AiRating { get; private set; }
+        /// <summary>Campaign stage: the AI makes no misplays / never ends its turn early.</summary>
+        public static bool AiNoMisplay { get; private set; }
+        public static bool AiNoEarlyEnd { get; private set; }
 
         // Campaign stage
         public static string CampaignStageId { get; private set; } = "";
@@ -55,6 +63,9 @@ namespace ProjectDual.Net
             AiDeckElement = aiDeckElement ?? "";
             AiDeckId = aiDeckIdOverride ?? "";
             AiDifficulty = aiDifficulty;
+            AiSkillLevel = aiSkillLevel;
+            AiStrategy = aiStrategyOverride;
+            AiRating = aiRatingOverride;
         }
 
         /// <summary>A ranked match against another player in a shared session.</summary>
@@ -96,6 +107,10 @@ namespace ProjectDual.Net
             MyProfileIconId = profileIconId;
             OpponentDisplayName = aiName ?? "";
             CampaignStageId = stageId ?? "";
+            AiSkillLevel = aiSkillLevel;
+            AiStrategy = aiStrategy;
+            AiNoMisplay = aiNoMisplay;
+            AiNoEarlyEnd = aiNoEarlyEnd;
             PlayerBaseHp = playerBaseHp;
             AiBaseHp = aiBaseHp;
         }
@@ -113,6 +128,11 @@ namespace ProjectDual.Net
             AiDeckElement = "";
             AiDeckId = "";
             AiDifficulty = 0;
+            AiSkillLevel = 0f;
+            AiStrategy = AIStrategyType.Basic;
+            AiRating = 0;
+            AiNoMisplay = false;
+            AiNoEarlyEnd = false;
             CampaignStageId = "";
             PlayerBaseHp = 0;
             AiBaseHp = 0;

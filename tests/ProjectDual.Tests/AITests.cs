@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using ProjectDual.ActionQueue;
+using ProjectDual.AI;
+using ProjectDual.App;
+using ProjectDual.Cards;
+using ProjectDual.Host;
+using ProjectDual.Net;
+using ProjectDual.UI.Battle;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ProjectDual.Tests
+{
+    /// <summary>
+    /// The AI opponent (BattleNetGameManager.ProcessAITurnIfNeeded): its choices obey the rules and
+    /// a match against it ends.
+    /// </summary>
+    public class AITests
+    {
+        private const int CrimsonBlade = 102;  // 2 cost, 2/2
+        private const int SteelShield = 103;   // taunt, 1/3
+        private const int Ironhide = 105;      // 4 cost
+        private const int RedFang = 113;       // charge, 3/2
+        private const int GhostHound = 114;    // stealth, 3/2
+
+        private static BattleNetGameManager StartAIMatch(World w, float skill)
+        {
+            w.RunUntil(() => AppRoot.I != null && SceneManager.GetActiveScene().name == "Title", 20f, "title");
+            var start = AppRoot.I.Net.StartSinglePlayerAsync();
+            w.RunUntil(() => start.IsCompleted, 5f, "runner started");
+            MatchContext.SetSinglePlayerContext(
+                playerName: "Tester", localProfileIconId: 0, avatarIndex: 0, aiDeckElement: "Fire", aiSkillLevel: skill,
+                isOpponentFirst: false, aiDifficulty: 1, aiDeckIdOverride: "", aiStrategyOverride: AIStrategyType.Basic,
+                aiRatingOverride: 0, isSpeedMode: false);
+            AppRoot.I.SceneRouter.LoadBattle();
+            BattleNetGameManager gm = null;
+            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 5f, "battle spawned");
+            w.RunUntil(() => Commands.Find("mulliganCardPrefab(Clone)") != null, 15f, "mulligan cards shown");
+            w.Do("click mulliganConfirmButton");
+            return gm;
+        }
+
+        private static void WaitForMyTurn(World w, BattleNetGameManager gm, float timeout = 40f)
+            => w.RunUntil(() => gm.MatchEnded || (gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing && gm.IsLocalPlayerTurn
+                && !gm.IsQueueProcessing && BattleStateManager.Instance.CurrentMode == BattleStateManager.InputMode.Ready), timeout, "my turn");
+
+        private static void Summon(BattleNetGameManager gm, int side, int cell, int unitType)
+            => ((IActionQueueContext)gm).SummonUnitForQueue(side, cell, unitType);
+
+        [Fact]
+        public void OnItsTurnTheAIPlaysOnlyWhatItsEnergyPaysForAndAttacksOnlyWhatTheRulesAllow()
+        {
+            using var w = World.Start();
+            var gm = StartAIMatch(w, 1f);
+            WaitForMyTurn(w, gm);
+            for (int i = 0; i < BattleNetGameManager.CellCount; i++)
+                if (gm.IsOccupied(1, i)) gm.KillUnit(1, i);
+            Summon(gm, 0, 6, SteelShield);   // taunt at column 2 shields column 1
+            Summon(gm, 0, 5, CrimsonBlade);
+            Summon(gm, 0, 9, GhostHound);    // stealthed
+            Summon(gm, 1, 4, RedFang);       // row 1: the base is blocked by the taunt unit
+            Summon(gm, 1, 8, RedFang);       // row 2: the base is open (only a stealthed unit there)
+            // On its first or second turn the AI has at most 2 energy: CrimsonBlade, not Ironhide.
+            Assert.True(gm.TryAddGeneratedCardToHandIfAuthority(1, (CardId)Ironhide));
+            Assert.True(gm.TryAddGeneratedCardToHandIfAuthority(1, (CardId)CrimsonBlade));
+
+            var played = new List<int>();
+            var attacks = new List<(int attacker, int target)>();
+            var baseHits = new List<int>();
+            gm.CardPlayedFx += (side, hand, card) => { if (side == 1) { played.Add(card); Assert.True(gm.Energy1 >= 0); } };
+            gm.OnAttackExecuted += (aSide, aIdx, tSide, tIdx, dmg, killed, type) => { if (aSide == 1) attacks.Add((aIdx, tIdx)); };
+            gm.OnBaseAttacked += (aSide, aIdx, dmg) => { if (aSide == 1) baseHits.Add(aIdx); };
+
+            w.Do("click endTurnButton");
+            w.RunUntil(() => gm.ActivePlayer == gm.Player1, 5f, "AI turn");
+            WaitForMyTurn(w, gm, 20f);
+
+            Assert.NotEmpty(played);
+            Assert.DoesNotContain(Ironhide, played);
+            Assert.True(gm.Energy1 >= 0);
+            Assert.DoesNotContain(attacks, a => a.target == 5 || a.target == 9);   // shielded, stealthed
+            Assert.DoesNotContain(4, baseHits);                    // row 1 has no base access
+            Assert.Contains(8, baseHits);                          // row 2 has
+            Assert.Contains(attacks, a => a.attacker == 4 && a.target == 6);   // the taunt unit itself may be hit
+        }
+
+        [Fact]
+        public void AMatchAgainstTheAIEndsWithItsWinWhenThePlayerOnlyEndsTurns()
+        {
+            using var w = World.Start();
+            var gm = StartAIMatch(w, 1f);
+            for (int turn = 0; turn < 40 && !gm.MatchEnded; turn++)
+            {
+                WaitForMyTurn(w, gm, 60f);
+                if (!gm.MatchEnded) gm.RequestEndTurn();
+            }
+            Assert.True(gm.MatchEnded);
+            Assert.Equal(gm.Player1, gm.Winner);
+            Assert.True(gm.BaseHP0 <= 0);
+        }
+    }
+}
