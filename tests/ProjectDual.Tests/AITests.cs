@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using ProjectDual.ActionQueue;
 using ProjectDual.AI;
 using ProjectDual.App;
+using ProjectDual.Backend;
 using ProjectDual.Cards;
 using ProjectDual.Host;
 using ProjectDual.Net;
@@ -45,6 +46,12 @@ namespace ProjectDual.Tests
         private static void WaitForMyTurn(World w, BattleNetGameManager gm, float timeout = 40f)
             => w.RunUntil(() => gm.MatchEnded || (gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing && gm.IsLocalPlayerTurn
                 && !gm.IsQueueProcessing && BattleStateManager.Instance.CurrentMode == BattleStateManager.InputMode.Ready), timeout, "my turn");
+
+        private static string Text(string name) => Commands.Find(name)?.GetComponent<TMPro.TMP_Text>().text;
+
+        /// <summary>The object name of a cell by its data index (the enemy board is shown mirrored).</summary>
+        private static string Cell(string board, int dataIndex)
+            => $"{board}/PlaneRoot/Cell_{GameObject.Find(board).GetComponent<BoardWorldView>().GetViewIndexFromData(dataIndex):00}";
 
         private static void Summon(BattleNetGameManager gm, int side, int cell, int unitType)
             => ((IActionQueueContext)gm).SummonUnitForQueue(side, cell, unitType);
@@ -99,6 +106,57 @@ namespace ProjectDual.Tests
             Assert.True(gm.MatchEnded);
             Assert.Equal(gm.Player1, gm.Winner);
             Assert.True(gm.BaseHP0 <= 0);
+        }
+
+        // ---------------------------------------------------------------- modes
+
+        /// <summary>Closes the page modal of the tutorial's step once it is shown.</summary>
+        private static void CloseTutorialModal(World w, int step)
+        {
+            w.RunUntil(() => Commands.Find("overlayUI/stepCounterText")?.GetComponent<TMPro.TMP_Text>().text == $"{step + 1} / 6", 60f, "tutorial step " + step);
+            w.Do("click overlayUI/closeButton");
+        }
+
+        [Fact]
+        public void TheBattleTutorialRunsItsStepsAgainstTheScriptedAIAndIsMarkedDone()
+        {
+            using var w = World.Start();
+            w.RunUntil(() => AppRoot.I != null && SceneManager.GetActiveScene().name == "Title", 20f, "title");
+            var start = AppRoot.I.Net.StartSinglePlayerAsync();
+            w.RunUntil(() => start.IsCompleted, 5f, "runner started");
+            MatchContext.SetSinglePlayerContext("Tester", 0, 0, "", 0.7f, false, 2, "", AIStrategyType.Basic, 0, false);
+            MatchContext.IsTutorial = true;
+            AppRoot.I.SceneRouter.LoadBattle();
+            BattleNetGameManager gm = null;
+            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 5f, "battle spawned");
+            var tm = ProjectDual.Tutorial.TutorialManager.Instance;
+
+            CloseTutorialModal(w, 0);                         // step 0: pages
+            CloseTutorialModal(w, 1);                         // step 1: summon a unit and end the turn
+            w.Do("click HandView/HandCard_1/button");      // Vine Weevil, 1 energy
+            w.Do("click LocalBoard/PlaneRoot/Cell_07");
+            w.RunUntil(() => !gm.IsQueueProcessing, 5f);
+            w.Do("click endTurnButton");
+            CloseTutorialModal(w, 2);                         // step 2: the AI's scripted unit
+            Assert.Equal(141, gm.GetCell(1, 7).unitType);  // TutorialDeck.AIScript turn 1: ThornLizard to cell 7
+            CloseTutorialModal(w, 3);                      // step 3: attack the AI's unit
+            w.Run(0.5f);                                   // the mission is shown
+            w.Do("click LocalBoard/PlaneRoot/Cell_07");
+            w.Do($"click {Cell("EnemyBoard", 7)}");
+            w.Do($"click {Cell("EnemyBoard", 7)}");
+            w.RunUntil(() => tm.CurrentStepIndex == 4, 10f, "attack mission done");
+            w.Do("click endTurnButton");
+            CloseTutorialModal(w, 4);                      // step 4: spells
+            CloseTutorialModal(w, 5);                      // step 5: the base
+            w.RunUntil(() => !tm.IsActive, 10f, "tutorial completed");
+
+            WaitForMyTurn(w, gm);
+            gm.DamageBase(1, gm.BaseHP1);
+            w.Do("click endTurnButton");
+            w.RunUntil(() => Text("resultTitleText") == "VICTORY!", 10f, "victory shown");
+            Assert.True(UserDataManager.Instance.Profile.TutorialCompleted);
+            w.Do("click confirmButton");
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
         }
     }
 }
