@@ -327,10 +327,6 @@ namespace ProjectDual.Net
                 if (_playerRating >= DIAMOND_FLOOR) _stageNoMisplay = true;
                 _playerRatingDetected = true;
             }
-            if (!_aiElementDetected)
-            {
-                _aiElementDetected = System.Enum.TryParse(MatchContext.AiDeckElement, true, out _aiDeckElement);
-            }
         }
 
         /// <summary>Tutorial: the scripted summon of this AI turn (TutorialDeck.AIScript), at most one per turn.</summary>
@@ -460,16 +456,17 @@ namespace ProjectDual.Net
             {
                 for (int i = 0; i <= CellCount; i++)
                 {
-                    if (!IsValidSpellTargetOnServer(AI_SIDE, s, i, eff.targetFilter)) continue;
+                    // Past the cells: the enemy base, sent as 255 as the HUD sends it.
+                    if (!IsValidSpellTargetOnServer(AI_SIDE, s, i == CellCount ? 255 : i, eff.targetFilter)) continue;
                     var cell = GetCell(s, i);
                     float score = (s == wantSide ? 2f : -2f) + (IsOccupied(cell) ? cell.atk + 0.5f * cell.hp : 0f);
                     if (harmful && eff.type == EffectType.Damage && IsOccupied(cell) && eff.value >= cell.hp) score += 3f;
-                    if (i == CellCount) score = 1f;  // the enemy base
+                    if (i == CellCount) score = 1f;
                     if (found && score <= bestScore) continue;
                     found = true;
                     bestScore = score;
                     side = (byte)s;
-                    index = (byte)i;
+                    index = (byte)(i == CellCount ? 255 : i);
                 }
             }
             if (!found) bestScore = 0f;
