@@ -81,6 +81,7 @@ namespace ProjectDual.Host
             Set(browser, "deckSlots", Slots<DeckBrowserItemView>(browser.gameObject, "DeckSlot", 7));
             var builder = Child<DeckBuilderController>(deckManager.gameObject);
             builder.gameObject.SetActive(false);
+            Button(builder.gameObject, "renameButton", "Rename").onClick.AddListener(builder.OpenRenamePanel);
             var collection = Child<CollectionPaginationView>(builder.gameObject);
             Set(collection, "cardSlots", Slots<CollectionCardSlot>(collection.gameObject, "CardSlot", 8));
             var filter = Child<FilterPanelController>(builder.gameObject);
@@ -96,6 +97,7 @@ namespace ProjectDual.Host
             Set(deckManager, "dialogSaveButton", Button(dialog, "dialogSaveButton", "Save"));
             Set(deckManager, "dialogDiscardButton", Button(dialog, "dialogDiscardButton", "Discard"));
             Set(deckManager, "dialogCancelButton", Button(dialog, "dialogCancelButton", "Cancel"));
+            Button(deckManager.gameObject, "closeButton", "Close").onClick.AddListener(deckManager.Close);
 
             var shop = new GameObject("Shop").AddComponent<ShopPackAnimation>();
             var cards = new GameObject("Cards");
