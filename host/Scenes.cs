@@ -82,6 +82,8 @@ namespace ProjectDual.Host
             var builder = Child<DeckBuilderController>(deckManager.gameObject);
             builder.gameObject.SetActive(false);
             Button(builder.gameObject, "renameButton", "Rename").onClick.AddListener(builder.OpenRenamePanel);
+            Group(builder, "renamePanelRoot", "renameInputField", "renameConfirmButton", "renameCancelButton", "renameErrorText");
+            Group(builder, "importPanel", "importInputField", "importConfirmButton", "importCancelButton");
             var collection = Child<CollectionPaginationView>(builder.gameObject);
             Set(collection, "cardSlots", Slots<CollectionCardSlot>(collection.gameObject, "CardSlot", 8));
             var filter = Child<FilterPanelController>(builder.gameObject);
@@ -148,9 +150,26 @@ namespace ProjectDual.Host
             return slots;
         }
 
+        /// <summary>A panel object of the script's (its field panelField) holding the objects of the script's other fields.</summary>
+        private static void Group(Component script, string panelField, params string[] fields)
+        {
+            var panel = new GameObject(panelField);
+            panel.transform.SetParent(script.transform, false);
+            Set(script, panelField, panel);
+            foreach (var field in fields)
+            {
+                var go = new GameObject(field);
+                go.transform.SetParent(panel.transform, false);
+                Set(script, field, go.AddComponent(Field(script, field).FieldType));
+            }
+        }
+
+        private static FieldInfo Field(object target, string field)
+            => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+
         /// <summary>Sets a serialized field, as the scene file does.</summary>
         private static void Set(object target, string field, object value)
-            => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
+            => Field(target, field).SetValue(target, value);
 
         private static void BuildBattle()
         {

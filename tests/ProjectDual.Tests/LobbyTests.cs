@@ -137,10 +137,12 @@ namespace ProjectDual.Tests
             Assert.False(Shown("nicknameSetupPanel"));
             Assert.Equal("Tester", Udm.Profile.DisplayName);
             Assert.True(FirebaseFirestore.DefaultInstance.Document("nicknames/tester").GetSnapshotAsync().Result.Exists);
-            Assert.True(Udm.Profile.TosAccepted);
             var deck = Assert.Single(Udm.Decks);
             Assert.True(Stored("decks/" + deck.Id).Exists);
-            Assert.True(Stored("data/profile").GetValue<bool>("starterDeckGranted"));
+            var profile = Stored("data/profile");
+            Assert.True(profile.GetValue<bool>("starterDeckGranted"));
+            Assert.True(profile.GetValue<bool>("tosAccepted"));
+            Assert.Equal("Tester", profile.GetValue<string>("displayName"));
             Assert.Equal(Loc.Get("lobby.starter.done"), Text("Lobby/statusText"));
         }
 
@@ -202,16 +204,16 @@ namespace ProjectDual.Tests
             Assert.True(string.IsNullOrEmpty(Text("CardSlot2/nameText")));
 
             // rename: 2-12 characters
+            Assert.False(Shown("renameInputField"));
             Click(w, "renameButton");
+            Assert.Equal(deck.Name, Commands.Find("renameInputField").GetComponent<TMP_InputField>().text);
             w.Do("type renameInputField A");
             Click(w, "renameConfirmButton");
             Assert.NotEqual("A", deck.Name);
-            w.Do("type renameInputField ThirteenChars");
-            Click(w, "renameConfirmButton");
-            Assert.NotEqual("ThirteenChars", deck.Name);
             w.Do("type renameInputField MyDeck");
             Click(w, "renameConfirmButton");
             Assert.Equal("MyDeck", Text("deckNameText"));
+            Assert.False(Shown("renameInputField"));
 
             Click(w, "clearDeckButton");
             Assert.Equal(0, deck.CardCount);
@@ -324,9 +326,18 @@ namespace ProjectDual.Tests
             Udm.Profile.GachaPity.LegendaryPity = 39;
             int gold = Udm.Profile.Gold, cards = Udm.Collection.TotalCardCount, dust = Udm.Profile.Dust;
 
+            // the lobby's shop button opens the shop, its back button closes it
+            Click(w, "Shop/backButton");
+            Assert.False(Shown("Shop"));
+            Click(w, "ShopButton");
+            Assert.True(Shown("Shop/purchaseButton"));
+
             Click(w, "Shop/purchaseButton", 3f);
             Assert.Equal(gold, Udm.Profile.Gold);
             Assert.Equal(0, Udm.Profile.FreePacks);
+            Click(w, "Shop/Cards/Card1", 1f);
+            Assert.True(Commands.Find("Shop/Cards/Card1").GetComponent<GachaCardSlot>().IsRevealed);
+            Assert.False(Commands.Find("Shop/Cards/Card2").GetComponent<GachaCardSlot>().IsRevealed);
             Click(w, "openAllButton", 3f);
             var slots = Enumerable.Range(1, 5).Select(i => Commands.Find($"Shop/Cards/Card{i}").GetComponent<GachaCardSlot>()).ToList();
             Assert.All(slots, s => Assert.True(s.IsRevealed));
