@@ -2,21 +2,29 @@
 // Placeholders (stubs/UnityEngine/Placeholders.cs) fill the fields these roots leave empty.
 using System.Collections.Generic;
 using System.Reflection;
+using Fusion;
 using ProjectDual.App;
 using ProjectDual.Audio;
 using ProjectDual.Backend;
+using ProjectDual.CameraControl;
 using ProjectDual.Localization;
 using ProjectDual.Net;
+using ProjectDual.Tutorial;
 using ProjectDual.UI.Achievement;
+using ProjectDual.UI.Battle;
 using ProjectDual.UI.Campaign;
 using ProjectDual.UI.DeckBrowser;
 using ProjectDual.UI.DeckBuilder;
 using ProjectDual.UI.DeckManager;
 using ProjectDual.UI.Lobby;
 using ProjectDual.UI.Shop;
+using ProjectDual.Units;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace ProjectDual.Host
 {
@@ -78,27 +86,27 @@ namespace ProjectDual.Host
 
             var deckManager = Hidden<DeckManagerController>(root, "deckManager");
             var browser = Child<DeckBrowserController>(deckManager.gameObject);
-            Set(browser, "deckSlots", Slots<DeckBrowserItemView>(browser.gameObject, "DeckSlot", 7));
+            Serialized(browser, "deckSlots", Slots<DeckBrowserItemView>(browser.gameObject, "DeckSlot", 7));
             var builder = Child<DeckBuilderController>(deckManager.gameObject);
             builder.gameObject.SetActive(false);
             Button(builder.gameObject, "renameButton", "Rename").onClick.AddListener(builder.OpenRenamePanel);
             Group(builder, "renamePanelRoot", "renameInputField", "renameConfirmButton", "renameCancelButton", "renameErrorText");
             Group(builder, "importPanel", "importInputField", "importConfirmButton", "importCancelButton");
             var collection = Child<CollectionPaginationView>(builder.gameObject);
-            Set(collection, "cardSlots", Slots<CollectionCardSlot>(collection.gameObject, "CardSlot", 8));
+            Serialized(collection, "cardSlots", Slots<CollectionCardSlot>(collection.gameObject, "CardSlot", 8));
             var filter = Child<FilterPanelController>(builder.gameObject);
-            Set(filter, "elementButtons", Buttons(filter.gameObject, "Fire", "Water", "Nature", "Light", "Dark"));
-            Set(filter, "tribeButtons", Buttons(filter.gameObject, "Human", "Machine", "Beast", "Dragon", "Demon"));
-            Set(filter, "costButtons", Buttons(filter.gameObject, "Cost1", "Cost2", "Cost3", "Cost4", "Cost5", "Cost6", "Cost7", "Cost8", "Cost9", "Cost10+"));
+            Serialized(filter, "elementButtons", Buttons(filter.gameObject, "Fire", "Water", "Nature", "Light", "Dark"));
+            Serialized(filter, "tribeButtons", Buttons(filter.gameObject, "Human", "Machine", "Beast", "Dragon", "Demon"));
+            Serialized(filter, "costButtons", Buttons(filter.gameObject, "Cost1", "Cost2", "Cost3", "Cost4", "Cost5", "Cost6", "Cost7", "Cost8", "Cost9", "Cost10+"));
             var dialog = new GameObject("unsavedChangesDialog");
             dialog.transform.SetParent(deckManager.transform, false);
             dialog.SetActive(false);
-            Set(deckManager, "deckBrowserScreen", browser.gameObject);
-            Set(deckManager, "deckBuilderScreen", builder.gameObject);
-            Set(deckManager, "unsavedChangesDialog", dialog);
-            Set(deckManager, "dialogSaveButton", Button(dialog, "dialogSaveButton", "Save"));
-            Set(deckManager, "dialogDiscardButton", Button(dialog, "dialogDiscardButton", "Discard"));
-            Set(deckManager, "dialogCancelButton", Button(dialog, "dialogCancelButton", "Cancel"));
+            Serialized(deckManager, "deckBrowserScreen", browser.gameObject);
+            Serialized(deckManager, "deckBuilderScreen", builder.gameObject);
+            Serialized(deckManager, "unsavedChangesDialog", dialog);
+            Serialized(deckManager, "dialogSaveButton", Button(dialog, "dialogSaveButton", "Save"));
+            Serialized(deckManager, "dialogDiscardButton", Button(dialog, "dialogDiscardButton", "Discard"));
+            Serialized(deckManager, "dialogCancelButton", Button(dialog, "dialogCancelButton", "Cancel"));
             Button(deckManager.gameObject, "closeButton", "Close").onClick.AddListener(deckManager.Close);
 
             var shop = new GameObject("Shop").AddComponent<ShopPackAnimation>();
@@ -106,8 +114,8 @@ namespace ProjectDual.Host
             cards.transform.SetParent(shop.transform, false);
             var slots = Slots<GachaCardSlot>(cards, "Card", 5);
             foreach (var slot in slots) slot.gameObject.AddComponent<Button>();
-            Set(shop, "cardSlots", new List<GachaCardSlot>(slots));
-            Set(shop, "externalOpenButton", Button(root, "ShopButton", "Shop"));
+            Serialized(shop, "cardSlots", new List<GachaCardSlot>(slots));
+            Serialized(shop, "externalOpenButton", Button(root, "ShopButton", "Shop"));
         }
 
         /// <summary>A panel the scene holds inactive until its controller shows it, named after the field.</summary>
@@ -155,29 +163,111 @@ namespace ProjectDual.Host
         {
             var panel = new GameObject(panelField);
             panel.transform.SetParent(script.transform, false);
-            Set(script, panelField, panel);
+            Serialized(script, panelField, panel);
             foreach (var field in fields)
             {
                 var go = new GameObject(field);
                 go.transform.SetParent(panel.transform, false);
-                Set(script, field, go.AddComponent(Field(script, field).FieldType));
+                var type = script.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).FieldType;
+                Serialized(script, field, go.AddComponent(type));
             }
         }
 
-        private static FieldInfo Field(object target, string field)
-            => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-
-        /// <summary>Sets a serialized field, as the scene file does.</summary>
-        private static void Set(object target, string field, object value)
-            => Field(target, field).SetValue(target, value);
-
+        /// <summary>
+        /// BattleNetGameManager on its NetworkObject (spawned when the runner loads the scene), the
+        /// camera, the two boards with their twelve cells each, and the battle screen's roots.
+        /// </summary>
         private static void BuildBattle()
         {
+            var cameraGo = new GameObject("Main Camera") { tag = "MainCamera" };
+            cameraGo.AddComponent<Camera>();
+            cameraGo.AddComponent<CameraZoomController>();
+
+            var gmGo = new GameObject("BattleNetGameManager");
+            gmGo.AddComponent<NetworkObject>();
+            var gm = gmGo.AddComponent<BattleNetGameManager>();
+            Serialized(gm, "lobbySceneBuildIndex", SceneUtility.GetBuildIndexByScenePath("Assets/_Project/Scenes/Lobby.unity"));
+
+            // The local state is handed its manager when the manager spawns.
+            EngineLoop.LeaveUnassigned(Root<LocalPlayerState>(), "_gm");
+            Root<BattleStateManager>();
+
+            var localBoard = Board("LocalBoard", BoardSide.Local, gm);
+            var enemyBoard = Board("EnemyBoard", BoardSide.Enemy, gm);
+            var binder = Root<BoardWorldViewBinder>();
+            binder.manager = gm;
+            binder.localView = localBoard;
+            binder.enemyView = enemyBoard;
+
+            // Board clicks reach the HUD; the combat controller follows the selection it makes.
+            var combat = Root<CombatInputController>();
+            EngineLoop.LeaveUnassigned(combat, "boardSelectionManager");
+            Root<BoardSelectionManager>();
+            Root<UnitSelectionManager>();
+            Root<TutorialManager>();
+
+            Root<EventSystem>();
+            var canvas = new GameObject("BattleCanvas");
+            canvas.AddComponent<Canvas>();
+            var hand = Hand(canvas, "HandView");
+            var enemyHand = Hand(canvas, "EnemyHandView");
+            var hud = Child<BattleHUDController>(canvas);
+            Serialized(hud, "handView", hand);
+            Serialized(hud, "enemyHandView", enemyHand);
+            Serialized(hud, "localBoardWorldView", localBoard);
+            Serialized(hud, "enemyBoardWorldView", enemyBoard);
+            Serialized(hud, "myPortraitView", Child<PlayerPortraitView>(canvas, "MyPortrait"));
+            Serialized(hud, "enemyPortraitView", Child<PlayerPortraitView>(canvas, "EnemyPortrait"));
+            Child<DiscardPileView>(canvas);
+            Child<TurnTimerView>(canvas);
+            Child<CoinFlipEffect>(canvas);
+            Child<GameResultPanel>(canvas);
+            Child<BattleSettingsPanel>(canvas);
         }
 
-        private static T Child<T>(GameObject parent) where T : Component
+        /// <summary>A board of twelve cells (Cell_00 ~ Cell_11 under PlaneRoot), each with its collider and its UnitView.</summary>
+        private static BoardWorldView Board(string name, BoardSide side, BattleNetGameManager gm)
         {
-            var go = new GameObject(typeof(T).Name);
+            var go = new GameObject(name);
+            var planeRoot = new GameObject("PlaneRoot");
+            planeRoot.transform.SetParent(go.transform, false);
+            var cells = new BoardWorldCellView[BattleNetGameManager.CellCount];
+            for (int i = 0; i < cells.Length; i++)
+            {
+                var cellGo = new GameObject($"Cell_{i:00}");
+                cellGo.transform.SetParent(planeRoot.transform, false);
+                cellGo.transform.localPosition = new Vector3(i % BattleNetGameManager.BoardCols, i / BattleNetGameManager.BoardCols, 0f);
+                cellGo.AddComponent<BoxCollider>();
+                cells[i] = cellGo.AddComponent<BoardWorldCellView>();
+                Child<UnitView>(cellGo, "Unit").gameObject.SetActive(false);
+            }
+            var view = go.AddComponent<BoardWorldView>();
+            view.manager = gm;
+            view.cells = cells;
+            Serialized(view, "boardSide", side);
+            return view;
+        }
+
+        /// <summary>A hand view with its first card slot; the view makes the other slots from it.</summary>
+        private static BattleHandView Hand(GameObject parent, string name)
+        {
+            var view = Child<BattleHandView>(parent, name);
+            Child<BattleCardView>(view.gameObject, "HandCard_0");
+            return view;
+        }
+
+        /// <summary>Sets a serialized field the way the scene file would.</summary>
+        private static void Serialized(Object target, string field, object value)
+        {
+            var f = target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            f.SetValue(target, value);
+        }
+
+        private static T Root<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
+
+        private static T Child<T>(GameObject parent, string name = null) where T : Component
+        {
+            var go = new GameObject(name ?? typeof(T).Name);
             go.transform.SetParent(parent.transform, false);
             return go.AddComponent<T>();
         }
