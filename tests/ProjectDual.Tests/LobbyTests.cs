@@ -253,7 +253,7 @@ namespace ProjectDual.Tests
             w.Do("type importInputField not-a-code");
             Click(w, "importConfirmButton");
             Assert.Equal(0, deck.CardCount);
-            Assert.Null(DeckBuilderController.DecodeDeckCode("not-a-code"));
+            Assert.Equal(Loc.Get("deck.code.invalid"), Text("DeckBuilderController/statusText"));
 
             Click(w, "importButton");
             w.Do("type importInputField " + code);
@@ -262,10 +262,9 @@ namespace ProjectDual.Tests
             Assert.Equal(basic.Cards.OrderBy(c => c), deck.Cards.OrderBy(c => c));
 
             // the size limit: a full deck takes no more cards
-            Click(w, "collectionModeButton");
-            Click(w, "nextButton");
             Click(w, "CardSlot8/button", 0.1f);
             Assert.Equal(30, deck.CardCount);
+            Assert.Equal(Loc.Get("deck.status.max_cards"), Text("DeckBuilderController/statusText"));
         }
 
         // ------------------------------------------------------------ crafting
