@@ -47,6 +47,10 @@ namespace ProjectDual.Tests
             => w.RunUntil(() => gm.MatchEnded || (gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing && gm.IsLocalPlayerTurn
                 && !gm.IsQueueProcessing && BattleStateManager.Instance.CurrentMode == BattleStateManager.InputMode.Ready), timeout, "my turn");
 
+        /// <summary>A field of the player's profile as saved in the Firestore stand-in.</summary>
+        private static T Saved<T>(string field) => Firebase.Firestore.FirebaseFirestore.DefaultInstance
+            .Document($"users/{UserDataManager.Instance.UserId}/data/profile").GetSnapshotAsync().Result.GetValue<T>(field);
+
         private static string Text(string name) => Commands.Find(name)?.GetComponent<TMPro.TMP_Text>().text;
 
         /// <summary>The object name of a cell by its data index (the enemy board is shown mirrored).</summary>
@@ -121,14 +125,19 @@ namespace ProjectDual.Tests
         public void TheBattleTutorialRunsItsStepsAgainstTheScriptedAIAndIsMarkedDone()
         {
             using var w = World.Start();
-            w.RunUntil(() => AppRoot.I != null && SceneManager.GetActiveScene().name == "Title", 20f, "title");
-            var start = AppRoot.I.Net.StartSinglePlayerAsync();
-            w.RunUntil(() => start.IsCompleted, 5f, "runner started");
-            MatchContext.SetSinglePlayerContext("Tester", 0, 0, "", 0.7f, false, 2, "", AIStrategyType.Basic, 0, false);
-            MatchContext.IsTutorial = true;
-            AppRoot.I.SceneRouter.LoadBattle();
+            w.RunUntil(() => UserDataManager.Instance != null && UserDataManager.Instance.IsLoaded, 10f, "user data loaded");
+            w.Run(1f);
+            w.Do("tap");
+            w.RunUntil(() => Commands.Find("EnglishButton") != null, 10f, "lobby onboarding");
+            w.Do("click EnglishButton");
+            w.Do("type nicknameInput Tester");
+            w.RunUntil(() => { System.Threading.Thread.Sleep(2); return Commands.Find("validationText")?.GetComponent<TMPro.TMP_Text>().text != Loc.Get("nick.checking"); }, 60f, "nickname check");
+            w.Run(0.2f);
+            w.Do("click nicknameSetupPanel/confirmButton");   // onboarding goes on to the tutorial match
+
             BattleNetGameManager gm = null;
-            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 5f, "battle spawned");
+            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 20f, "battle spawned");
+            Assert.True(MatchContext.IsTutorial);
             var tm = ProjectDual.Tutorial.TutorialManager.Instance;
 
             CloseTutorialModal(w, 0);                         // step 0: pages
@@ -154,9 +163,10 @@ namespace ProjectDual.Tests
             gm.DamageBase(1, gm.BaseHP1);
             w.Do("click endTurnButton");
             w.RunUntil(() => Text("resultTitleText") == "VICTORY!", 10f, "victory shown");
-            Assert.True(UserDataManager.Instance.Profile.TutorialCompleted);
+            Assert.True(Saved<bool>("tutorialCompleted"));
             w.Do("click confirmButton");
             w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
+            w.RunUntil(() => !UserDataManager.Instance.NeedsOnboarding, 10f, "onboarding goes on to the starter content");
         }
     }
 }
