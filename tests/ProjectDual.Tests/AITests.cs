@@ -101,7 +101,7 @@ namespace ProjectDual.Tests
         public void AMatchAgainstTheAIEndsWithItsWinWhenThePlayerOnlyEndsTurns()
         {
             using var w = World.Start();
-            var gm = StartAIMatch(w, 1f);
+            var gm = StartAIMatch(w, 0.3f);
             for (int turn = 0; turn < 40 && !gm.MatchEnded; turn++)
             {
                 WaitForMyTurn(w, gm, 60f);
