@@ -35,6 +35,8 @@ namespace ProjectDual.Host
             Child<MatchmakingManager>(root);
             Child<SceneTransitionManager>(root);
             Child<LocaleManager>(root);
+            Child<ProjectDual.Campaign.CampaignManager>(root);
+            Child<ProjectDual.Achievement.AchievementManager>(root);
             root.AddComponent<AppRoot>();
         }
 
@@ -45,6 +47,9 @@ namespace ProjectDual.Host
 
         private static void BuildLobby()
         {
+            var root = new GameObject("Lobby");
+            var lobby = root.AddComponent<ProjectDual.UI.Lobby.LobbyUIController>();
+            LobbyModes.Build(root, lobby);
         }
 
         private static void BuildBattle()
