@@ -321,9 +321,9 @@ namespace ProjectDual.UI.Lobby
                 AudioManager.Play(SFXType.CardDraw, 1f);
             }
 
+            _isProcessing = false;
             UpdateTitle(mm);
             UpdateClaimAllButton(mm);
-            _isProcessing = false;
         }
 
         private async void OnClickClaimAll()
@@ -368,9 +368,9 @@ namespace ProjectDual.UI.Lobby
                 AudioManager.Play(SFXType.SpellHeal, 1f);
             }
 
+            _isProcessing = false;
             UpdateTitle(mm);
             UpdateClaimAllButton(mm);
-            _isProcessing = false;
         }
 
         // ═══════════════════════════════════════════════════
