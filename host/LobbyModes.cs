@@ -1,12 +1,13 @@
 // The Lobby scene's play-mode, campaign, achievement, mailbox and matching part, in place of the
 // absent scene file: the panels sit hidden under the lobby root (the lobby's buttons open them),
-// MailManager is a lobby root, and the slot lists the inspector would hold are made here.
+// MailManager is a lobby root, and the slot lists and panel buttons the scene file holds are made here.
 using System.Reflection;
 using ProjectDual.Backend;
 using ProjectDual.UI.Achievement;
 using ProjectDual.UI.Campaign;
 using ProjectDual.UI.Lobby;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace ProjectDual.Host
 {
@@ -16,24 +17,31 @@ namespace ProjectDual.Host
         {
             new GameObject("MailManager").AddComponent<MailManager>();
 
-            Panel<PlayModePanel>(lobbyRoot, "PlayModePanel");
-            Panel<EnemySelectPanel>(lobbyRoot, "EnemySelectPanel");
-            Panel<ChallengePanelController>(lobbyRoot, "ChallengePanel");
-            Panel<MatchingPanel>(lobbyRoot, "MatchingPanel");
-            Panel<MailboxPanel>(lobbyRoot, "MailboxPanel");
-            Panel<AchievementPanel>(lobbyRoot, "AchievementPanel");
+            Panel<PlayModePanel>(lobbyRoot, "playModePanel");
+            Panel<EnemySelectPanel>(lobbyRoot, "enemySelectPanel");
+            var challenge = Panel<ChallengePanelController>(lobbyRoot, "challengePanel");
+            Button(challenge.gameObject, "easyButton").onClick.AddListener(challenge.OnClickEasy);
+            Button(challenge.gameObject, "normalButton").onClick.AddListener(challenge.OnClickNormal);
+            Button(challenge.gameObject, "hardButton").onClick.AddListener(challenge.OnClickHard);
+            Button(challenge.gameObject, "backButton").onClick.AddListener(challenge.OnClickBack);
+            Panel<MatchingPanel>(lobbyRoot, "matchingPanel");
+            Panel<MailboxPanel>(lobbyRoot, "mailboxPanel");
+            Panel<AchievementPanel>(lobbyRoot, "achievementPanel");
 
-            var map = Panel<CampaignMapPanel>(lobbyRoot, "CampaignMapPanel");
-            var detail = Panel<ChapterDetailPanel>(map.gameObject, "ChapterDetailPanel");
-            Panel<StagePopup>(map.gameObject, "StagePopup");
-            var bar = Item<StarMilestoneBarUI>(map.gameObject, "MilestoneBar");
+            var map = Panel<CampaignMapPanel>(lobbyRoot, "campaignMapPanel");
+            var detail = Panel<ChapterDetailPanel>(map.gameObject, "chapterDetailPanel");
+            Panel<StagePopup>(map.gameObject, "stagePopup");
+            var bar = Item<StarMilestoneBarUI>(map.gameObject, "milestoneBar");
             Set(map, "chapterNodes", Items<ChapterNodeUI>(map.gameObject, "Chapter", 5));
             Set(detail, "stageSlots", Items<StageSlotUI>(detail.gameObject, "Stage", 4));
             Set(bar, "slots", Items<StarMilestoneSlot>(bar.gameObject, "Milestone", 3));
         }
 
+        /// <summary>The lobby's panel of that type (hidden until the lobby shows it), made if the Lobby builder has none.</summary>
         private static T Panel<T>(GameObject parent, string name) where T : Component
         {
+            var existing = parent.GetComponentInChildren<T>(true);
+            if (existing != null) return existing;
             var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
             go.SetActive(false);
@@ -46,6 +54,9 @@ namespace ProjectDual.Host
             go.transform.SetParent(parent.transform, false);
             return go.AddComponent<T>();
         }
+
+        /// <summary>A scene button whose onClick the scene file wires to a panel method.</summary>
+        private static Button Button(GameObject parent, string name) => Item<Button>(parent, name);
 
         private static T[] Items<T>(GameObject parent, string name, int count) where T : Component
         {

@@ -1,0 +1,297 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Firebase.Firestore;
+using ProjectDual.Achievement;
+using ProjectDual.App;
+using ProjectDual.Backend;
+using ProjectDual.Campaign;
+using ProjectDual.Host;
+using ProjectDual.Net;
+using ProjectDual.UI.Lobby;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ProjectDual.Tests
+{
+    /// <summary>The lobby's play modes, campaign, achievements, mailbox and matchmaking, from the start on seeded data.</summary>
+    public class LobbyModesTests
+    {
+        private const string Uid = "UID1";
+        private const string Open = "{\"enabled\":true,\"weekday\":{\"open\":0,\"close\":24},\"weekend\":{\"open\":0,\"close\":24}}";
+        private const string Closed = "{\"enabled\":true,\"weekday\":{\"open\":0,\"close\":0},\"weekend\":{\"open\":0,\"close\":0},\"message\":\"PvP closed today\"}";
+
+        /// <summary>Starts on a player past onboarding (profile fields added by <paramref name="profile"/>) with the given documents, and taps to the Lobby.</summary>
+        private static World Lobby(string profile = "", string docs = "", string schedule = Open)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "pd-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "auth.json"), "{\"currentUserId\":\"" + Uid + "\",\"accounts\":[{\"userId\":\"" + Uid + "\",\"anonymous\":true}]}");
+            File.WriteAllText(Path.Combine(dir, "PlayerPrefs.json"), "{\"ProjectDual_Locale\":\"en\"}");
+            File.WriteAllText(Path.Combine(dir, "firestore.json"), "{\"config/pvp_schedule\":" + schedule + ","
+                + "\"users/" + Uid + "/data/profile\":{\"displayName\":\"Tester\",\"tutorialCompleted\":true,\"basicDeckGranted\":true,"
+                + "\"starterDeckGranted\":true,\"tosAccepted\":true,\"rating\":1000,\"gold\":500" + profile + "}" + docs + "}");
+            var w = World.Start(dir);
+            w.RunUntil(() => SceneManager.GetActiveScene().name == SceneRouter.TitleSceneName, 10f, "Title");
+            w.Do("tap");
+            w.RunUntil(() => SceneManager.GetActiveScene().name == SceneRouter.LobbySceneName && UserDataManager.Instance.IsLoaded, 10f, "Lobby");
+            w.Run(1f);
+            return w;
+        }
+
+        private static T Wait<T>(World w, Task<T> task)
+        {
+            w.RunUntil(() => task.IsCompleted, 10f, "task");
+            return task.Result;
+        }
+
+        private static UserProfileData Profile => UserDataManager.Instance.Profile;
+
+        private static DocumentSnapshot Stored(string path) => FirebaseFirestore.DefaultInstance.Document(path).GetSnapshotAsync().Result;
+
+        private static T Saved<T>(string field) => Stored($"users/{Uid}/data/profile").GetValue<T>(field);
+
+        private static T Find<T>() where T : Object => Object.FindFirstObjectByType<T>(FindObjectsInactive.Include);
+
+        /// <summary>The deck browser's Play on the selected deck opens the play modes (LobbyUIController.OnDeckBrowserPlayRequested).</summary>
+        private static void PlayRequested(World w)
+        {
+            var lobby = Find<LobbyUIController>();
+            typeof(LobbyUIController).GetMethod("OnDeckBrowserPlayRequested", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(lobby, new object[] { new DeckData { Cards = Enumerable.Repeat(101, 30).ToList() } });
+            w.Run(0.1f);
+        }
+
+        private static void BattleRequested(World w)
+        {
+            w.RunUntil(() => SceneManager.GetActiveScene().name == SceneRouter.BattleSceneName, 5f, "Battle");
+            Assert.True(AppRoot.I.Net.Runner.IsRunning);
+        }
+
+        // ------------------------------------------------------------ play modes
+
+        [Fact]
+        public void FreePveIsLockedUntilTheCampaignUnlocksIt()
+        {
+            using var w = Lobby();
+            PlayRequested(w);
+            var screen = w.Do("screen");
+            Assert.Contains("playModePanel/pveButton [Button, off]", screen);
+            Assert.Contains("playModePanel/pveLockText \"ui.campaign.locked.pve\"", screen);
+            w.Do("click playModePanel/pveButton");
+            Assert.False(Find<EnemySelectPanel>().gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void PveChallengeShowsClearedMarksAndStartsTheAiMatch()
+        {
+            using var w = Lobby(",\"freePveUnlocked\":true,\"pvpUnlocked\":true,\"pveClearedStages\":{\"Fire_1\":true}");
+            PlayRequested(w);
+            w.Do("click playModePanel/pveButton");
+            w.Do("click enemySelectPanel/fireButton");
+            var screen = w.Do("screen");
+            Assert.Contains("challengePanel/easyRewardText \"10G\"", screen);
+            Assert.Contains("challengePanel/normalRewardText \"100G\"", screen);
+            Assert.True(Find<ChallengePanelController>().transform.Find("easyClearMark").gameObject.activeSelf);
+            Assert.False(Find<ChallengePanelController>().transform.Find("normalClearMark").gameObject.activeSelf);
+
+            w.Do("click challengePanel/normalButton");
+            BattleRequested(w);
+            Assert.True(MatchContext.IsSinglePlayer);
+            Assert.False(MatchContext.IsCampaignStage);
+            Assert.Equal("Fire", MatchContext.AiDeckElement);
+            Assert.Equal(2, MatchContext.AiDifficulty);
+        }
+
+        // ------------------------------------------------------------ campaign
+
+        [Fact]
+        public void CampaignMapChapterAndStagePopupStartTheStage()
+        {
+            using var w = Lobby();
+            w.Do("click campaignButton");
+            Assert.Contains("Chapter2/button [Button, off]", w.Do("screen"));
+            w.Do("click Chapter1/button");
+            w.Do("click Stage1/button");
+            Assert.Contains("stagePopup/rewardStatusText \"First Clear Reward\"", w.Do("screen"));
+            w.Do("click stagePopup/playButton");
+            BattleRequested(w);
+            Assert.True(MatchContext.IsCampaignStage);
+            Assert.Equal("ch1_s1", MatchContext.CampaignStageId);
+        }
+
+        [Fact]
+        public void StageResultsGiveStarsFirstClearAndRetryRewardsAndUnlocks()
+        {
+            using var w = Lobby();
+            var cm = CampaignManager.Instance;
+            var first = Wait(w, cm.RecordStageClear("ch1_s1", 15));
+            Assert.Equal(1, first.Stars);
+            Assert.True(first.IsNewClear);
+            Assert.Equal(550, Profile.Gold);
+            var retry = Wait(w, cm.RecordStageClear("ch1_s1", 5));
+            Assert.Equal(3, retry.Stars);
+            Assert.Equal(RewardType.Gold, Assert.Single(retry.Rewards).type);
+            Assert.True(Profile.Gold > 550);
+            int gold = Profile.Gold;
+            Assert.Null(Wait(w, cm.RecordStageClear("ch1_s1", 5)).Rewards);
+            Assert.Equal(gold, Profile.Gold);
+
+            foreach (var s in new[] { "ch1_s2", "ch1_s3" }) Wait(w, cm.RecordStageClear(s, 5));
+            Assert.False(cm.IsShopUnlocked);
+            Assert.Equal(UnlockType.Shop, Wait(w, cm.RecordStageClear("ch1_s4", 5)).Unlocked);
+            foreach (var s in new[] { "ch2_s1", "ch2_s2", "ch2_s3" }) Wait(w, cm.RecordStageClear(s, 5));
+            Assert.Equal(UnlockType.Pvp, Wait(w, cm.RecordStageClear("ch2_s4", 5)).Unlocked);
+            Assert.True(cm.IsPvpUnlocked && cm.IsFreePveUnlocked);
+            Assert.True(Saved<bool>("shopUnlocked") && Saved<bool>("pvpUnlocked") && Saved<bool>("freePveUnlocked"));
+            Assert.Equal(3, Saved<System.Collections.Generic.Dictionary<string, long>>("campaignStars")["ch2_s4"]);
+        }
+
+        [Fact]
+        public void StarMilestoneRewardIsClaimedOnce()
+        {
+            using var w = Lobby(",\"campaignStars\":{\"ch1_s1\":3,\"ch1_s2\":3,\"ch1_s3\":3,\"ch1_s4\":3}");
+            w.Do("click campaignButton");
+            Assert.Contains("Milestone1/button [Button]", w.Do("screen"));
+            w.Do("click Milestone1/button");
+            w.Run(0.5f);
+            Assert.Equal(700, Profile.Gold);
+            Assert.Equal(new long[] { 10 }, Saved<long[]>("claimedStarMilestones"));
+
+            w.Do("click Milestone1/button");
+            w.Run(0.5f);
+            Assert.False(Wait(w, CampaignManager.Instance.ClaimMilestoneAsync(CampaignManager.Instance.Config.StarMilestones[0])));
+            Assert.Equal(700, Profile.Gold);
+        }
+
+        // ------------------------------------------------------------ achievements
+
+        [Fact]
+        public void AchievementProgressFromEventsIsClaimedOnceInThePanel()
+        {
+            using var w = Lobby();
+            var am = AchievementManager.Instance;
+            am.OnDeckEdited();
+            am.OnRatingChanged(1500);
+            Wait(w, CampaignManager.Instance.RecordStageClear("ch1_s1", 5));
+            am.OnStageClear("ch1_s1", 3);
+            w.Run(3f);
+            Assert.True(am.CanClaim("ach_ch1_s1_clear"));
+            Assert.Contains("achievementBadgeText \"", w.Do("screen"));
+            Assert.NotEmpty(Saved<System.Collections.Generic.Dictionary<string, long>>("achievementProgress"));
+
+            w.Do("click achievementButton");
+            int gold = Profile.Gold;
+            w.Do("click itemPrefab(Clone)/claimButton");
+            w.Run(0.5f);
+            Assert.Equal(gold + 50, Profile.Gold);
+            Assert.Contains("ach_ch1_s1_clear", Saved<string[]>("claimedAchievements"));
+            Assert.False(Wait(w, am.ClaimReward("ach_ch1_s1_clear")));
+            Assert.Equal(gold + 50, Profile.Gold);
+        }
+
+        // ------------------------------------------------------------ mailbox
+
+        private const string Mail =
+            ",\"users/" + Uid + "/mail/welcome\":{\"type\":\"system\",\"title\":\"Welcome\",\"body\":\"A gift\",\"read\":false,\"claimed\":false,\"rewards\":{\"gold\":100},"
+            + "\"createdAt\":{\"__timestamp\":\"2026-01-01T00:00:00Z\"},\"expiresAt\":{\"__timestamp\":\"2099-12-31T00:00:00Z\"}}"
+            + ",\"users/" + Uid + "/mail/old\":{\"type\":\"system\",\"title\":\"Old\",\"body\":\"gone\",\"read\":false,\"claimed\":false,\"rewards\":{\"gold\":999},"
+            + "\"createdAt\":{\"__timestamp\":\"2025-01-01T00:00:00Z\"},\"expiresAt\":{\"__timestamp\":\"2025-02-01T00:00:00Z\"}}"
+            + ",\"globalMail/event1\":{\"type\":\"event\",\"title\":\"Event\",\"body\":\"For all\",\"active\":true,\"rewards\":{\"dust\":50,\"packs\":1},"
+            + "\"createdAt\":{\"__timestamp\":\"2026-06-01T00:00:00Z\"},\"expiresAt\":{\"__timestamp\":\"2099-12-31T00:00:00Z\"}}";
+
+        [Fact]
+        public void MailboxShowsUnexpiredMailAndClaimsOneThenAllOnce()
+        {
+            using var w = Lobby(docs: Mail);
+            Assert.Contains("Lobby/mailboxBadgeText \"2\"", w.Do("screen"));
+            w.Do("click mailboxButton");
+            var screen = w.Do("screen");
+            Assert.DoesNotContain("\"Old\"", screen);
+            Assert.Contains("mailboxPanel/detailTitleText \"Event\"", screen);
+
+            w.Do("click mailboxPanel/claimButton");
+            w.Run(0.5f);
+            Assert.Equal(50, Profile.Dust);
+            Assert.Equal(1, Profile.FreePacks);
+            Assert.True(Stored($"users/{Uid}/claimedGlobalMail/event1").Exists);
+
+            w.Do("click mailItemPrefab(Clone)/selectButton#2");
+            w.Run(0.5f);
+            Assert.True(Stored($"users/{Uid}/mail/welcome").GetValue<bool>("read"));
+            w.Do("click mailboxPanel/claimAllButton");
+            w.Run(0.5f);
+            Assert.Equal(600, Profile.Gold);
+            Assert.True(Stored($"users/{Uid}/mail/welcome").GetValue<bool>("claimed"));
+            Assert.Contains("Lobby/mailboxBadgeText \"0\"", w.Do("screen"));
+
+            Assert.False(Wait(w, MailManager.Instance.ClaimRewardAsync("welcome")));
+            Assert.False(Wait(w, MailManager.Instance.ClaimRewardAsync("event1")));
+            Assert.Equal(600, Profile.Gold);
+            Assert.Equal(50, Profile.Dust);
+        }
+
+        // ------------------------------------------------------------ matchmaking
+
+        private static string Waiting(int rating) =>
+            ",\"matchmaking_queue/OPP1\":{\"userId\":\"OPP1\",\"displayName\":\"Rival\",\"rating\":" + rating + ",\"status\":\"waiting\","
+            + "\"createdAt\":{\"__timestamp\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}}";
+
+        private static void OpenMatching(World w)
+        {
+            PlayRequested(w);
+            w.Do("click playModePanel/pvpButton");
+        }
+
+        [Fact]
+        public void OutsidePvpHoursMatchingIsRefusedWithTheSchedule()
+        {
+            using var w = Lobby(",\"pvpUnlocked\":true", Waiting(1000), Closed);
+            OpenMatching(w);
+            Assert.Contains("matchingPanel/statusText \"lobby.match.pvp_closed\"", w.Do("screen"));
+            w.Do("click quickMatchButton");
+            Assert.Contains("PvP", w.Do("screen").Split('\n').First(l => l.StartsWith("Lobby/statusText")));
+            Assert.Equal(MatchmakingState.Idle, MatchmakingManager.Instance.State);
+            Assert.Equal("waiting", Stored("matchmaking_queue/OPP1").GetValue<string>("status"));
+        }
+
+        [Fact]
+        public void AWaitingOpponentInRangeIsMatchedIntoASharedSession()
+        {
+            using var w = Lobby(",\"pvpUnlocked\":true", Waiting(1100));
+            OpenMatching(w);
+            w.RunUntil(() => MatchmakingManager.Instance.State == MatchmakingState.Connecting, 5f, "matched");
+            var opp = Stored("matchmaking_queue/OPP1");
+            Assert.Equal("matched", opp.GetValue<string>("status"));
+            Assert.Equal(Uid, opp.GetValue<string>("matchedWith"));
+            Assert.Equal("Rival", MatchContext.OpponentDisplayName);
+            Assert.False(MatchContext.IsSinglePlayer);
+            w.RunUntil(() => SceneManager.GetActiveScene().name == SceneRouter.BattleSceneName, 5f, "Battle");
+            Assert.Equal(Fusion.GameMode.Shared, AppRoot.I.Net.Runner.GameMode);
+        }
+
+        [Fact]
+        public void WithNoOpponentInRangeThePlayerWaitsCancelsOrTimesOutIntoAnAiMatch()
+        {
+            using var w = Lobby(",\"pvpUnlocked\":true", Waiting(3500));
+            OpenMatching(w);
+            w.RunUntil(() => MatchmakingManager.Instance.State == MatchmakingState.Waiting, 5f, "waiting");
+            Assert.Equal("waiting", Stored($"matchmaking_queue/{Uid}").GetValue<string>("status"));
+            Assert.Equal("waiting", Stored("matchmaking_queue/OPP1").GetValue<string>("status"));
+            w.Do("click matchingPanel/cancelButton");
+            w.Run(0.5f);
+            Assert.Equal(MatchmakingState.Cancelled, MatchmakingManager.Instance.State);
+            Assert.False(Stored($"matchmaking_queue/{Uid}").Exists);
+
+            w.Do("click quickMatchButton");
+            w.RunUntil(() => MatchmakingManager.Instance.State == MatchmakingState.Waiting, 5f, "waiting again");
+            w.Run(121f);
+            BattleRequested(w);
+            Assert.True(MatchContext.IsSinglePlayer);
+            Assert.False(Stored($"matchmaking_queue/{Uid}").Exists);
+        }
+    }
+}
