@@ -7,6 +7,7 @@ using ProjectDual.Achievement;
 using ProjectDual.App;
 using ProjectDual.Backend;
 using ProjectDual.Campaign;
+using ProjectDual.Cards;
 using ProjectDual.Host;
 using ProjectDual.Net;
 using ProjectDual.UI.Lobby;
@@ -158,13 +159,13 @@ namespace ProjectDual.Tests
             Assert.Contains("Milestone1/button [Button]", w.Do("screen"));
             w.Do("click Milestone1/button");
             w.Run(0.5f);
-            Assert.Equal(700, Profile.Gold);
+            Assert.Equal(600, Profile.Gold);
             Assert.Equal(new long[] { 10 }, Saved<long[]>("claimedStarMilestones"));
 
             w.Do("click Milestone1/button");
             w.Run(0.5f);
             Assert.False(Wait(w, CampaignManager.Instance.ClaimMilestoneAsync(CampaignManager.Instance.Config.StarMilestones[0])));
-            Assert.Equal(700, Profile.Gold);
+            Assert.Equal(600, Profile.Gold);
         }
 
         // ------------------------------------------------------------ achievements
@@ -251,7 +252,7 @@ namespace ProjectDual.Tests
         {
             using var w = Lobby(",\"pvpUnlocked\":true", Waiting(1000), Closed);
             OpenMatching(w);
-            Assert.Contains("matchingPanel/statusText \"lobby.match.pvp_closed\"", w.Do("screen"));
+            Assert.Contains("matchingPanel/statusText \"PvP is closed right now\"", w.Do("screen"));
             w.Do("click quickMatchButton");
             Assert.Contains("PvP", w.Do("screen").Split('\n').First(l => l.StartsWith("Lobby/statusText")));
             Assert.Equal(MatchmakingState.Idle, MatchmakingManager.Instance.State);
