@@ -27,6 +27,7 @@ namespace ProjectDual.Host
             Panel<MatchingPanel>(lobbyRoot, "matchingPanel");
             Panel<MailboxPanel>(lobbyRoot, "mailboxPanel");
             Panel<AchievementPanel>(lobbyRoot, "achievementPanel");
+            Item<AchievementBadge>(lobbyRoot, "AchievementBadge");
 
             var map = Panel<CampaignMapPanel>(lobbyRoot, "campaignMapPanel");
             var detail = Panel<ChapterDetailPanel>(map.gameObject, "chapterDetailPanel");

@@ -181,7 +181,10 @@ namespace ProjectDual.Tests
             am.OnStageClear("ch1_s1", 3);
             w.Run(3f);
             Assert.True(am.CanClaim("ach_ch1_s1_clear"));
-            Assert.Contains("achievementBadgeText \"", w.Do("screen"));
+            int unclaimed = am.GetUnclaimedCount();
+            var screen = w.Do("screen");
+            Assert.Contains($"Lobby/achievementBadgeText \"{unclaimed}\"", screen);
+            Assert.Contains($"Lobby/AchievementBadge/countText \"{unclaimed}\"", screen);
             Assert.NotEmpty(Saved<System.Collections.Generic.Dictionary<string, long>>("achievementProgress"));
 
             w.Do("click achievementButton");
@@ -190,6 +193,7 @@ namespace ProjectDual.Tests
             w.Run(0.5f);
             Assert.Equal(gold + 50, Profile.Gold);
             Assert.Contains("ach_ch1_s1_clear", Saved<string[]>("claimedAchievements"));
+            Assert.Contains($"Lobby/achievementBadgeText \"{unclaimed - 1}\"", w.Do("screen"));
             Assert.False(Wait(w, am.ClaimReward("ach_ch1_s1_clear")));
             Assert.Equal(gold + 50, Profile.Gold);
         }
@@ -251,7 +255,9 @@ namespace ProjectDual.Tests
         public void OutsidePvpHoursMatchingIsRefusedWithTheSchedule()
         {
             using var w = Lobby(",\"pvpUnlocked\":true", Waiting(1000), Closed);
-            OpenMatching(w);
+            PlayRequested(w);
+            Assert.Contains("playModePanel/pvpScheduleText \"PvP closed today\"", w.Do("screen"));
+            w.Do("click playModePanel/pvpButton");
             Assert.Contains("matchingPanel/statusText \"PvP is closed right now\"", w.Do("screen"));
             w.Do("click quickMatchButton");
             Assert.Contains("PvP", w.Do("screen").Split('\n').First(l => l.StartsWith("Lobby/statusText")));
