@@ -17,6 +17,11 @@ namespace ProjectDual.Host
         {
             new GameObject("MailManager").AddComponent<MailManager>();
 
+            // Shown by the lobby while a match is searched for.
+            var cancel = Button(lobbyRoot, "cancelMatchButton");
+            cancel.gameObject.SetActive(false);
+            Set(lobby, "cancelMatchButton", cancel);
+
             Panel<PlayModePanel>(lobbyRoot, "playModePanel");
             Panel<EnemySelectPanel>(lobbyRoot, "enemySelectPanel");
             var challenge = Panel<ChallengePanelController>(lobbyRoot, "challengePanel");
