@@ -5,6 +5,7 @@ using System.Reflection;
 using ProjectDual.Backend;
 using ProjectDual.UI.Achievement;
 using ProjectDual.UI.Campaign;
+using ProjectDual.UI.Common;
 using ProjectDual.UI.Lobby;
 using UnityEngine;
 using UnityEngine.UI;
@@ -21,6 +22,9 @@ namespace ProjectDual.Host
             var cancel = Button(lobbyRoot, "cancelMatchButton");
             cancel.gameObject.SetActive(false);
             Set(lobby, "cancelMatchButton", cancel);
+
+            // One reward popup over the lobby, met by the mailbox, achievement and milestone panels.
+            Item<RewardPopupController>(lobbyRoot, "rewardPopup");
 
             Panel<PlayModePanel>(lobbyRoot, "playModePanel");
             Panel<EnemySelectPanel>(lobbyRoot, "enemySelectPanel");
@@ -40,7 +44,9 @@ namespace ProjectDual.Host
             var bar = Item<StarMilestoneBarUI>(map.gameObject, "milestoneBar");
             Set(map, "chapterNodes", Items<ChapterNodeUI>(map.gameObject, "Chapter", 5));
             Set(detail, "stageSlots", Items<StageSlotUI>(detail.gameObject, "Stage", 4));
-            Set(bar, "slots", Items<StarMilestoneSlot>(bar.gameObject, "Milestone", 3));
+            var milestones = Items<StarMilestoneSlot>(bar.gameObject, "Milestone", 3);
+            foreach (var slot in milestones) Set(slot, "rewardSlot", Item<RewardItemSlot>(slot.gameObject, "rewardSlot"));
+            Set(bar, "slots", milestones);
         }
 
         /// <summary>The lobby's panel of that type (hidden until the lobby shows it), made if the Lobby builder has none.</summary>

@@ -156,11 +156,14 @@ namespace ProjectDual.Tests
         {
             using var w = Lobby(",\"campaignStars\":{\"ch1_s1\":3,\"ch1_s2\":3,\"ch1_s3\":3,\"ch1_s4\":3}");
             w.Do("click campaignButton");
-            Assert.Contains("Milestone1/button [Button]", w.Do("screen"));
+            var screen = w.Do("screen");
+            Assert.Contains("Milestone1/button [Button]", screen);
+            Assert.Contains("Milestone2/rewardSlot/amountText \"x2\"", screen);
             w.Do("click Milestone1/button");
             w.Run(0.5f);
             Assert.Equal(600, Profile.Gold);
             Assert.Equal(new long[] { 10 }, Saved<long[]>("claimedStarMilestones"));
+            Assert.Contains("Lobby/rewardPopup/gridContent/slotPrefab(Clone)/amountText \"x100\"", w.Do("screen"));
 
             w.Do("click Milestone1/button");
             w.Run(0.5f);
