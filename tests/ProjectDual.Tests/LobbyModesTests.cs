@@ -8,7 +8,6 @@ using ProjectDual.App;
 using ProjectDual.Backend;
 using ProjectDual.Campaign;
 using ProjectDual.Cards;
-using ProjectDual.Host;
 using ProjectDual.Net;
 using ProjectDual.UI.Lobby;
 using UnityEngine;
