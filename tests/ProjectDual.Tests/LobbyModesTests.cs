@@ -33,7 +33,9 @@ namespace ProjectDual.Tests
             File.WriteAllText(Path.Combine(dir, "PlayerPrefs.json"), "{\"ProjectDual_Locale\":\"en\"}");
             File.WriteAllText(Path.Combine(dir, "firestore.json"), "{\"config/pvp_schedule\":" + schedule + ","
                 + "\"users/" + Uid + "/data/profile\":{\"displayName\":\"Tester\",\"tutorialCompleted\":true,\"basicDeckGranted\":true,"
-                + "\"starterDeckGranted\":true,\"tosAccepted\":true,\"rating\":1000,\"gold\":500" + profile + "}" + docs + "}");
+                + "\"starterDeckGranted\":true,\"tosAccepted\":true,\"rating\":1000,\"gold\":500,\"selectedDeckId\":\"deck1\"" + profile + "},"
+                + "\"users/" + Uid + "/decks/deck1\":{\"id\":\"deck1\",\"name\":\"Fire Deck\",\"createdAt\":{\"__timestamp\":\"2026-01-01T00:00:00Z\"},"
+                + "\"cards\":[" + string.Join(",", new[] { 100, 101, 102, 103, 104, 105, 113, 114, 127, 128 }.SelectMany(id => new[] { id, id, id })) + "]}" + docs + "}");
             var w = World.Start(dir);
             w.RunUntil(() => SceneManager.GetActiveScene().name == SceneRouter.TitleSceneName, 10f, "Title");
             w.Do("tap");
@@ -56,13 +58,12 @@ namespace ProjectDual.Tests
 
         private static T Find<T>() where T : Object => Object.FindFirstObjectByType<T>(FindObjectsInactive.Include);
 
-        /// <summary>The deck browser's Play on the selected deck opens the play modes (LobbyUIController.OnDeckBrowserPlayRequested).</summary>
+        /// <summary>The deck browser's Play on the seeded deck opens the play modes.</summary>
         private static void PlayRequested(World w)
         {
-            var lobby = Find<LobbyUIController>();
-            typeof(LobbyUIController).GetMethod("OnDeckBrowserPlayRequested", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(lobby, new object[] { new DeckData { Cards = Enumerable.Repeat(101, 30).ToList() } });
-            w.Run(0.1f);
+            w.Do("click deckManagerButton");
+            w.Do("click DeckSlot1");
+            w.Do("click DeckBrowserController/playButton");
         }
 
         private static void BattleRequested(World w)
