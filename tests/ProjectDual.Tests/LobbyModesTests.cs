@@ -178,26 +178,27 @@ namespace ProjectDual.Tests
         {
             using var w = Lobby();
             var am = AchievementManager.Instance;
-            am.OnDeckEdited();
-            am.OnRatingChanged(1500);
+            foreach (var c in new[] { "deckManagerButton", "DeckSlot1", "editDeckButton", "deckListView/content/cardPrefab(Clone)#1", "saveButton", "deckManager/closeButton" })
+                w.Do("click " + c);
+            Assert.True(am.CanClaim("ach_build_deck"));
+            am.OnRatingChanged(1250);
             Wait(w, CampaignManager.Instance.RecordStageClear("ch1_s1", 5));
             am.OnStageClear("ch1_s1", 3);
+            Assert.True(am.CanClaim("ach_rating_1200") && am.CanClaim("ach_ch1_s1_clear"));
             w.Run(3f);
-            Assert.True(am.CanClaim("ach_ch1_s1_clear"));
-            int unclaimed = am.GetUnclaimedCount();
+            Assert.Equal(1250, Saved<System.Collections.Generic.Dictionary<string, long>>("achievementProgress")["ach_rating_1200"]);
             var screen = w.Do("screen");
-            Assert.Contains($"Lobby/achievementBadgeText \"{unclaimed}\"", screen);
-            Assert.Contains($"Lobby/AchievementBadge/countText \"{unclaimed}\"", screen);
-            Assert.NotEmpty(Saved<System.Collections.Generic.Dictionary<string, long>>("achievementProgress"));
+            Assert.Contains("Lobby/achievementBadgeText \"3\"", screen);
+            Assert.Contains("Lobby/AchievementBadge/countText \"3\"", screen);
 
             w.Do("click achievementButton");
             int gold = Profile.Gold;
             w.Do("click itemPrefab(Clone)/claimButton");
             w.Run(0.5f);
             Assert.Equal(gold + 50, Profile.Gold);
-            Assert.Contains("ach_ch1_s1_clear", Saved<string[]>("claimedAchievements"));
-            Assert.Contains($"Lobby/achievementBadgeText \"{unclaimed - 1}\"", w.Do("screen"));
-            Assert.False(Wait(w, am.ClaimReward("ach_ch1_s1_clear")));
+            var claimed = Assert.Single(Saved<string[]>("claimedAchievements"));
+            Assert.Contains("Lobby/achievementBadgeText \"2\"", w.Do("screen"));
+            Assert.False(Wait(w, am.ClaimReward(claimed)));
             Assert.Equal(gold + 50, Profile.Gold);
         }
 
