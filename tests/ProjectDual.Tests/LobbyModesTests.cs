@@ -35,7 +35,7 @@ namespace ProjectDual.Tests
                 + "\"users/" + Uid + "/data/profile\":{\"displayName\":\"Tester\",\"tutorialCompleted\":true,\"basicDeckGranted\":true,"
                 + "\"starterDeckGranted\":true,\"tosAccepted\":true,\"rating\":1000,\"gold\":500,\"selectedDeckId\":\"deck1\"" + profile + "},"
                 + "\"users/" + Uid + "/decks/deck1\":{\"id\":\"deck1\",\"name\":\"Fire Deck\",\"createdAt\":{\"__timestamp\":\"2026-01-01T00:00:00Z\"},"
-                + "\"cards\":[" + string.Join(",", new[] { 100, 101, 102, 103, 104, 105, 113, 114, 127, 128 }.SelectMany(id => new[] { id, id, id })) + "]}" + docs + "}");
+                + "\"cards\":[" + string.Join(",", new[] { 100, 101, 102, 103, 104, 105, 113, 114, 127, 128, 129, 140, 141, 142, 144 }.SelectMany(id => new[] { id, id })) + "]}" + docs + "}");
             var w = World.Start(dir);
             w.RunUntil(() => SceneManager.GetActiveScene().name == SceneRouter.TitleSceneName, 10f, "Title");
             w.Do("tap");
