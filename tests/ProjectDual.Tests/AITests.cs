@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ProjectDual.ActionQueue;
 using ProjectDual.AI;
 using ProjectDual.App;
@@ -167,6 +168,136 @@ namespace ProjectDual.Tests
             w.Do("click confirmButton");
             w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
             w.RunUntil(() => !UserDataManager.Instance.NeedsOnboarding, 10f, "onboarding goes on to the starter content");
+        }
+
+        private const string Uid = "UID1";
+
+        /// <summary>
+        /// Starts on a seeded player past onboarding (rating 1000, 500 gold, a selected 30-card
+        /// deck; extra profile fields in <paramref name="profile"/>) and taps into the Lobby.
+        /// </summary>
+        private static World SeededLobby(string profile = "")
+        {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pd-test-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "auth.json"), "{\"currentUserId\":\"" + Uid + "\",\"accounts\":[{\"userId\":\"" + Uid + "\",\"anonymous\":true}]}");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "PlayerPrefs.json"), "{\"ProjectDual_Locale\":\"en\"}");
+            var cards = string.Join(",", new[] { 100, 101, 102, 103, 104, 105, 113, 114, 127, 128, 129, 140, 141, 142, 144 }.SelectMany(id => new[] { id, id }));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "firestore.json"),
+                "{\"config/pvp_schedule\":{\"enabled\":true,\"weekday\":{\"open\":0,\"close\":24},\"weekend\":{\"open\":0,\"close\":24}},"
+                + "\"users/" + Uid + "/data/profile\":{\"displayName\":\"Tester\",\"tutorialCompleted\":true,\"basicDeckGranted\":true,\"starterDeckGranted\":true,"
+                + "\"tosAccepted\":true,\"rating\":1000,\"gold\":500,\"selectedDeckId\":\"deck1\"" + profile + "},"
+                + "\"users/" + Uid + "/decks/deck1\":{\"id\":\"deck1\",\"name\":\"Fire Deck\",\"createdAt\":{\"__timestamp\":\"2026-01-01T00:00:00Z\"},\"cards\":[" + cards + "]}}");
+            var w = World.Start(dir);
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Title", 10f, "Title");
+            w.Do("tap");
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby" && UserDataManager.Instance.IsLoaded, 10f, "Lobby");
+            w.Run(1f);
+            return w;
+        }
+
+        /// <summary>The deck browser's Play on the seeded deck opens the play modes.</summary>
+        private static void OpenPlayModes(World w)
+        {
+            w.Do("click deckManagerButton");
+            w.Do("click DeckSlot1");
+            w.Do("click DeckBrowserController/playButton");
+        }
+
+        /// <summary>The battle the lobby loaded, through its mulligan (when it has one) to the player's turn.</summary>
+        private static BattleNetGameManager ToMyTurn(World w)
+        {
+            BattleNetGameManager gm = null;
+            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 20f, "battle spawned");
+            w.RunUntil(() => Commands.Find("mulliganCardPrefab(Clone)") != null, 15f, "mulligan cards shown");
+            w.Do("click mulliganConfirmButton");
+            WaitForMyTurn(w, gm);
+            return gm;
+        }
+
+        /// <summary>The enemy base falls (the game's own damage call) and the turn ends: the match is won.</summary>
+        private static void Win(World w, BattleNetGameManager gm)
+        {
+            gm.DamageBase(1, gm.BaseHP1);
+            w.Do("click endTurnButton");
+            w.RunUntil(() => gm.MatchEnded && gm.Winner == gm.Player0, 10f, "win");
+        }
+
+        [Fact]
+        public void AChallengeByElementAndDifficultyPaysTheFirstClearThenTheRepeatRewardAndMarksItCleared()
+        {
+            using var w = SeededLobby(",\"freePveUnlocked\":true,\"pvpUnlocked\":true");
+            foreach (var expected in new[] { "+100 Gold", "+20 Gold" })
+            {
+                OpenPlayModes(w);
+                w.Do("click playModePanel/pveButton");
+                w.Do("click enemySelectPanel/fireButton");
+                w.Do("click challengePanel/normalButton");
+                var gm = ToMyTurn(w);
+                Assert.Equal(2, MatchContext.AiDifficulty);
+                Win(w, gm);
+                w.RunUntil(() => Text("resultTitleText") == "VICTORY!", 10f, "victory shown");
+                Assert.Equal(expected, Text("goldRewardText"));
+                w.Do("click confirmButton");
+                w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
+                w.Run(1f);
+            }
+            Assert.Equal(620, Saved<int>("gold"));
+            Assert.True(Saved<Dictionary<string, bool>>("pveClearedStages")["Fire_2"]);
+        }
+
+        [Fact]
+        public void ACampaignStageIsWonForStarsRewardsAndTheUnlockAndItsResultPanelGoesOnRetriesAndReturns()
+        {
+            using var w = SeededLobby(",\"campaignStars\":{\"ch1_s1\":3,\"ch1_s2\":3,\"ch1_s3\":3}");
+            w.Do("click campaignButton");
+            w.Do("click Chapter1/button");
+            w.Do("click Stage4/button");
+            w.Do("click stagePopup/playButton");
+            var gm = ToMyTurn(w);
+            Assert.Equal("ch1_s4", MatchContext.CampaignStageId);
+            Win(w, gm);
+            w.RunUntil(() => Commands.Find("nextStageButton") != null, 10f, "campaign result");
+            Assert.Equal(3, Saved<Dictionary<string, int>>("campaignStars")["ch1_s4"]);   // won within 8 turns
+            Assert.Equal(600, Saved<int>("gold"));
+            Assert.True(Saved<bool>("shopUnlocked"));                                      // the chapter's unlock
+
+            w.Do("click nextStageButton");
+            w.RunUntil(() => MatchContext.CampaignStageId == "ch2_s1", 5f, "next stage");
+            gm = ToMyTurn(w);
+            gm.RequestSurrender();
+            w.RunUntil(() => Commands.Find("retryButton") != null, 10f, "defeat result");
+            Assert.False(Saved<Dictionary<string, int>>("campaignStars").ContainsKey("ch2_s1"));
+
+            w.Do("click retryButton");
+            w.RunUntil(() => Object.FindFirstObjectByType<BattleNetGameManager>() != gm, 10f, "the stage again");
+            gm = ToMyTurn(w);
+            Assert.Equal("ch2_s1", MatchContext.CampaignStageId);
+            gm.RequestSurrender();
+            w.RunUntil(() => Commands.Find("campaignMapButton") != null, 10f, "defeat result");
+            w.Do("click campaignMapButton");
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
+        }
+
+        [Fact]
+        public void AfterTheMatchmakingTimeoutTheFallbackAIPlaysAPoolDeckForTheRatingAndTheWinIsSaved()
+        {
+            using var w = SeededLobby(",\"pvpUnlocked\":true");
+            OpenPlayModes(w);
+            w.Do("click playModePanel/pvpButton");
+            w.RunUntil(() => MatchmakingManager.Instance.State == MatchmakingState.Waiting, 5f, "waiting");
+            w.Run(121f);
+            var gm = ToMyTurn(w);
+            var deck = Resources.Load<AIDeckPoolSO>("Assets/AIDeckPoolSO").GetDeckById(MatchContext.AiDeckId);
+            Assert.NotNull(deck);
+            Assert.NotEqual(AIDifficulty.Easy, deck.difficulty);                            // rating 1000: Medium or Hard
+            Win(w, gm);
+            w.RunUntil(() => Text("resultTitleText") == "VICTORY!", 10f, "victory shown");
+            Assert.Equal("+20 Gold", Text("goldRewardText"));
+            w.Do("click confirmButton");
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
+            Assert.Equal(1, Saved<int>("wins"));
+            Assert.Equal(520, Saved<int>("gold"));
         }
     }
 }
