@@ -2156,7 +2156,7 @@ namespace ProjectDual.UI.Battle
 
 
         /// <summary>캠페인 재도전</summary>
-        private async void OnCampaignRetry()
+        private void OnCampaignRetry()
         {
             Debug.Log($"[HUD] Campaign retry: {_campaignStageId}");
 
@@ -2172,7 +2172,7 @@ namespace ProjectDual.UI.Battle
             // StartStage fails, the player goes back to the lobby instead.
             if (cm != null && cm.StartStage(_campaignStageId))
             {
-                await AppRoot.I.Net.StartSinglePlayerAsync();
+                AppRoot.I.Net.StartSinglePlayerAsync();
                 if (AppRoot.I?.SceneRouter != null)
                     AppRoot.I.SceneRouter.LoadBattle();
             }
@@ -2184,7 +2184,7 @@ namespace ProjectDual.UI.Battle
         }
 
         /// <summary>캠페인 다음 스테이지</summary>
-        private async void OnCampaignNextStage()
+        private void OnCampaignNextStage()
         {
             string nextId = _campaignResult?.NextStageId;
             Debug.Log($"[HUD] Campaign next stage: {nextId}");
@@ -2203,7 +2203,7 @@ namespace ProjectDual.UI.Battle
                 CampaignManager cm = CampaignManager.Instance;
                 if (cm != null && cm.StartStage(nextId))
                 {
-                    await AppRoot.I.Net.StartSinglePlayerAsync();
+                    AppRoot.I.Net.StartSinglePlayerAsync();
                     if (AppRoot.I?.SceneRouter != null)
                         AppRoot.I.SceneRouter.LoadBattle();
                     return;
