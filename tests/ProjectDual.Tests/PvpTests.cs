@@ -3,6 +3,7 @@ using System.IO;
 using Firebase.Firestore;
 using Fusion;
 using ProjectDual.ActionQueue;
+using ProjectDual.AI;
 using ProjectDual.App;
 using ProjectDual.Backend;
 using ProjectDual.Host;
@@ -48,15 +49,14 @@ namespace ProjectDual.Tests
 
         private static string Text(string name) => Commands.Find(name)?.GetComponent<TMP_Text>().text;
 
-        /// <summary>Title → Lobby, then quick match with the calls the lobby makes, to the spawned battle.</summary>
+        /// <summary>Title → Lobby → quick match, to the battle loaded through the runner.</summary>
         private static BattleNetGameManager MatchAndLoadBattle(World w)
         {
-            w.RunUntil(() => AppRoot.I != null && SceneManager.GetActiveScene().name == "Title", 20f, "title");
-            w.RunUntil(() => UserDataManager.Instance.IsLoaded, 10f, "user data");
-            var mm = MatchmakingManager.Instance;
-            mm.OnMatchFound += async (session, name) => await mm.ConnectToMatchedSessionAsync();
-            AppRoot.I.Net.OnPlayersReady += () => AppRoot.I.SceneRouter.LoadBattle();
-            _ = mm.StartMatchmakingAsync();
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Title" && UserDataManager.Instance.IsLoaded, 20f, "title");
+            w.Do("tap");
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
+            w.Run(1f);
+            w.Do("click quickMatchButton");
             BattleNetGameManager gm = null;
             w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 10f, "battle spawned");
             return gm;
@@ -140,7 +140,7 @@ namespace ProjectDual.Tests
         }
 
         [Fact]
-        public void TheOpponentLeavingMidMatchGivesTheLocalPlayerTheWin()
+        public void TheOpponentLeavingMidMatchGivesTheWinAndTheNextAIMatchIsNotRated()
         {
             using var w = World.Start(Seeded());
             var gm = MatchAndLoadBattle(w);
@@ -151,8 +151,21 @@ namespace ProjectDual.Tests
             Assert.Equal(gm.Player0, gm.Winner);
             w.RunUntil(() => Text("resultTitleText") == "VICTORY!", 5f, "victory shown");
             var u = UserDataManager.Instance;
-            Assert.Equal(MyRating + EloRatingSystem.GetRatingChange(MyRating, RivalRating, true, 0), u.Profile.Rating);
+            int rating = MyRating + EloRatingSystem.GetRatingChange(MyRating, RivalRating, true, 0);
+            Assert.Equal(rating, u.Profile.Rating);
             Assert.Equal(1, Stored("users/me/data/stats").GetValue<long>("pvpWins"));
+
+            w.Do("click confirmButton");
+            w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
+            var start = AppRoot.I.Net.StartSinglePlayerAsync();
+            w.RunUntil(() => start.IsCompleted, 5f, "runner started");
+            MatchContext.SetSinglePlayerContext("Tester", 2, 0, "Fire", 0.5f, false, 1, "", AIStrategyType.Basic, 0, false);
+            AppRoot.I.SceneRouter.LoadBattle();
+            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 5f, "AI battle spawned");
+            gm.RequestSurrender();
+            w.RunUntil(() => Text("resultTitleText") == "DEFEAT", 5f, "defeat shown");
+            Assert.Equal(rating, u.Profile.Rating);
+            Assert.Equal((1, 1, 0), (u.StatsData.PvpWins, u.StatsData.PveLosses, u.StatsData.PvpLosses));
         }
     }
 }

@@ -348,6 +348,9 @@ namespace ProjectDual.UI.Lobby
 
             SetStatus("Ready.");
             SetBusy(false);
+            // Back from a match: the last ranked match's result (the opponent's rating the battle
+            // rated against) is dropped, so a later match is not rated against it.
+            _matchmaking?.ResetState();
 
             // The loading panel stays up until CheckOnboarding sees loaded data.
             if (loadingPanel != null)
