@@ -54,6 +54,8 @@ namespace ProjectDual.Host
             Child<MatchmakingManager>(root);
             Child<SceneTransitionManager>(root);
             Child<LocaleManager>(root);
+            Child<ProjectDual.Campaign.CampaignManager>(root);
+            Child<ProjectDual.Achievement.AchievementManager>(root);
             root.AddComponent<AppRoot>();
         }
 
@@ -116,6 +118,7 @@ namespace ProjectDual.Host
             foreach (var slot in slots) slot.gameObject.AddComponent<Button>();
             Serialized(shop, "cardSlots", new List<GachaCardSlot>(slots));
             Serialized(shop, "externalOpenButton", Button(root, "ShopButton", "Shop"));
+            LobbyModes.Build(root, lobby);
         }
 
         /// <summary>A panel the scene holds inactive until its controller shows it, named after the field.</summary>
