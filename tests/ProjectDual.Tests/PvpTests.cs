@@ -31,6 +31,7 @@ namespace ProjectDual.Tests
         {
             var dir = Path.Combine(Path.GetTempPath(), "pd-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "PlayerPrefs.json"), "{\"ProjectDual_Locale\":\"en\"}");
             File.WriteAllText(Path.Combine(dir, "auth.json"), "{\"currentUserId\":\"me\",\"accounts\":[{\"userId\":\"me\",\"anonymous\":true}]}");
             string now = "{\"__timestamp\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}";
             File.WriteAllText(Path.Combine(dir, "firestore.json"), "{"
@@ -49,14 +50,17 @@ namespace ProjectDual.Tests
 
         private static string Text(string name) => Commands.Find(name)?.GetComponent<TMP_Text>().text;
 
-        /// <summary>Title → Lobby → quick match, to the battle loaded through the runner.</summary>
+        /// <summary>Title → Lobby → the deck's play button → PvP (the matching panel searches at once), to the battle loaded through the runner.</summary>
         private static BattleNetGameManager MatchAndLoadBattle(World w)
         {
             w.RunUntil(() => SceneManager.GetActiveScene().name == "Title" && UserDataManager.Instance.IsLoaded, 20f, "title");
             w.Do("tap");
             w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
             w.Run(1f);
-            w.Do("click quickMatchButton");
+            w.Do("click deckManagerButton");
+            w.Do("click DeckSlot1");
+            w.Do("click DeckBrowserController/playButton");
+            w.Do("click playModePanel/pvpButton");
             BattleNetGameManager gm = null;
             w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 10f, "battle spawned");
             return gm;
