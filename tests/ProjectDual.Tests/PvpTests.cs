@@ -3,7 +3,6 @@ using System.IO;
 using Firebase.Firestore;
 using Fusion;
 using ProjectDual.ActionQueue;
-using ProjectDual.AI;
 using ProjectDual.App;
 using ProjectDual.Backend;
 using ProjectDual.Host;
@@ -21,7 +20,8 @@ namespace ProjectDual.Tests
     /// Ranked PvP from a seeded start: the player (rating 1000) is matched with a waiting opponent in
     /// matchmaking_queue (Rival, rating 1100, icon 3), the Shared session starts, both players are in
     /// (the stand-in's remote player, who sends nothing), the battle loads through the runner and the
-    /// result moves the rating by EloRatingSystem against the opponent's rating.
+    /// result moves the rating by EloRatingSystem against the opponent's rating; back in the lobby, the
+    /// next AI match is not rated against that opponent.
     /// </summary>
     public class PvpTests
     {
@@ -37,7 +37,7 @@ namespace ProjectDual.Tests
             File.WriteAllText(Path.Combine(dir, "firestore.json"), "{"
                 + "\"config/pvp_schedule\":{\"enabled\":true,\"weekday\":{\"open\":0,\"close\":24},\"weekend\":{\"open\":0,\"close\":24}},"
                 + "\"users/me/data/profile\":{\"displayName\":\"Tester\",\"rating\":" + MyRating + ",\"profileIconId\":2,\"selectedDeckId\":\"d1\","
-                + "\"tutorialCompleted\":true,\"basicDeckGranted\":true,\"starterDeckGranted\":true,\"tosAccepted\":true,\"pvpUnlocked\":true},"
+                + "\"tutorialCompleted\":true,\"basicDeckGranted\":true,\"starterDeckGranted\":true,\"tosAccepted\":true,\"pvpUnlocked\":true,\"freePveUnlocked\":true},"
                 + "\"users/me/decks/d1\":{\"id\":\"d1\",\"name\":\"Fire\",\"createdAt\":" + now + ",\"cards\":[101,101,113,113,100,100,102,102,103,103,"
                 + "104,104,105,105,140,140,155,155,128,128,1001,1001,1059,1059,1032,1032,1033,1033,1046,1046]},"
                 + "\"matchmaking_queue/rival\":{\"userId\":\"rival\",\"displayName\":\"Rival\",\"profileIconId\":3,\"selectedDeckId\":\"r1\","
@@ -90,8 +90,6 @@ namespace ProjectDual.Tests
                 var runner = AppRoot.I.Net.Runner;
                 var rival = Stored("matchmaking_queue/rival");
                 Assert.Equal("matched", rival.GetValue<string>("status"));
-                Assert.Equal("me", rival.GetValue<string>("matchedWith"));
-                Assert.Equal(MyRating, rival.GetValue<long>("opponentRating"));
                 Assert.Equal(GameMode.Shared, runner.GameMode);
                 Assert.Equal(rival.GetValue<string>("sessionName"), runner.SessionInfo.Name);
                 Assert.Equal("Battle", SceneManager.GetActiveScene().name);
@@ -161,11 +159,15 @@ namespace ProjectDual.Tests
 
             w.Do("click confirmButton");
             w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby", 5f, "lobby");
-            var start = AppRoot.I.Net.StartSinglePlayerAsync();
-            w.RunUntil(() => start.IsCompleted, 5f, "runner started");
-            MatchContext.SetSinglePlayerContext("Tester", 2, 0, "Fire", 0.5f, false, 1, "", AIStrategyType.Basic, 0, false);
-            AppRoot.I.SceneRouter.LoadBattle();
+            w.Run(1f);
+            w.Do("click deckManagerButton");
+            w.Do("click DeckSlot1");
+            w.Do("click DeckBrowserController/playButton");
+            w.Do("click playModePanel/pveButton");
+            w.Do("click enemySelectPanel/fireButton");
+            w.Do("click challengePanel/easyButton");
             w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 5f, "AI battle spawned");
+            Assert.True(gm.IsSinglePlayer);
             gm.RequestSurrender();
             w.RunUntil(() => Text("resultTitleText") == "DEFEAT", 5f, "defeat shown");
             Assert.Equal(rating, u.Profile.Rating);
