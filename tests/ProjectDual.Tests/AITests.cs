@@ -12,6 +12,8 @@ using ProjectDual.UI.Battle;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static ProjectDual.Tests.Match;
+using static ProjectDual.Tests.World;
 using Object = UnityEngine.Object;
 
 namespace ProjectDual.Tests
@@ -22,52 +24,16 @@ namespace ProjectDual.Tests
     /// </summary>
     public class AITests
     {
-        private const int CrimsonBlade = 102;  // 2 cost, 2/2
-        private const int SteelShield = 103;   // taunt, 1/3
-        private const int Ironhide = 105;      // 4 cost
-        private const int RedFang = 113;       // charge, 3/2
-        private const int GhostHound = 114;    // stealth, 3/2
-
-        private static BattleNetGameManager StartAIMatch(World w, float skill)
-        {
-            w.RunUntil(() => AppRoot.I != null && SceneManager.GetActiveScene().name == "Title", 20f, "title");
-            var start = AppRoot.I.Net.StartSinglePlayerAsync();
-            w.RunUntil(() => start.IsCompleted, 5f, "runner started");
-            MatchContext.SetSinglePlayerContext(
-                playerName: "Tester", localProfileIconId: 0, avatarIndex: 0, aiDeckElement: "Fire", aiSkillLevel: skill,
-                isOpponentFirst: false, aiDifficulty: 1, aiDeckIdOverride: "", aiStrategyOverride: AIStrategyType.Basic,
-                aiRatingOverride: 0, isSpeedMode: false);
-            AppRoot.I.SceneRouter.LoadBattle();
-            BattleNetGameManager gm = null;
-            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 5f, "battle spawned");
-            w.RunUntil(() => Commands.Find("mulliganCardPrefab(Clone)") != null, 15f, "mulligan cards shown");
-            w.Do("click mulliganConfirmButton");
-            return gm;
-        }
-
-        private static void WaitForMyTurn(World w, BattleNetGameManager gm, float timeout = 40f)
-            => w.RunUntil(() => gm.MatchEnded || (gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing && gm.IsLocalPlayerTurn
-                && !gm.IsQueueProcessing && BattleStateManager.Instance.CurrentMode == BattleStateManager.InputMode.Ready), timeout, "my turn");
-
         /// <summary>A field of the player's profile as saved in the Firestore stand-in.</summary>
-        private static T Saved<T>(string field) => Firebase.Firestore.FirebaseFirestore.DefaultInstance
-            .Document($"users/{UserDataManager.Instance.UserId}/data/profile").GetSnapshotAsync().Result.GetValue<T>(field);
-
-        private static string Text(string name) => Commands.Find(name)?.GetComponent<TMPro.TMP_Text>().text;
-
-        /// <summary>The object name of a cell by its data index (the enemy board is shown mirrored).</summary>
-        private static string Cell(string board, int dataIndex)
-            => $"{board}/PlaneRoot/Cell_{GameObject.Find(board).GetComponent<BoardWorldView>().GetViewIndexFromData(dataIndex):00}";
-
-        private static void Summon(BattleNetGameManager gm, int side, int cell, int unitType)
-            => ((IActionQueueContext)gm).SummonUnitForQueue(side, cell, unitType);
+        private static T Saved<T>(string field) => Stored($"users/{UserDataManager.Instance.UserId}/data/profile").GetValue<T>(field);
 
         [Fact]
         public void OnItsTurnTheAIPlaysOnlyWhatItsEnergyPaysForAndAttacksOnlyWhatTheRulesAllow()
         {
             using var w = World.Start();
             var gm = StartAIMatch(w, 1f);
-            WaitForMyTurn(w, gm);
+            ConfirmMulligan(w);
+            WaitForMyTurn(w, gm, orMatchEnd: true);
             for (int i = 0; i < BattleNetGameManager.CellCount; i++)
                 if (gm.IsOccupied(1, i)) gm.KillUnit(1, i);
             Summon(gm, 0, 6, SteelShield);   // taunt at column 2 shields column 1
@@ -88,7 +54,7 @@ namespace ProjectDual.Tests
 
             w.Do("click endTurnButton");
             w.RunUntil(() => gm.ActivePlayer == gm.Player1, 5f, "AI turn");
-            WaitForMyTurn(w, gm, 20f);
+            WaitForMyTurn(w, gm, 20f, true);
 
             Assert.NotEmpty(played);                               // what it can pay for, and nothing more
             Assert.DoesNotContain(Ironhide, played);
@@ -103,9 +69,10 @@ namespace ProjectDual.Tests
         {
             using var w = World.Start();
             var gm = StartAIMatch(w, 0.3f);
+            ConfirmMulligan(w);
             for (int turn = 0; turn < 40 && !gm.MatchEnded; turn++)
             {
-                WaitForMyTurn(w, gm, 60f);
+                WaitForMyTurn(w, gm, 60f, true);
                 if (!gm.MatchEnded) gm.RequestEndTurn();
             }
             Assert.True(gm.MatchEnded);
@@ -160,7 +127,7 @@ namespace ProjectDual.Tests
             CloseTutorialModal(w, 5);                       // step 5: the base
             w.RunUntil(() => !tm.IsActive, 10f, "tutorial completed");
 
-            WaitForMyTurn(w, gm);
+            WaitForMyTurn(w, gm, orMatchEnd: true);
             gm.DamageBase(1, gm.BaseHP1);
             w.Do("click endTurnButton");
             w.RunUntil(() => Text("resultTitleText") == "VICTORY!", 10f, "victory shown");
@@ -170,31 +137,7 @@ namespace ProjectDual.Tests
             w.RunUntil(() => !UserDataManager.Instance.NeedsOnboarding, 10f, "onboarding goes on to the starter content");
         }
 
-        private const string Uid = "UID1";
-
-        /// <summary>
-        /// Starts on a seeded player past onboarding (rating 1000, 500 gold, a selected 30-card
-        /// deck; extra profile fields in <paramref name="profile"/>) and taps into the Lobby.
-        /// </summary>
-        private static World SeededLobby(string profile = "")
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "pd-test-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "auth.json"), "{\"currentUserId\":\"" + Uid + "\",\"accounts\":[{\"userId\":\"" + Uid + "\",\"anonymous\":true}]}");
-            File.WriteAllText(Path.Combine(dir, "PlayerPrefs.json"), "{\"ProjectDual_Locale\":\"en\"}");
-            var cards = string.Join(",", new[] { 100, 101, 102, 103, 104, 105, 113, 114, 127, 128, 129, 140, 141, 142, 144 }.SelectMany(id => new[] { id, id }));
-            File.WriteAllText(Path.Combine(dir, "firestore.json"),
-                "{\"config/pvp_schedule\":{\"enabled\":true,\"weekday\":{\"open\":0,\"close\":24},\"weekend\":{\"open\":0,\"close\":24}},"
-                + "\"users/" + Uid + "/data/profile\":{\"displayName\":\"Tester\",\"tutorialCompleted\":true,\"basicDeckGranted\":true,\"starterDeckGranted\":true,"
-                + "\"tosAccepted\":true,\"rating\":1000,\"gold\":500,\"selectedDeckId\":\"deck1\"" + profile + "},"
-                + "\"users/" + Uid + "/decks/deck1\":{\"id\":\"deck1\",\"name\":\"Fire Deck\",\"createdAt\":{\"__timestamp\":\"2026-01-01T00:00:00Z\"},\"cards\":[" + cards + "]}}");
-            var w = World.Start(dir);
-            w.RunUntil(() => SceneManager.GetActiveScene().name == "Title", 10f, "Title");
-            w.Do("tap");
-            w.RunUntil(() => SceneManager.GetActiveScene().name == "Lobby" && UserDataManager.Instance.IsLoaded, 10f, "Lobby");
-            w.Run(1f);
-            return w;
-        }
+        private const string Uid = Seed.Uid;
 
         /// <summary>The deck browser's Play on the seeded deck opens the play modes.</summary>
         private static void OpenPlayModes(World w)
@@ -209,9 +152,8 @@ namespace ProjectDual.Tests
         {
             BattleNetGameManager gm = null;
             w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 20f, "battle spawned");
-            w.RunUntil(() => Commands.Find("mulliganCardPrefab(Clone)") != null, 15f, "mulligan cards shown");
-            w.Do("click mulliganConfirmButton");
-            WaitForMyTurn(w, gm);
+            ConfirmMulligan(w);
+            WaitForMyTurn(w, gm, orMatchEnd: true);
             return gm;
         }
 
@@ -226,7 +168,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void AChallengeByElementAndDifficultyPaysTheFirstClearThenTheRepeatRewardAndMarksItCleared()
         {
-            using var w = SeededLobby(",\"freePveUnlocked\":true,\"pvpUnlocked\":true");
+            using var w = Seed.Lobby(",\"freePveUnlocked\":true,\"pvpUnlocked\":true");
             foreach (var expected in new[] { "+100 Gold", "+20 Gold" })
             {
                 OpenPlayModes(w);
@@ -249,7 +191,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void ACampaignStageIsWonForStarsRewardsAndTheUnlockAndItsResultPanelGoesOnRetriesAndReturns()
         {
-            using var w = SeededLobby(",\"campaignStars\":{\"ch1_s1\":3,\"ch1_s2\":3,\"ch1_s3\":3}");
+            using var w = Seed.Lobby(",\"campaignStars\":{\"ch1_s1\":3,\"ch1_s2\":3,\"ch1_s3\":3}");
             w.Do("click campaignButton");
             w.Do("click Chapter1/button");
             w.Do("click Stage4/button");
@@ -282,7 +224,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void AfterTheMatchmakingTimeoutTheFallbackAIPlaysAPoolDeckForTheRatingAndTheWinIsSaved()
         {
-            using var w = SeededLobby(",\"pvpUnlocked\":true");
+            using var w = Seed.Lobby(",\"pvpUnlocked\":true");
             OpenPlayModes(w);
             w.Do("click playModePanel/pvpButton");
             w.RunUntil(() => MatchmakingManager.Instance.State == MatchmakingState.Waiting, 5f, "waiting");

@@ -12,6 +12,8 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static ProjectDual.Tests.World;
+using static ProjectDual.Tests.Match;
 using Object = UnityEngine.Object;
 
 namespace ProjectDual.Tests
@@ -23,36 +25,9 @@ namespace ProjectDual.Tests
     /// </summary>
     public class BattleTests
     {
-        private const int CrimsonBlade = 102;  // 2 cost, 2/2
-        private const int SteelShield = 103;   // taunt, 1/3
-        private const int Ironhide = 105;      // 4 cost
-        private const int RedFang = 113;       // charge, 3/2
-        private const int GhostHound = 114;    // stealth, 3/2
         private const int CourageFire = 1059;  // spell: 3 damage to a chosen enemy unit
 
         // ---------------------------------------------------------------- helpers
-
-        private static BattleNetGameManager StartAIMatch(World w)
-        {
-            w.RunUntil(() => AppRoot.I != null && SceneManager.GetActiveScene().name == "Title", 20f, "title");
-            var start = AppRoot.I.Net.StartSinglePlayerAsync();
-            w.RunUntil(() => start.IsCompleted, 5f, "runner started");
-            Assert.True(start.Result);
-            MatchContext.SetSinglePlayerContext(
-                playerName: "Tester", localProfileIconId: 0, avatarIndex: 0, aiDeckElement: "Fire", aiSkillLevel: 0.5f,
-                isOpponentFirst: false, aiDifficulty: 1, aiDeckIdOverride: "", aiStrategyOverride: AIStrategyType.Basic,
-                aiRatingOverride: 0, isSpeedMode: false);
-            AppRoot.I.SceneRouter.LoadBattle();
-            BattleNetGameManager gm = null;
-            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 5f, "battle spawned");
-            return gm;
-        }
-
-        private static void ConfirmMulligan(World w)
-        {
-            w.RunUntil(() => Commands.Find("mulliganCardPrefab(Clone)") != null, 15f, "mulligan cards shown");
-            w.Do("click mulliganConfirmButton");
-        }
 
         /// <summary>Through the mulligan to the local player's turn, with the board ready for input.</summary>
         private static BattleNetGameManager StartAndReachMyTurn(World w)
@@ -63,18 +38,11 @@ namespace ProjectDual.Tests
             return gm;
         }
 
-        private static void WaitForMyTurn(World w, BattleNetGameManager gm)
-            => w.RunUntil(() => gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing && gm.IsLocalPlayerTurn && !gm.IsQueueProcessing
-                && BattleStateManager.Instance.CurrentMode == BattleStateManager.InputMode.Ready, 40f, "my turn");
-
         private static void Settle(World w, BattleNetGameManager gm)
         {
             w.Run(0.2f);
             w.RunUntil(() => !gm.IsQueueProcessing, 10f, "queue drained");
         }
-
-        private static void Summon(BattleNetGameManager gm, int side, int cell, int unitType)
-            => ((IActionQueueContext)gm).SummonUnitForQueue(side, cell, unitType);
 
         /// <summary>The hand slot showing the card, after giving it to the player.</summary>
         private static int GiveCard(World w, BattleNetGameManager gm, int cardId)
@@ -90,15 +58,6 @@ namespace ProjectDual.Tests
                 if ((int)BattleStateManager.Instance.GetCard(i) == cardId) return i;
             return -1;
         }
-
-        /// <summary>The object name of a cell by its data index (the enemy board is shown mirrored).</summary>
-        private static string Cell(string board, int dataIndex)
-        {
-            var view = GameObject.Find(board).GetComponent<BoardWorldView>();
-            return $"{board}/PlaneRoot/Cell_{view.GetViewIndexFromData(dataIndex):00}";
-        }
-
-        private static string Text(string name) => Commands.Find(name)?.GetComponent<TMP_Text>().text;
 
         // ---------------------------------------------------------------- jobs
 

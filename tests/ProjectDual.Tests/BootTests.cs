@@ -13,13 +13,7 @@ namespace ProjectDual.Tests
     /// <summary>The start: Boot (AppRoot and its services, version gate, balance patch, PvP hours, sign-in) and Title.</summary>
     public class BootTests
     {
-        private static string Seeded(string firestoreJson)
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "pd-test-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "firestore.json"), firestoreJson);
-            return dir;
-        }
+        private static string Seeded(string firestoreJson) => World.Folder(("firestore.json", firestoreJson));
 
         private static string Scene => SceneManager.GetActiveScene().name;
 
@@ -115,12 +109,6 @@ namespace ProjectDual.Tests
             }
         }
 
-        private static AuthResult Await(World w, Task<AuthResult> task)
-        {
-            w.RunUntil(() => task.IsCompleted, 5f, "auth call");
-            return task.Result;
-        }
-
         [Fact]
         public void EmailCallsWorkAndFailWithTheAuthErrorsAuthManagerHandles()
         {
@@ -129,28 +117,28 @@ namespace ProjectDual.Tests
             var auth = AuthManager.Instance;
             var uid = auth.UserId;
 
-            var linked = Await(w, auth.LinkAnonymousToEmailAsync("a@pd.test", "secret1"));
+            var linked = w.Wait(auth.LinkAnonymousToEmailAsync("a@pd.test", "secret1"), 5f);
             Assert.True(linked.Success);
             Assert.Equal(uid, auth.UserId);
             Assert.Equal(AuthState.SignedInEmail, auth.State);
-            Assert.True(Await(w, auth.UpdateDisplayNameAsync("Hero")).Success);
+            Assert.True(w.Wait(auth.UpdateDisplayNameAsync("Hero"), 5f).Success);
             Assert.Equal("Hero", auth.DisplayName);
 
             auth.SignOut();
             Assert.False(auth.IsSignedIn);
-            Assert.Equal(Loc.Get("auth.wrong_password"), Await(w, auth.SignInWithEmailAsync("a@pd.test", "wrong11")).ErrorMessage);
-            Assert.Equal(Loc.Get("auth.user_not_found"), Await(w, auth.SignInWithEmailAsync("b@pd.test", "secret1")).ErrorMessage);
-            Assert.Equal(Loc.Get("auth.invalid_email"), Await(w, auth.SignInWithEmailAsync("not-an-email", "secret1")).ErrorMessage);
-            Assert.Equal(Loc.Get("auth.email_in_use"), Await(w, auth.CreateAccountWithEmailAsync("A@pd.test", "secret2")).ErrorMessage);
-            Assert.False(Await(w, auth.SendPasswordResetEmailAsync("b@pd.test")).Success);
-            Assert.True(Await(w, auth.SendPasswordResetEmailAsync("a@pd.test")).Success);
+            Assert.Equal(Loc.Get("auth.wrong_password"), w.Wait(auth.SignInWithEmailAsync("a@pd.test", "wrong11"), 5f).ErrorMessage);
+            Assert.Equal(Loc.Get("auth.user_not_found"), w.Wait(auth.SignInWithEmailAsync("b@pd.test", "secret1"), 5f).ErrorMessage);
+            Assert.Equal(Loc.Get("auth.invalid_email"), w.Wait(auth.SignInWithEmailAsync("not-an-email", "secret1"), 5f).ErrorMessage);
+            Assert.Equal(Loc.Get("auth.email_in_use"), w.Wait(auth.CreateAccountWithEmailAsync("A@pd.test", "secret2"), 5f).ErrorMessage);
+            Assert.False(w.Wait(auth.SendPasswordResetEmailAsync("b@pd.test"), 5f).Success);
+            Assert.True(w.Wait(auth.SendPasswordResetEmailAsync("a@pd.test"), 5f).Success);
 
-            var signedIn = Await(w, auth.SignInWithEmailAsync("a@pd.test", "secret1"));
+            var signedIn = w.Wait(auth.SignInWithEmailAsync("a@pd.test", "secret1"), 5f);
             Assert.True(signedIn.Success);
             Assert.Equal(uid, signedIn.UserId);
-            Assert.True(Await(w, auth.DeleteAccountAsync()).Success);
+            Assert.True(w.Wait(auth.DeleteAccountAsync(), 5f).Success);
             Assert.False(auth.IsSignedIn);
-            Assert.Equal(Loc.Get("auth.user_not_found"), Await(w, auth.SignInWithEmailAsync("a@pd.test", "secret1")).ErrorMessage);
+            Assert.Equal(Loc.Get("auth.user_not_found"), w.Wait(auth.SignInWithEmailAsync("a@pd.test", "secret1"), 5f).ErrorMessage);
         }
     }
 }

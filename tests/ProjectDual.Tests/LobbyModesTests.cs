@@ -13,6 +13,7 @@ using ProjectDual.UI.Lobby;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static ProjectDual.Tests.World;
 using Object = UnityEngine.Object;
 
 namespace ProjectDual.Tests
@@ -20,39 +21,10 @@ namespace ProjectDual.Tests
     /// <summary>The lobby's play modes, campaign, achievements, mailbox and matchmaking, from the start on seeded data.</summary>
     public class LobbyModesTests
     {
-        private const string Uid = "UID1";
-        private const string Open = "{\"enabled\":true,\"weekday\":{\"open\":0,\"close\":24},\"weekend\":{\"open\":0,\"close\":24}}";
+        private const string Uid = Seed.Uid;
         private const string Closed = "{\"enabled\":true,\"weekday\":{\"open\":0,\"close\":0},\"weekend\":{\"open\":0,\"close\":0},\"message\":\"PvP closed today\"}";
 
-        /// <summary>Starts on a player past onboarding (profile fields added by <paramref name="profile"/>) with the given documents, and taps to the Lobby.</summary>
-        private static World Lobby(string profile = "", string docs = "", string schedule = Open)
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "pd-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "auth.json"), "{\"currentUserId\":\"" + Uid + "\",\"accounts\":[{\"userId\":\"" + Uid + "\",\"anonymous\":true}]}");
-            File.WriteAllText(Path.Combine(dir, "PlayerPrefs.json"), "{\"ProjectDual_Locale\":\"en\"}");
-            File.WriteAllText(Path.Combine(dir, "firestore.json"), "{\"config/pvp_schedule\":" + schedule + ","
-                + "\"users/" + Uid + "/data/profile\":{\"displayName\":\"Tester\",\"tutorialCompleted\":true,\"basicDeckGranted\":true,"
-                + "\"starterDeckGranted\":true,\"tosAccepted\":true,\"rating\":1000,\"gold\":500,\"selectedDeckId\":\"deck1\"" + profile + "},"
-                + "\"users/" + Uid + "/decks/deck1\":{\"id\":\"deck1\",\"name\":\"Fire Deck\",\"createdAt\":{\"__timestamp\":\"2026-01-01T00:00:00Z\"},"
-                + "\"cards\":[" + string.Join(",", new[] { 100, 101, 102, 103, 104, 105, 113, 114, 127, 128, 129, 140, 141, 142, 144 }.SelectMany(id => new[] { id, id })) + "]}" + docs + "}");
-            var w = World.Start(dir);
-            w.RunUntil(() => SceneManager.GetActiveScene().name == SceneRouter.TitleSceneName, 10f, "Title");
-            w.Do("tap");
-            w.RunUntil(() => SceneManager.GetActiveScene().name == SceneRouter.LobbySceneName && UserDataManager.Instance.IsLoaded, 10f, "Lobby");
-            w.Run(1f);
-            return w;
-        }
-
-        private static T Wait<T>(World w, Task<T> task)
-        {
-            w.RunUntil(() => task.IsCompleted, 10f, "task");
-            return task.Result;
-        }
-
         private static UserProfileData Profile => UserDataManager.Instance.Profile;
-
-        private static DocumentSnapshot Stored(string path) => FirebaseFirestore.DefaultInstance.Document(path).GetSnapshotAsync().Result;
 
         private static T Saved<T>(string field) => Stored($"users/{Uid}/data/profile").GetValue<T>(field);
 
@@ -77,7 +49,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void FreePveIsLockedUntilTheCampaignUnlocksIt()
         {
-            using var w = Lobby();
+            using var w = Seed.Lobby();
             PlayRequested(w);
             var screen = w.Do("screen");
             Assert.Contains("playModePanel/pveButton [Button, off]", screen);
@@ -89,7 +61,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void PveChallengeShowsClearedMarksAndStartsTheAiMatch()
         {
-            using var w = Lobby(",\"freePveUnlocked\":true,\"pvpUnlocked\":true,\"pveClearedStages\":{\"Fire_1\":true}");
+            using var w = Seed.Lobby(",\"freePveUnlocked\":true,\"pvpUnlocked\":true,\"pveClearedStages\":{\"Fire_1\":true}");
             PlayRequested(w);
             w.Do("click playModePanel/pveButton");
             w.Do("click enemySelectPanel/fireButton");
@@ -112,7 +84,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void CampaignMapChapterAndStagePopupStartTheStage()
         {
-            using var w = Lobby();
+            using var w = Seed.Lobby();
             w.Do("click campaignButton");
             Assert.Contains("Chapter2/button [Button, off]", w.Do("screen"));
             w.Do("click Chapter1/button");
@@ -127,25 +99,25 @@ namespace ProjectDual.Tests
         [Fact]
         public void StageResultsGiveStarsFirstClearAndRetryRewardsAndUnlocks()
         {
-            using var w = Lobby();
+            using var w = Seed.Lobby();
             var cm = CampaignManager.Instance;
-            var first = Wait(w, cm.RecordStageClear("ch1_s1", 15));
+            var first = w.Wait(cm.RecordStageClear("ch1_s1", 15));
             Assert.Equal(1, first.Stars);
             Assert.True(first.IsNewClear);
             Assert.Equal(550, Profile.Gold);
-            var retry = Wait(w, cm.RecordStageClear("ch1_s1", 5));
+            var retry = w.Wait(cm.RecordStageClear("ch1_s1", 5));
             Assert.Equal(3, retry.Stars);
             Assert.Equal(RewardType.Gold, Assert.Single(retry.Rewards).type);
             Assert.True(Profile.Gold > 550);
             int gold = Profile.Gold;
-            Assert.Null(Wait(w, cm.RecordStageClear("ch1_s1", 5)).Rewards);
+            Assert.Null(w.Wait(cm.RecordStageClear("ch1_s1", 5)).Rewards);
             Assert.Equal(gold, Profile.Gold);
 
-            foreach (var s in new[] { "ch1_s2", "ch1_s3" }) Wait(w, cm.RecordStageClear(s, 5));
+            foreach (var s in new[] { "ch1_s2", "ch1_s3" }) w.Wait(cm.RecordStageClear(s, 5));
             Assert.False(cm.IsShopUnlocked);
-            Assert.Equal(UnlockType.Shop, Wait(w, cm.RecordStageClear("ch1_s4", 5)).Unlocked);
-            foreach (var s in new[] { "ch2_s1", "ch2_s2", "ch2_s3" }) Wait(w, cm.RecordStageClear(s, 5));
-            Assert.Equal(UnlockType.Pvp, Wait(w, cm.RecordStageClear("ch2_s4", 5)).Unlocked);
+            Assert.Equal(UnlockType.Shop, w.Wait(cm.RecordStageClear("ch1_s4", 5)).Unlocked);
+            foreach (var s in new[] { "ch2_s1", "ch2_s2", "ch2_s3" }) w.Wait(cm.RecordStageClear(s, 5));
+            Assert.Equal(UnlockType.Pvp, w.Wait(cm.RecordStageClear("ch2_s4", 5)).Unlocked);
             Assert.True(cm.IsPvpUnlocked && cm.IsFreePveUnlocked);
             Assert.True(Saved<bool>("shopUnlocked") && Saved<bool>("pvpUnlocked") && Saved<bool>("freePveUnlocked"));
             Assert.Equal(3, Saved<System.Collections.Generic.Dictionary<string, long>>("campaignStars")["ch2_s4"]);
@@ -154,7 +126,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void StarMilestoneRewardIsClaimedOnce()
         {
-            using var w = Lobby(",\"campaignStars\":{\"ch1_s1\":3,\"ch1_s2\":3,\"ch1_s3\":3,\"ch1_s4\":3}");
+            using var w = Seed.Lobby(",\"campaignStars\":{\"ch1_s1\":3,\"ch1_s2\":3,\"ch1_s3\":3,\"ch1_s4\":3}");
             w.Do("click campaignButton");
             var screen = w.Do("screen");
             Assert.Contains("Milestone1/button [Button]", screen);
@@ -167,7 +139,7 @@ namespace ProjectDual.Tests
 
             w.Do("click Milestone1/button");
             w.Run(0.5f);
-            Assert.False(Wait(w, CampaignManager.Instance.ClaimMilestoneAsync(CampaignManager.Instance.Config.StarMilestones[0])));
+            Assert.False(w.Wait(CampaignManager.Instance.ClaimMilestoneAsync(CampaignManager.Instance.Config.StarMilestones[0])));
             Assert.Equal(600, Profile.Gold);
         }
 
@@ -176,13 +148,13 @@ namespace ProjectDual.Tests
         [Fact]
         public void AchievementProgressFromEventsIsClaimedOnceInThePanel()
         {
-            using var w = Lobby();
+            using var w = Seed.Lobby();
             var am = AchievementManager.Instance;
             foreach (var c in new[] { "deckManagerButton", "DeckSlot1", "editDeckButton", "deckListView/content/cardPrefab(Clone)#1", "saveButton", "deckManager/closeButton" })
                 w.Do("click " + c);
             Assert.True(am.CanClaim("ach_build_deck"));
             am.OnRatingChanged(1250);
-            Wait(w, CampaignManager.Instance.RecordStageClear("ch1_s1", 5));
+            w.Wait(CampaignManager.Instance.RecordStageClear("ch1_s1", 5));
             am.OnStageClear("ch1_s1", 3);
             Assert.True(am.CanClaim("ach_rating_1200") && am.CanClaim("ach_ch1_s1_clear"));
             w.Run(3f);
@@ -198,7 +170,7 @@ namespace ProjectDual.Tests
             Assert.Equal(gold + 50, Profile.Gold);
             var claimed = Assert.Single(Saved<string[]>("claimedAchievements"));
             Assert.Contains("Lobby/achievementBadgeText \"2\"", w.Do("screen"));
-            Assert.False(Wait(w, am.ClaimReward(claimed)));
+            Assert.False(w.Wait(am.ClaimReward(claimed)));
             Assert.Equal(gold + 50, Profile.Gold);
         }
 
@@ -215,7 +187,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void MailboxShowsUnexpiredMailAndClaimsOneThenAllOnce()
         {
-            using var w = Lobby(docs: Mail);
+            using var w = Seed.Lobby(docs: Mail);
             Assert.Contains("Lobby/mailboxBadgeText \"2\"", w.Do("screen"));
             w.Do("click mailboxButton");
             var screen = w.Do("screen");
@@ -237,8 +209,8 @@ namespace ProjectDual.Tests
             Assert.True(Stored($"users/{Uid}/mail/welcome").GetValue<bool>("claimed"));
             Assert.Contains("Lobby/mailboxBadgeText \"0\"", w.Do("screen"));
 
-            Assert.False(Wait(w, MailManager.Instance.ClaimRewardAsync("welcome")));
-            Assert.False(Wait(w, MailManager.Instance.ClaimRewardAsync("event1")));
+            Assert.False(w.Wait(MailManager.Instance.ClaimRewardAsync("welcome")));
+            Assert.False(w.Wait(MailManager.Instance.ClaimRewardAsync("event1")));
             Assert.Equal(600, Profile.Gold);
             Assert.Equal(50, Profile.Dust);
         }
@@ -258,7 +230,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void OutsidePvpHoursMatchingIsRefusedWithTheSchedule()
         {
-            using var w = Lobby(",\"pvpUnlocked\":true", Waiting(1000), Closed);
+            using var w = Seed.Lobby(",\"pvpUnlocked\":true", Waiting(1000), Closed);
             PlayRequested(w);
             Assert.Contains("playModePanel/pvpScheduleText \"PvP closed today\"", w.Do("screen"));
             w.Do("click playModePanel/pvpButton");
@@ -272,7 +244,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void AWaitingOpponentInRangeIsMatchedIntoASharedSession()
         {
-            using var w = Lobby(",\"pvpUnlocked\":true", Waiting(1100));
+            using var w = Seed.Lobby(",\"pvpUnlocked\":true", Waiting(1100));
             OpenMatching(w);
             w.RunUntil(() => MatchmakingManager.Instance.State == MatchmakingState.Connecting, 5f, "matched");
             var opp = Stored("matchmaking_queue/OPP1");
@@ -287,7 +259,7 @@ namespace ProjectDual.Tests
         [Fact]
         public void WithNoOpponentInRangeThePlayerWaitsCancelsOrTimesOutIntoAnAiMatch()
         {
-            using var w = Lobby(",\"pvpUnlocked\":true", Waiting(3500));
+            using var w = Seed.Lobby(",\"pvpUnlocked\":true", Waiting(3500));
             OpenMatching(w);
             w.RunUntil(() => MatchmakingManager.Instance.State == MatchmakingState.Waiting, 5f, "waiting");
             Assert.Equal("waiting", Stored($"matchmaking_queue/{Uid}").GetValue<string>("status"));

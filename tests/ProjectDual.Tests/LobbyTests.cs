@@ -10,6 +10,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static ProjectDual.Tests.World;
 
 namespace ProjectDual.Tests
 {
@@ -59,8 +60,6 @@ namespace ProjectDual.Tests
             Assert.Contains("clicked", w.Do("click " + name));
             w.Run(seconds);
         }
-
-        private static string Text(string name) => Commands.Find(name)?.GetComponent<TMP_Text>()?.text;
 
         private static bool Shown(string name) => Commands.Find(name) != null;
 

@@ -12,6 +12,8 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static ProjectDual.Tests.Match;
+using static ProjectDual.Tests.World;
 using Object = UnityEngine.Object;
 
 namespace ProjectDual.Tests
@@ -29,12 +31,11 @@ namespace ProjectDual.Tests
 
         private static string Seeded()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "pd-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "PlayerPrefs.json"), "{\"ProjectDual_Locale\":\"en\"}");
-            File.WriteAllText(Path.Combine(dir, "auth.json"), "{\"currentUserId\":\"me\",\"accounts\":[{\"userId\":\"me\",\"anonymous\":true}]}");
             string now = "{\"__timestamp\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}";
-            File.WriteAllText(Path.Combine(dir, "firestore.json"), "{"
+            return World.Folder(
+                ("PlayerPrefs.json", "{\"ProjectDual_Locale\":\"en\"}"),
+                ("auth.json", "{\"currentUserId\":\"me\",\"accounts\":[{\"userId\":\"me\",\"anonymous\":true}]}"),
+                ("firestore.json", "{"
                 + "\"config/pvp_schedule\":{\"enabled\":true,\"weekday\":{\"open\":0,\"close\":24},\"weekend\":{\"open\":0,\"close\":24}},"
                 + "\"users/me/data/profile\":{\"displayName\":\"Tester\",\"rating\":" + MyRating + ",\"profileIconId\":2,\"selectedDeckId\":\"d1\","
                 + "\"tutorialCompleted\":true,\"basicDeckGranted\":true,\"starterDeckGranted\":true,\"tosAccepted\":true,\"pvpUnlocked\":true,\"freePveUnlocked\":true},"
@@ -42,13 +43,8 @@ namespace ProjectDual.Tests
                 + "104,104,105,105,140,140,155,155,128,128,1001,1001,1059,1059,1032,1032,1033,1033,1046,1046]},"
                 + "\"matchmaking_queue/rival\":{\"userId\":\"rival\",\"displayName\":\"Rival\",\"profileIconId\":3,\"selectedDeckId\":\"r1\","
                 + "\"rating\":" + RivalRating + ",\"status\":\"waiting\",\"matchedWith\":\"\",\"opponentRating\":0,\"opponentProfileIconId\":0,"
-                + "\"sessionName\":\"\",\"createdAt\":" + now + ",\"updatedAt\":" + now + "}}");
-            return dir;
+                + "\"sessionName\":\"\",\"createdAt\":" + now + ",\"updatedAt\":" + now + "}}"));
         }
-
-        private static DocumentSnapshot Stored(string path) => FirebaseFirestore.DefaultInstance.Document(path).GetSnapshotAsync().Result;
-
-        private static string Text(string name) => Commands.Find(name)?.GetComponent<TMP_Text>().text;
 
         /// <summary>Title → Lobby → the deck's play button → PvP (the matching panel searches at once), to the battle loaded through the runner.</summary>
         private static BattleNetGameManager MatchAndLoadBattle(World w)
@@ -69,10 +65,8 @@ namespace ProjectDual.Tests
         /// <summary>Through the mulligan (the silent remote side's ends by its timer) to the local player's turn.</summary>
         private static void ReachMyTurn(World w, BattleNetGameManager gm)
         {
-            w.RunUntil(() => Commands.Find("mulliganCardPrefab(Clone)") != null, 15f, "mulligan cards shown");
-            w.Do("click mulliganConfirmButton");
-            w.RunUntil(() => gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing && gm.IsLocalPlayerTurn && !gm.IsQueueProcessing
-                && BattleStateManager.Instance.CurrentMode == BattleStateManager.InputMode.Ready, 100f, "my turn");
+            ConfirmMulligan(w);
+            WaitForMyTurn(w, gm, 100f);
         }
 
         // ---------------------------------------------------------------- jobs

@@ -19,18 +19,6 @@ namespace ProjectDual.Tests
             return UserDataManager.Instance;
         }
 
-        private static T Wait<T>(World w, Task<T> task)
-        {
-            w.RunUntil(() => task.IsCompleted, 10f, "task");
-            return task.Result;
-        }
-
-        private static void Wait(World w, Task task)
-        {
-            w.RunUntil(() => task.IsCompleted, 10f, "task");
-            task.GetAwaiter().GetResult();
-        }
-
         private static DocumentSnapshot Stored(UserDataManager u, string path) =>
             FirebaseFirestore.DefaultInstance.Document($"users/{u.UserId}/{path}").GetSnapshotAsync().Result;
 
@@ -60,7 +48,7 @@ namespace ProjectDual.Tests
             using var w = World.Start();
             var u = Loaded(w);
 
-            Wait(w, u.GrantStarterContentAsync(""));
+            w.Wait(u.GrantStarterContentAsync(""));
             Assert.False(u.NeedsOnboarding);
             Assert.True(u.Profile.BasicDeckGranted);
             var deck = Assert.Single(u.Decks);
@@ -70,7 +58,7 @@ namespace ProjectDual.Tests
             int gold = u.Profile.Gold, cards = u.Collection.TotalCardCount;
             Assert.True(gold > 0);
 
-            Wait(w, u.GrantStarterContentAsync("Fire"));
+            w.Wait(u.GrantStarterContentAsync("Fire"));
             Assert.Single(u.Decks);
             Assert.Equal(gold, u.Profile.Gold);
             Assert.Equal(cards, u.Collection.TotalCardCount);
@@ -88,14 +76,14 @@ namespace ProjectDual.Tests
             {
                 folder = w.DataFolder;
                 var u = Loaded(w);
-                Wait(w, u.GrantStarterContentAsync(""));
+                w.Wait(u.GrantStarterContentAsync(""));
 
-                var deck = Wait(w, u.CreateDeckAsync("Mine"));
+                var deck = w.Wait(u.CreateDeckAsync("Mine"));
                 deck.Cards.AddRange(u.Decks[0].Cards.Take(30));
-                Assert.True(Wait(w, u.SaveDeckAsync(deck)));
+                Assert.True(w.Wait(u.SaveDeckAsync(deck)));
                 u.SetSelectedDeck(deck.Id, true);
-                var extra = Wait(w, u.CreateDeckAsync("Gone"));
-                Assert.True(Wait(w, u.DeleteDeckAsync(extra.Id)));
+                var extra = w.Wait(u.CreateDeckAsync("Gone"));
+                Assert.True(w.Wait(u.DeleteDeckAsync(extra.Id)));
                 w.Run(0.1f);
 
                 deckId = deck.Id; deletedId = extra.Id; cards = deck.Cards.ToList();
@@ -122,9 +110,9 @@ namespace ProjectDual.Tests
             using var w = World.Start();
             var u = Loaded(w);
             int card = CardOf(Rarity.Rare);
-            Wait(w, u.AddDustAsync(RarityHelper.GetCraftCost(Rarity.Rare) + 7));
+            w.Wait(u.AddDustAsync(RarityHelper.GetCraftCost(Rarity.Rare) + 7));
 
-            Assert.True(Wait(w, u.CraftCardAsync(card, Rarity.Rare)));
+            Assert.True(w.Wait(u.CraftCardAsync(card, Rarity.Rare)));
             Assert.Equal(7, u.Profile.Dust);
             Assert.Equal(1, u.Collection.GetCardCount(card));
             Assert.Equal(7L, Stored(u, "data/profile").GetValue<long>("dust"));
@@ -137,9 +125,9 @@ namespace ProjectDual.Tests
             using var w = World.Start();
             var u = Loaded(w);
             int card = CardOf(Rarity.Epic);
-            Wait(w, u.AddCardsAsync(card, 1));
+            w.Wait(u.AddCardsAsync(card, 1));
 
-            Assert.True(Wait(w, u.DisenchantCardAsync(card, Rarity.Epic)));
+            Assert.True(w.Wait(u.DisenchantCardAsync(card, Rarity.Epic)));
             Assert.Equal(RarityHelper.GetDisenchantValue(Rarity.Epic), u.Profile.Dust);
             Assert.Equal(0, u.Collection.GetCardCount(card));
             Assert.False(Stored(u, "data/collection").ContainsField($"cards.{card}"));
@@ -151,7 +139,7 @@ namespace ProjectDual.Tests
             using var w = World.Start();
             var u = Loaded(w);
             int common = CardOf(Rarity.Common), epic = CardOf(Rarity.Epic), legendary = CardOf(Rarity.Legendary);
-            Wait(w, u.AddCardsAsync(new Dictionary<int, int> { { common, 5 }, { epic, 2 }, { legendary, 3 } }));
+            w.Wait(u.AddCardsAsync(new Dictionary<int, int> { { common, 5 }, { epic, 2 }, { legendary, 3 } }));
 
             var preview = u.PreviewDisenchantAllExtrasDetailed();
             Assert.Equal(3, preview.CommonCount);
@@ -159,7 +147,7 @@ namespace ProjectDual.Tests
             Assert.Equal(3 * RarityHelper.GetDisenchantValue(Rarity.Common), preview.TotalDust);
             Assert.Equal((preview.TotalCount, preview.TotalDust), u.PreviewDisenchantAllExtras());
 
-            Assert.Equal((preview.TotalCount, preview.TotalDust), Wait(w, u.DisenchantAllExtrasAsync()));
+            Assert.Equal((preview.TotalCount, preview.TotalDust), w.Wait(u.DisenchantAllExtrasAsync()));
             Assert.Equal(2, u.Collection.GetCardCount(common));
             Assert.Equal(2, u.Collection.GetCardCount(epic));
             Assert.Equal(3, u.Collection.GetCardCount(legendary));
@@ -172,18 +160,18 @@ namespace ProjectDual.Tests
         {
             using var w = World.Start();
             var u = Loaded(w);
-            Wait(w, u.AddGoldAsync(GachaSystem.PackPrice + 1));
-            Wait(w, u.AddFreePacksAsync(1));
+            w.Wait(u.AddGoldAsync(GachaSystem.PackPrice + 1));
+            w.Wait(u.AddFreePacksAsync(1));
 
             // The shop's purchase: a free pack first, then gold, then the pack's cards and dust.
             foreach (var spend in new[] { u.SpendFreePackAsync(), u.SpendGoldAsync(GachaSystem.PackPrice) })
             {
-                Assert.True(Wait(w, spend));
+                Assert.True(w.Wait(spend));
                 int before = u.Collection.TotalCardCount;
                 var pack = GachaSystem.OpenPack(u.Profile.GachaPity, u.Collection);
                 var added = pack.cards.Where(c => !c.isDuplicate).GroupBy(c => c.cardId).ToDictionary(g => g.Key, g => g.Count());
-                Wait(w, u.AddCardsAsync(added));
-                Wait(w, u.SaveProfileAsync());
+                w.Wait(u.AddCardsAsync(added));
+                w.Wait(u.SaveProfileAsync());
                 Assert.Equal(before + added.Values.Sum(), u.Collection.TotalCardCount);
             }
             Assert.Equal(0, u.FreePackCount);
@@ -197,8 +185,8 @@ namespace ProjectDual.Tests
             using var w = World.Start();
             var u = Loaded(w);
 
-            Assert.True(Wait(w, u.SetTutorialCompletedAsync()));
-            Assert.True(Wait(w, u.SetProfileIconAsync(4)));
+            Assert.True(w.Wait(u.SetTutorialCompletedAsync()));
+            Assert.True(w.Wait(u.SetProfileIconAsync(4)));
             Assert.Equal(4, u.GetProfileIconId());
             var stored = Stored(u, "data/profile");
             Assert.True(stored.GetValue<bool>("tutorialCompleted"));
@@ -211,13 +199,13 @@ namespace ProjectDual.Tests
             using var w = World.Start();
             var u = Loaded(w);
 
-            int change = Wait(w, u.RecordGameResultAsync(true, 1000));
+            int change = w.Wait(u.RecordGameResultAsync(true, 1000));
             Assert.Equal(EloRatingSystem.GetRatingChange(0, 1000, true, 0), change);
             Assert.True(change > 0);
             Assert.Equal(change, u.Profile.Rating);
             Assert.Equal((1, 1, 0), (u.Profile.TotalGames, u.Profile.Wins, u.Profile.Losses));
             Assert.Equal(1, u.StatsData.PvpWins);
-            int gold = Wait(w, u.GrantMatchRewardAsync(false, true));
+            int gold = w.Wait(u.GrantMatchRewardAsync(false, true));
             Assert.True(gold > 0);
             Assert.Equal(gold, u.Profile.Gold);
             Assert.Equal((long)change, Stored(u, "data/profile").GetValue<long>("rating"));
@@ -230,11 +218,11 @@ namespace ProjectDual.Tests
             using var w = World.Start();
             var u = Loaded(w);
 
-            Assert.Equal(0, Wait(w, u.RecordGameResultAsync(true, 0)));
+            Assert.Equal(0, w.Wait(u.RecordGameResultAsync(true, 0)));
             Assert.Equal(1, u.StatsData.PveWins);
-            Assert.Equal(ChallengePanelController.FIRST_CLEAR_HARD, Wait(w, u.GrantPveRewardAsync("Fire", 3, true)));
-            Assert.Equal(ChallengePanelController.REPEAT_HARD, Wait(w, u.GrantPveRewardAsync("Fire", 3, true)));
-            Assert.Equal(0, Wait(w, u.GrantPveRewardAsync("Fire", 2, false)));
+            Assert.Equal(ChallengePanelController.FIRST_CLEAR_HARD, w.Wait(u.GrantPveRewardAsync("Fire", 3, true)));
+            Assert.Equal(ChallengePanelController.REPEAT_HARD, w.Wait(u.GrantPveRewardAsync("Fire", 3, true)));
+            Assert.Equal(0, w.Wait(u.GrantPveRewardAsync("Fire", 2, false)));
             Assert.True(u.Profile.PveClearedStages["Fire_3"]);
             Assert.Equal(ChallengePanelController.FIRST_CLEAR_HARD + ChallengePanelController.REPEAT_HARD, u.Profile.Gold);
         }
@@ -248,15 +236,15 @@ namespace ProjectDual.Tests
             var u = Loaded(w);
             int legendary = CardOf(Rarity.Legendary);
             int cost = RarityHelper.GetCraftCost(Rarity.Legendary);
-            Wait(w, u.AddDustAsync(cost - 1));
+            w.Wait(u.AddDustAsync(cost - 1));
 
-            Assert.False(Wait(w, u.CraftCardAsync(legendary, Rarity.Legendary)));
+            Assert.False(w.Wait(u.CraftCardAsync(legendary, Rarity.Legendary)));
             Assert.Equal(cost - 1, u.Profile.Dust);
             Assert.Equal(0, u.Collection.GetCardCount(legendary));
 
-            Wait(w, u.AddDustAsync(cost + 1));
-            Assert.True(Wait(w, u.CraftCardAsync(legendary, Rarity.Legendary)));
-            Assert.False(Wait(w, u.CraftCardAsync(legendary, Rarity.Legendary)));
+            w.Wait(u.AddDustAsync(cost + 1));
+            Assert.True(w.Wait(u.CraftCardAsync(legendary, Rarity.Legendary)));
+            Assert.False(w.Wait(u.CraftCardAsync(legendary, Rarity.Legendary)));
             Assert.Equal(1, u.Collection.GetCardCount(legendary));
             Assert.Equal(cost, u.Profile.Dust);
         }
@@ -268,7 +256,7 @@ namespace ProjectDual.Tests
             var u = Loaded(w);
             int card = CardOf(Rarity.Common);
 
-            Assert.False(Wait(w, u.DisenchantCardAsync(card, Rarity.Common)));
+            Assert.False(w.Wait(u.DisenchantCardAsync(card, Rarity.Common)));
             Assert.Equal(0, u.Profile.Dust);
         }
 
@@ -277,11 +265,11 @@ namespace ProjectDual.Tests
         {
             using var w = World.Start();
             var u = Loaded(w);
-            Wait(w, u.AddGoldAsync(GachaSystem.PackPrice - 1));
+            w.Wait(u.AddGoldAsync(GachaSystem.PackPrice - 1));
 
             Assert.False(GachaSystem.CanOpenPack());
-            Assert.False(Wait(w, u.SpendGoldAsync(GachaSystem.PackPrice)));
-            Assert.False(Wait(w, u.SpendFreePackAsync()));
+            Assert.False(w.Wait(u.SpendGoldAsync(GachaSystem.PackPrice)));
+            Assert.False(w.Wait(u.SpendFreePackAsync()));
             Assert.Equal(GachaSystem.PackPrice - 1, u.Profile.Gold);
         }
     }

@@ -2,7 +2,10 @@
 // per test, ticking the player loop with a fixed step.
 using System;
 using System.IO;
+using System.Threading.Tasks;
+using Firebase.Firestore;
 using ProjectDual.Host;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -49,6 +52,34 @@ namespace ProjectDual.Tests
             EngineLoop.Tick(Step);
             return sw.ToString();
         }
+
+        /// <summary>Ticks until the task (an async call of the game) is done, and gives its result.</summary>
+        public T Wait<T>(Task<T> task, float timeoutSeconds = 10f)
+        {
+            RunUntil(() => task.IsCompleted, timeoutSeconds, "task");
+            return task.Result;
+        }
+
+        public void Wait(Task task)
+        {
+            RunUntil(() => task.IsCompleted, 10f, "task");
+            task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>A new data folder holding the given files (firestore.json, auth.json, PlayerPrefs.json...).</summary>
+        public static string Folder(params (string file, string text)[] files)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "pd-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (var (file, text) in files) File.WriteAllText(Path.Combine(dir, file), text);
+            return dir;
+        }
+
+        /// <summary>The text of the active object NAME (as the typed commands find it), or null.</summary>
+        public static string Text(string name) => Commands.Find(name)?.GetComponent<TMP_Text>()?.text;
+
+        /// <summary>A document as saved in the Firestore stand-in.</summary>
+        public static DocumentSnapshot Stored(string path) => FirebaseFirestore.DefaultInstance.Document(path).GetSnapshotAsync().Result;
 
         public void Dispose() => EngineLoop.Reset(Path.Combine(Path.GetTempPath(), "pd-test-idle"));
     }
