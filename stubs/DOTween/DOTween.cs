@@ -60,22 +60,8 @@ namespace DG.Tweening
 
         public static Tweener To(DOGetter<float> getter, DOSetter<float> setter, float endValue, float duration)
             => new ValueTweener<float>(getter, setter, endValue, duration, ValueOps.Float);
-        public static Tweener To(DOGetter<double> getter, DOSetter<double> setter, double endValue, float duration)
-            => new ValueTweener<double>(getter, setter, endValue, duration, ValueOps.Double);
         public static Tweener To(DOGetter<int> getter, DOSetter<int> setter, int endValue, float duration)
             => new ValueTweener<int>(getter, setter, endValue, duration, ValueOps.Int);
-        public static Tweener To(DOGetter<long> getter, DOSetter<long> setter, long endValue, float duration)
-            => new ValueTweener<long>(getter, setter, endValue, duration, ValueOps.Long);
-        public static Tweener To(DOGetter<Vector2> getter, DOSetter<Vector2> setter, Vector2 endValue, float duration)
-            => new ValueTweener<Vector2>(getter, setter, endValue, duration, ValueOps.Vector2);
-        public static Tweener To(DOGetter<Vector3> getter, DOSetter<Vector3> setter, Vector3 endValue, float duration)
-            => new ValueTweener<Vector3>(getter, setter, endValue, duration, ValueOps.Vector3);
-        public static Tweener To(DOGetter<Color> getter, DOSetter<Color> setter, Color endValue, float duration)
-            => new ValueTweener<Color>(getter, setter, endValue, duration, ValueOps.Color);
-
-        /// <summary>A "virtual" tween: calls setter with a float going from startValue to endValue.</summary>
-        public static Tweener To(DOSetter<float> setter, float startValue, float endValue, float duration)
-            => new ValueTweener<float>(() => startValue, setter, endValue, duration, ValueOps.Float);
 
         // ---------------------------------------------------------------- control by target or id
 

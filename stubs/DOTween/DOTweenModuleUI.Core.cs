@@ -21,10 +21,6 @@ namespace DG.Tweening
             => ShortcutExtensions.Float(target, () => target.anchoredPosition.x,
                 x => { var p = target.anchoredPosition; p.x = x; target.anchoredPosition = p; }, endValue, duration, snapping);
 
-        public static Tweener DOAnchorPosY(this RectTransform target, float endValue, float duration, bool snapping = false)
-            => ShortcutExtensions.Float(target, () => target.anchoredPosition.y,
-                x => { var p = target.anchoredPosition; p.y = x; target.anchoredPosition = p; }, endValue, duration, snapping);
-
         public static Tweener DOSizeDelta(this RectTransform target, Vector2 endValue, float duration, bool snapping = false)
             => ShortcutExtensions.Value(target, () => target.sizeDelta, x => target.sizeDelta = x, endValue, duration, ValueOps.Vector2, snapping);
 

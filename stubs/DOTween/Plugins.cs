@@ -20,9 +20,7 @@ namespace DG.Tweening
     internal static class ValueOps
     {
         internal static readonly IValueOps<float> Float = new FloatOps();
-        internal static readonly IValueOps<double> Double = new DoubleOps();
         internal static readonly IValueOps<int> Int = new IntOps();
-        internal static readonly IValueOps<long> Long = new LongOps();
         internal static readonly IValueOps<Vector2> Vector2 = new Vector2Ops();
         internal static readonly IValueOps<Vector3> Vector3 = new Vector3Ops();
         internal static readonly IValueOps<Color> Color = new ColorOps();
@@ -35,14 +33,6 @@ namespace DG.Tweening
             public float Scale(float a, int k) => a * k;
             public float Snap(float v) => (float)Math.Round(v);
         }
-        private sealed class DoubleOps : IValueOps<double>
-        {
-            public double Lerp(double a, double b, float t) => a + (b - a) * t;
-            public double Add(double a, double b) => a + b;
-            public double Sub(double a, double b) => a - b;
-            public double Scale(double a, int k) => a * k;
-            public double Snap(double v) => Math.Round(v);
-        }
         private sealed class IntOps : IValueOps<int>
         {
             public int Lerp(int a, int b, float t) => (int)Math.Round(a + (double)(b - a) * t);
@@ -50,14 +40,6 @@ namespace DG.Tweening
             public int Sub(int a, int b) => a - b;
             public int Scale(int a, int k) => a * k;
             public int Snap(int v) => v;
-        }
-        private sealed class LongOps : IValueOps<long>
-        {
-            public long Lerp(long a, long b, float t) => (long)Math.Round(a + (double)(b - a) * t);
-            public long Add(long a, long b) => a + b;
-            public long Sub(long a, long b) => a - b;
-            public long Scale(long a, int k) => a * k;
-            public long Snap(long v) => v;
         }
         private sealed class Vector2Ops : IValueOps<UnityEngine.Vector2>
         {

@@ -27,9 +27,6 @@ namespace DG.Tweening
         public static Tweener DOMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
             => Value(target, () => target.position, x => target.position = x, endValue, duration, ValueOps.Vector3, snapping);
 
-        public static Tweener DOMoveX(this Transform target, float endValue, float duration, bool snapping = false)
-            => Float(target, () => target.position.x, x => { var p = target.position; p.x = x; target.position = p; }, endValue, duration, snapping);
-
         public static Tweener DOMoveY(this Transform target, float endValue, float duration, bool snapping = false)
             => Float(target, () => target.position.y, x => { var p = target.position; p.y = x; target.position = p; }, endValue, duration, snapping);
 
@@ -39,14 +36,8 @@ namespace DG.Tweening
         public static Tweener DOLocalMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
             => Value(target, () => target.localPosition, x => target.localPosition = x, endValue, duration, ValueOps.Vector3, snapping);
 
-        public static Tweener DOLocalMoveX(this Transform target, float endValue, float duration, bool snapping = false)
-            => Float(target, () => target.localPosition.x, x => { var p = target.localPosition; p.x = x; target.localPosition = p; }, endValue, duration, snapping);
-
         public static Tweener DOLocalMoveY(this Transform target, float endValue, float duration, bool snapping = false)
             => Float(target, () => target.localPosition.y, x => { var p = target.localPosition; p.y = x; target.localPosition = p; }, endValue, duration, snapping);
-
-        public static Tweener DOLocalMoveZ(this Transform target, float endValue, float duration, bool snapping = false)
-            => Float(target, () => target.localPosition.z, x => { var p = target.localPosition; p.z = x; target.localPosition = p; }, endValue, duration, snapping);
 
         // ---------------------------------------------------------------- rotate
 
@@ -70,24 +61,12 @@ namespace DG.Tweening
         public static Tweener DOScaleX(this Transform target, float endValue, float duration)
             => Float(target, () => target.localScale.x, x => { var s = target.localScale; s.x = x; target.localScale = s; }, endValue, duration);
 
-        public static Tweener DOScaleY(this Transform target, float endValue, float duration)
-            => Float(target, () => target.localScale.y, x => { var s = target.localScale; s.y = x; target.localScale = s; }, endValue, duration);
-
-        public static Tweener DOScaleZ(this Transform target, float endValue, float duration)
-            => Float(target, () => target.localScale.z, x => { var s = target.localScale; s.z = x; target.localScale = s; }, endValue, duration);
-
-        // ---------------------------------------------------------------- punch (localPosition / localScale / local Euler angles)
-
-        public static Tweener DOPunchPosition(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f, bool snapping = false)
-            => Oscillate(target, () => target.localPosition, x => target.localPosition = x, OscillationTweener.Punch(punch, vibrato, elasticity), duration, snapping);
+        // ---------------------------------------------------------------- punch (localScale)
 
         public static Tweener DOPunchScale(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
             => Oscillate(target, () => target.localScale, x => target.localScale = x, OscillationTweener.Punch(punch, vibrato, elasticity), duration);
 
-        public static Tweener DOPunchRotation(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
-            => Oscillate(target, () => target.localEulerAngles, x => target.localRotation = Quaternion.Euler(x), OscillationTweener.Punch(punch, vibrato, elasticity), duration);
-
-        // ---------------------------------------------------------------- shake (localPosition / local Euler angles / localScale)
+        // ---------------------------------------------------------------- shake (localPosition)
 
         public static Tweener DOShakePosition(this Transform target, float duration, float strength = 1f, int vibrato = 10, float randomness = 90f,
                                               bool snapping = false, bool fadeOut = true, ShakeRandomnessMode randomnessMode = ShakeRandomnessMode.Full)
@@ -96,22 +75,6 @@ namespace DG.Tweening
         public static Tweener DOShakePosition(this Transform target, float duration, Vector3 strength, int vibrato = 10, float randomness = 90f,
                                               bool snapping = false, bool fadeOut = true, ShakeRandomnessMode randomnessMode = ShakeRandomnessMode.Full)
             => Oscillate(target, () => target.localPosition, x => target.localPosition = x, OscillationTweener.Shake(strength, vibrato, randomness, fadeOut), duration, snapping);
-
-        public static Tweener DOShakeRotation(this Transform target, float duration, float strength = 90f, int vibrato = 10, float randomness = 90f,
-                                              bool fadeOut = true, ShakeRandomnessMode randomnessMode = ShakeRandomnessMode.Full)
-            => target.DOShakeRotation(duration, new Vector3(strength, strength, strength), vibrato, randomness, fadeOut, randomnessMode);
-
-        public static Tweener DOShakeRotation(this Transform target, float duration, Vector3 strength, int vibrato = 10, float randomness = 90f,
-                                              bool fadeOut = true, ShakeRandomnessMode randomnessMode = ShakeRandomnessMode.Full)
-            => Oscillate(target, () => target.localEulerAngles, x => target.localRotation = Quaternion.Euler(x), OscillationTweener.Shake(strength, vibrato, randomness, fadeOut), duration);
-
-        public static Tweener DOShakeScale(this Transform target, float duration, float strength = 1f, int vibrato = 10, float randomness = 90f,
-                                           bool fadeOut = true, ShakeRandomnessMode randomnessMode = ShakeRandomnessMode.Full)
-            => target.DOShakeScale(duration, new Vector3(strength, strength, strength), vibrato, randomness, fadeOut, randomnessMode);
-
-        public static Tweener DOShakeScale(this Transform target, float duration, Vector3 strength, int vibrato = 10, float randomness = 90f,
-                                           bool fadeOut = true, ShakeRandomnessMode randomnessMode = ShakeRandomnessMode.Full)
-            => Oscillate(target, () => target.localScale, x => target.localScale = x, OscillationTweener.Shake(strength, vibrato, randomness, fadeOut), duration);
 
         // ---------------------------------------------------------------- control by target
 
