@@ -165,48 +165,25 @@ namespace ProjectDual.Backend
         // 저장
         // ==========================================
 
-        public async Task<bool> SaveProfileAsync()
-        {
-            if (Profile == null || _db == null) return false;
-            try
-            {
-                await DataDoc("profile").SetAsync(Profile);
-                OnProfileUpdated?.Invoke(Profile);
-                return true;
-            }
-            catch (Exception e)
-            {
-                Debug.LogError($"[UserDataManager] SaveProfile failed: {e.Message}");
-                return false;
-            }
-        }
+        public Task<bool> SaveProfileAsync() => SaveDataAsync("profile", Profile, () => OnProfileUpdated?.Invoke(Profile));
 
-        public async Task<bool> SaveCollectionAsync()
-        {
-            if (Collection == null || _db == null) return false;
-            try
-            {
-                await DataDoc("collection").SetAsync(Collection);
-                return true;
-            }
-            catch (Exception e)
-            {
-                Debug.LogError($"[UserDataManager] SaveCollection failed: {e.Message}");
-                return false;
-            }
-        }
+        public Task<bool> SaveCollectionAsync() => SaveDataAsync("collection", Collection);
 
-        private async Task<bool> SaveStatsAsync()
+        private Task<bool> SaveStatsAsync() => SaveDataAsync("stats", StatsData);
+
+        /// <summary>Writes one of the player's data documents (users/{uid}/data/{name}); false when not loaded or the write fails.</summary>
+        private async Task<bool> SaveDataAsync(string name, object data, Action onSaved = null)
         {
-            if (StatsData == null || _db == null) return false;
+            if (data == null || _db == null) return false;
             try
             {
-                await DataDoc("stats").SetAsync(StatsData);
+                await DataDoc(name).SetAsync(data);
+                onSaved?.Invoke();
                 return true;
             }
             catch (Exception e)
             {
-                Debug.LogError($"[UserDataManager] SaveStats failed: {e.Message}");
+                Debug.LogError($"[UserDataManager] Save {name} failed: {e.Message}");
                 return false;
             }
         }
