@@ -168,8 +168,6 @@ namespace UnityEngine
             if (c.gameObject.activeInHierarchy) Wake(b);
         }
 
-        internal static void Adopt(MonoBehaviour b) => _behaviours.Add(b);
-
         /// <summary>Awake then OnEnable, as the engine does when a script becomes active.</summary>
         internal static void Wake(MonoBehaviour b)
         {
@@ -254,8 +252,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
             return null;
         }
-
-        internal static void InvokeMessage(Object target, string message, object arg = null) => Send(target, message, arg);
 
         private static MethodInfo FindMessage(Type type, string name)
         {

@@ -121,7 +121,7 @@ namespace UnityEngine
         public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             foreach (var c in _components.OfType<MonoBehaviour>().ToArray())
-                EngineLoop.InvokeMessage(c, methodName, value);
+                EngineLoop.Send(c, methodName, value);
         }
 
         public static GameObject Find(string name)

@@ -101,8 +101,8 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            EngineLoop.InvokeMessage(so, "Awake");
-            EngineLoop.InvokeMessage(so, "OnEnable");
+            EngineLoop.Send(so, "Awake");
+            EngineLoop.Send(so, "OnEnable");
             return so;
         }
     }
