@@ -139,20 +139,7 @@ public class BoardWorldCellView : MonoBehaviour
     public void PlayCellFX(AnimationClip clip)
     {
         if (fxAnimator == null || clip == null) return;
-
-        if (fxRenderer != null) fxRenderer.enabled = true;
-
-        if (_fxOverrideController == null && fxAnimator.runtimeAnimatorController != null)
-        {
-            _fxOverrideController = new AnimatorOverrideController(fxAnimator.runtimeAnimatorController);
-            fxAnimator.runtimeAnimatorController = _fxOverrideController;
-        }
-        if (_fxOverrideController != null)
-            _fxOverrideController["FX_Placeholder"] = clip;
-
-        fxAnimator.enabled = true;
-        fxAnimator.Play("FX_Placeholder", 0, 0f);
-
+        _fxOverrideController = ProjectDual.Units.UnitView.PlayFXClip(fxAnimator, fxRenderer, _fxOverrideController, clip);
         CancelInvoke(nameof(StopCellFX));
         Invoke(nameof(StopCellFX), clip.length);
     }

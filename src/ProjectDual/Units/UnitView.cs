@@ -1537,7 +1537,17 @@ namespace ProjectDual.Units
                          $"_fxOverride={(_fxOverrideController != null ? "EXISTS" : "NULL")}, fxRenderer={(fxRenderer != null ? (fxRenderer.enabled ? "ON" : "OFF") : "NULL")}");
             }
 
-            if (fxAnimator == null || clip == null) return;
+            _fxOverrideController = PlayFXClip(fxAnimator, fxRenderer, _fxOverrideController, clip);
+        }
+
+        /// <summary>
+        /// Plays clip on an FX animator through its "FX_Placeholder" override (also used by the
+        /// board cells for an FX on an empty cell). Returns the override controller to keep.
+        /// </summary>
+        public static AnimatorOverrideController PlayFXClip(Animator fxAnimator, SpriteRenderer fxRenderer,
+                                                            AnimatorOverrideController _fxOverrideController, AnimationClip clip)
+        {
+            if (fxAnimator == null || clip == null) return _fxOverrideController;
 
             if (fxRenderer != null) fxRenderer.enabled = true;
 
@@ -1562,6 +1572,7 @@ namespace ProjectDual.Units
             // This restarts the FX state from time 0 on layer 0, even if the same clip is already
             // playing.
             fxAnimator.Play("FX_Placeholder", 0, 0f);
+            return _fxOverrideController;
         }
 
         /// <summary>
