@@ -148,20 +148,26 @@ namespace ProjectDual.Tests
         [Fact]
         public void AchievementProgressFromEventsIsClaimedOnceInThePanel()
         {
-            using var w = Seed.Lobby();
+            using var w = Seed.Lobby(",\"dust\":100,\"achievementProgress\":{\"ach_rating_1200\":1250}");
+            var screen = w.Do("screen");
+            Assert.Contains("Lobby/achievementBadgeText \"1\"", screen);
+            Assert.Contains("Lobby/AchievementBadge/countText \"1\"", screen);
             var am = AchievementManager.Instance;
             foreach (var c in new[] { "deckManagerButton", "DeckSlot1", "editDeckButton", "deckListView/content/cardPrefab(Clone)#1", "saveButton", "deckManager/closeButton" })
                 w.Do("click " + c);
             Assert.True(am.CanClaim("ach_build_deck"));
-            am.OnRatingChanged(1250);
             w.Wait(CampaignManager.Instance.RecordStageClear("ch1_s1", 5));
             am.OnStageClear("ch1_s1", 3);
-            Assert.True(am.CanClaim("ach_rating_1200") && am.CanClaim("ach_ch1_s1_clear"));
+            var udm = UserDataManager.Instance;
+            Assert.True(w.Wait(udm.CraftCardAsync(100, Rarity.Common)) && am.CanClaim("ach_craft_1"));
+            Assert.False(am.CanClaim("ach_collect_50") || am.CanClaim("ach_legendary_1"));
+            w.Wait(udm.AddCardsAsync(new System.Collections.Generic.Dictionary<int, int> { { 177, 1 }, { 101, 48 } }));
+            Assert.True(am.CanClaim("ach_ch1_s1_clear") && am.CanClaim("ach_collect_50") && am.CanClaim("ach_legendary_1"));
             w.Run(3f);
-            Assert.Equal(1250, Saved<System.Collections.Generic.Dictionary<string, long>>("achievementProgress")["ach_rating_1200"]);
-            var screen = w.Do("screen");
-            Assert.Contains("Lobby/achievementBadgeText \"3\"", screen);
-            Assert.Contains("Lobby/AchievementBadge/countText \"3\"", screen);
+            Assert.Equal(50, Saved<System.Collections.Generic.Dictionary<string, long>>("achievementProgress")["ach_collect_50"]);
+            screen = w.Do("screen");
+            Assert.Contains("Lobby/achievementBadgeText \"6\"", screen);
+            Assert.Contains("Lobby/AchievementBadge/countText \"6\"", screen);
 
             w.Do("click achievementButton");
             int gold = Profile.Gold;
@@ -169,7 +175,7 @@ namespace ProjectDual.Tests
             w.Run(0.5f);
             Assert.Equal(gold + 50, Profile.Gold);
             var claimed = Assert.Single(Saved<string[]>("claimedAchievements"));
-            Assert.Contains("Lobby/achievementBadgeText \"2\"", w.Do("screen"));
+            Assert.Contains("Lobby/achievementBadgeText \"5\"", w.Do("screen"));
             Assert.False(w.Wait(am.ClaimReward(claimed)));
             Assert.Equal(gold + 50, Profile.Gold);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Firebase.Firestore;
+using ProjectDual.Achievement;
 using ProjectDual.Cards;
 using ProjectDual.UI.Lobby;
 using UnityEngine;
@@ -148,6 +149,7 @@ namespace ProjectDual.Backend
                 }
 
                 IsLoaded = true;
+                AchievementManager.Instance?.Initialize();
                 if (logStatus)
                     Debug.Log($"[UserDataManager] Loaded {userId} (new={isNewUser}): Gold={Profile.Gold} Dust={Profile.Dust} " +
                               $"Cards={Collection.TotalCardCount} Decks={Decks.Count}");
@@ -167,7 +169,17 @@ namespace ProjectDual.Backend
 
         public Task<bool> SaveProfileAsync() => SaveDataAsync("profile", Profile, () => OnProfileUpdated?.Invoke(Profile));
 
-        public Task<bool> SaveCollectionAsync() => SaveDataAsync("collection", Collection);
+        public Task<bool> SaveCollectionAsync() => SaveDataAsync("collection", Collection, OnCollectionChanged);
+
+        /// <summary>컬렉션 변경 → 수집 업적 (총 장수, 전설 장수)</summary>
+        private void OnCollectionChanged()
+        {
+            int legendaryCount = 0;
+            foreach (var kvp in Collection.Cards)
+                if (int.TryParse(kvp.Key, out int cardId) && CardContent.Get(cardId).rarity == Rarity.Legendary)
+                    legendaryCount += kvp.Value;
+            AchievementManager.Instance?.OnCardCollectionChanged(Collection.TotalCardCount, legendaryCount);
+        }
 
         private Task<bool> SaveStatsAsync() => SaveDataAsync("stats", StatsData);
 
@@ -287,6 +299,7 @@ namespace ProjectDual.Backend
             Profile.Dust -= cost;
             Profile.CraftCount++;
             Collection.AddCard(cardId, 1);
+            AchievementManager.Instance?.OnCardCrafted();
             bool ok = await SaveProfileAsync();
             return await SaveCollectionAsync() && ok;
         }

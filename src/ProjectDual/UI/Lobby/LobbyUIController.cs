@@ -379,9 +379,6 @@ namespace ProjectDual.UI.Lobby
             if (loadingPanel != null)
                 loadingPanel.SetActive(false);
 
-            // Initialize achievement data from server
-            AchievementManager.Instance?.Initialize();
-
             // ★ [0/4] 언어 선택 신규 단계: Profile에 저장된 언어가 없으면 가장 먼저 띄움.
             if (LanguageSelectionPanel.NeedsLanguageSelection())
             {
