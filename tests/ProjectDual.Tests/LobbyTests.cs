@@ -269,10 +269,10 @@ namespace ProjectDual.Tests
         // ------------------------------------------------------------ crafting
 
         [Fact]
-        public void CardDetailDisenchantsAndCraftsACard()
+        public void CardDetailDisenchantsAndCraftsACardAndTheDeckFollowsWhatIsOwnedAndSaved()
         {
             using var w = Onboarded();
-            NewDeck(w);
+            var deck = NewDeck(w);
             string name = Text("CardSlot1/nameText");
             int cardId = CardContent.GetAllCards().First(c => c.name == name).cardId;
             Udm.Profile.Dust = 1000;
@@ -284,12 +284,24 @@ namespace ProjectDual.Tests
             Assert.Equal(1, StoredCount(cardId));
             int dust = Udm.Profile.Dust;
             Assert.True(dust > 1000);
+            Click(w, "CardSlot1/button", 0.1f);
+            Click(w, "CardSlot1/button", 0.1f);
+            Assert.Equal(1, deck.GetCardCount(cardId));
 
             Click(w, "cardDetailPanel/craftButton", 1f);
             Assert.Equal(2, Udm.Collection.GetCardCount(cardId));
             Assert.Equal(2, StoredCount(cardId));
             Assert.True(Udm.Profile.Dust < dust);
             Assert.Equal(Udm.Profile.Dust, Stored("data/profile").GetValue<int>("dust"));
+            Click(w, "CardSlot1/button", 0.1f);
+            Assert.Equal(2, deck.GetCardCount(cardId));
+
+            // Save stores the edits, Discard leaves the deck as last saved
+            Click(w, "saveButton");
+            foreach (var c in new[] { "CardSlot2/button", "deckManager/closeButton", "dialogDiscardButton", "deckManagerButton", "DeckSlot2", "editDeckButton", "CardSlot2/button", "deckManager/closeButton", "dialogDiscardButton" })
+                Click(w, c);
+            Assert.Equal(2, Udm.Decks.Find(d => d.Id == deck.Id).CardCount);
+            Assert.Equal(2, Stored("decks/" + deck.Id).GetValue<System.Collections.Generic.List<object>>("cards").Count);
         }
 
         [Fact]

@@ -108,6 +108,9 @@ namespace ProjectDual.Backend
             return true;
         }
         
+        /// <summary>같은 덱의 사본 (카드 목록은 별도 리스트)</summary>
+        public DeckData Clone() => new DeckData { Id = Id, Name = Name, Cards = new List<int>(Cards ?? new List<int>()), CreatedAt = CreatedAt, UpdatedAt = UpdatedAt };
+
         public static DeckData CreateNew(string name = "New Deck")
         {
             var now = Timestamp.GetCurrentTimestamp();

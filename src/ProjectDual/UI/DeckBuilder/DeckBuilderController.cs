@@ -258,7 +258,8 @@ namespace ProjectDual.UI.DeckBuilder
 
         private void LoadDeckInternal(DeckData deck)
         {
-            _currentDeck = deck;
+            // Edits go to a copy, so Discard leaves UserDataManager's deck as last saved.
+            _currentDeck = deck.Clone();
             _isDirty = false;
 
             // 덱 패널 접기 (열린 상태로 새 덱을 열면 잘못된 상태 방지)
@@ -830,8 +831,9 @@ namespace ProjectDual.UI.DeckBuilder
         {
             RefreshDustDisplay();
             RefreshDisenchantAllButton();
-            // The filter is applied again so the grid redraws owned counts through the live
-            // delegates.
+            // Crafting raises the owned count, so spare counts are rebuilt before the filter is
+            // applied again and the grid redraws owned counts through the live delegates.
+            RefreshAvailableCards();
             collectionView?.ApplyFilter(_currentFilter, _searchQuery);
 
             CardDef card = CardContent.Get(cardId);
@@ -842,6 +844,7 @@ namespace ProjectDual.UI.DeckBuilder
         {
             RefreshDustDisplay();
             RefreshDisenchantAllButton();
+            RefreshAvailableCards();
             collectionView?.ApplyFilter(_currentFilter, _searchQuery);
 
             CardDef card = CardContent.Get(cardId);
