@@ -53,7 +53,7 @@ namespace ProjectDual.Tests
             PlayRequested(w);
             var screen = w.Do("screen");
             Assert.Contains("playModePanel/pveButton [Button, off]", screen);
-            Assert.Contains("playModePanel/pveLockText \"ui.campaign.locked.pve\"", screen);
+            Assert.Contains("playModePanel/pveLockText \"Clear campaign chapter 2 to unlock\"", screen);
             w.Do("click playModePanel/pveButton");
             Assert.False(Find<EnemySelectPanel>().gameObject.activeSelf);
         }

@@ -1,3 +1,6 @@
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using ProjectDual.Localization;
 using ProjectDual.UI.Lobby;
 using TMPro;
@@ -51,6 +54,17 @@ namespace ProjectDual.Tests
             using var w = World.Start();
             w.Run(0.1f);
             Assert.Equal("플레이어 입장 중... (1/2)", Loc.Format("lobby.match.progress", 1, 2));
+        }
+
+        [Fact]
+        public void BothTablesHoldTheSameKeysWithTheSamePlaceholders()
+        {
+            var tables = new[] { "ko", "en" }.Select(code => JsonDocument.Parse(Resources.Load<TextAsset>("Locale/" + code).text)
+                .RootElement.GetProperty("entries").EnumerateArray().ToDictionary(
+                    e => e.GetProperty("key").GetString(),
+                    e => string.Join(",", Regex.Matches(e.GetProperty("value").GetString(), @"\{\d+\}").Select(m => m.Value).Distinct().Order())))
+                .ToArray();
+            Assert.Equal(tables[0].OrderBy(e => e.Key), tables[1].OrderBy(e => e.Key));
         }
 
         [Fact]
