@@ -26,6 +26,7 @@ namespace ProjectDual.Tests
     public class BattleTests
     {
         private const int CourageFire = 1059;  // spell: 3 damage to a chosen enemy unit
+        private const int FireBolt = 1001;     // spell: 3 damage to the enemy base, no target
 
         // ---------------------------------------------------------------- helpers
 
@@ -102,7 +103,7 @@ namespace ProjectDual.Tests
         }
 
         [Fact]
-        public void CastingASpellOnAChosenEnemyUnitKillsIt()
+        public void CastingASpellOnAChosenEnemyUnitKillsItAndABaseSpellHitsTheBase()
         {
             using var w = World.Start();
             var gm = StartAndReachMyTurn(w);
@@ -118,6 +119,12 @@ namespace ProjectDual.Tests
             Assert.False(gm.IsOccupied(1, 2));
             Assert.Equal(energy - 2, gm.Energy0);
             Assert.Equal(-1, FindCard(CourageFire));
+
+            gm.GainEnergy(0, 2);
+            int hp = gm.BaseHP1;
+            gm.RequestPlayCardWithPlay(FireBolt, 255, (byte)GiveCard(w, gm, FireBolt), 255, 255);
+            Settle(w, gm);
+            Assert.Equal(hp - 3, gm.BaseHP1);
         }
 
         [Fact]

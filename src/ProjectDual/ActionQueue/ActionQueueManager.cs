@@ -1437,9 +1437,9 @@ namespace ProjectDual.ActionQueue
         /// </summary>
         private GameAction CreateBaseDamageAction(GameAction parentAction, int damage, int targetSide)
         {
-            // TargetIndex is left at the value set by the constructor. ExecuteTakeDamage reads the
-            // cell at that index.
-            var action = new GameAction(GameActionType.TakeDamage);
+            // An AttackBase with no source unit (SourceIndex stays -1): ExecuteAttackBase applies it
+            // to the TargetSide base as effect damage.
+            var action = new GameAction(GameActionType.AttackBase);
             action.SourceSide = parentAction.SourceSide;
             action.TargetSide = targetSide;
             action.Value = damage;
@@ -1743,7 +1743,7 @@ namespace ProjectDual.ActionQueue
             // 대상이 이미 사망 판정됐으면 skip
             object prevCell = _context.GetCell(side, index);
             // An empty cell means the unit has already been removed, so the hit is dropped with no
-            // triggers. The same applies to a base hit whose index falls on an empty cell.
+            // triggers.
             if (!_context.IsCellOccupied(prevCell)) yield break;
             int hpBefore = _context.GetCellHp(prevCell);
             // The unit has already been marked dead (HP 0 or less) but not yet cleared. A second
