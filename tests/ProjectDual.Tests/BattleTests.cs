@@ -152,7 +152,7 @@ namespace ProjectDual.Tests
         }
 
         [Fact]
-        public void EndTurnPassesTheTurnToTheAIAndTheTimerEndsAnIdleTurn()
+        public void EndTurnPassesTheTurnToTheAIAndTheTimerEndsATurnOnceItsLastPlayResolves()
         {
             using var w = World.Start();
             var gm = StartAndReachMyTurn(w);
@@ -165,10 +165,17 @@ namespace ProjectDual.Tests
             Assert.Equal(turn + 2, gm.TurnCount);
             Assert.Equal(System.Math.Min(10, gm.EnergyCap0), gm.Energy0);
 
-            w.Run(gm.TurnDurationSeconds - 3f);
+            // A late play, and a long AI turn to come: charge units facing taunt units
+            for (int i = 1; i < BattleNetGameManager.CellCount; i++) { Summon(gm, 0, i, SteelShield); Summon(gm, 1, i, RedFang); }
+            gm.GainEnergy(0, 2);
+            int slot = GiveCard(w, gm, CrimsonBlade);
+            w.RunUntil(() => gm.TurnRemainingSeconds(gm.Runner) < 0.1f, gm.TurnDurationSeconds, "the turn's last moment");
             Assert.True(gm.IsLocalPlayerTurn);
-            w.RunUntil(() => gm.ActivePlayer == gm.Player1, 5f, "the timer ends the idle turn");
+            gm.RequestPlayCardWithPlay(CrimsonBlade, 0, (byte)slot, 255, 255);   // the timer runs out while it resolves
+            w.RunUntil(() => gm.ActivePlayer == gm.Player1, 5f, "the timer ends the turn");
+            Assert.Equal(CrimsonBlade, gm.GetCell(0, 0).unitType);
             Assert.Equal(turn + 3, gm.TurnCount);
+            w.RunUntil(() => gm.IsLocalPlayerTurn, gm.TurnDurationSeconds, "the AI ends its long turn before its timer");
         }
 
         [Fact]

@@ -285,7 +285,10 @@ namespace ProjectDual.Net
             if (_aiThinkTimer > 0f) { _aiThinkTimer -= Runner.DeltaTime; return; }
             if (_aiActionTimer > 0f) { _aiActionTimer -= Runner.DeltaTime; return; }
 
-            if (_aiTurnProcessing && _aiActionsThisTurn < MaxAIActionsPerTurn)
+            // No new action once the turn's time is nearly up (the queue waits up to 5 s on one
+            // action's visuals), so the AI ends its turn before the timer does.
+            if (_aiTurnProcessing && _aiActionsThisTurn < MaxAIActionsPerTurn
+                && TurnTimer.RemainingTime(Runner) > AITurnEndMarginSeconds)
             {
                 bool acted = MatchContext.IsTutorial
                     ? AITryTutorialAction()

@@ -680,25 +680,27 @@ namespace ProjectDual.Net
                 return;
             }
 
-            // ★★★ 수정: queue 처리 중이면 강제 해결 시도 (최대 5회) ★★★
+            // The end of turn waits while the queue resolves (the timer calls again each tick).
             if (IsQueueProcessing)
             {
-                _queueBlockCount++;
-                if (log) Debug.Log($"[GM] EndTurnInternal blocked - queue still processing (attempt {_queueBlockCount}/5)");
+                if (!_queueBlockTimer.RemainingTicks(Runner).HasValue)
+                {
+                    _queueBlockTimer = TickTimer.CreateFromSeconds(Runner, MaxQueueBlockBeforeForceReset);
+                    if (log) Debug.Log($"[GM] EndTurnInternal blocked - queue still processing (waiting up to {MaxQueueBlockBeforeForceReset}s)");
+                }
 
-                // After five blocked end-turn attempts the queue is treated as stuck: it is
-                // cleared, resolving is ended and boards are resynced and switched back to
-                // auto-sync, then the turn change goes ahead below.
-                if (_queueBlockCount >= 5)
+                // A queue still busy MaxQueueBlockBeforeForceReset seconds after the first blocked
+                // end of turn is treated as stuck: it is cleared, resolving is ended and boards are
+                // resynced and switched back to auto-sync, then the turn change goes ahead below.
+                if (_queueBlockTimer.Expired(Runner))
                 {
                     // 강제 해결: queue를 강제로 종료
-                    Debug.LogError($"[GM] ❌ Queue stuck detected! Force-resetting queue after {_queueBlockCount} blocked attempts");
+                    Debug.LogError($"[GM] ❌ Queue stuck detected! Force-resetting queue after {MaxQueueBlockBeforeForceReset}s blocked");
                     if (ActionQueue != null)
                     {
                         ActionQueue.Clear();
                     }
                     IsQueueProcessing = false;
-                    _queueBlockCount = 0;
                     BattleStateManager.Instance?.EndResolving();
                     // ★★★ BUG FIX 18: EndTurnInternal 차단 후 캐시된 보드 SyncAll 강제 실행 ★★★
                     if (_cachedBoards != null)
@@ -712,13 +714,13 @@ namespace ProjectDual.Net
                 }
                 else
                 {
-                    // Fewer than five blocks: leave the turn as it is; a later call (timer expiry
-                    // or another EndTurn request) counts the next attempt.
+                    // Until then the turn is left as it is; a later call (timer expiry or another
+                    // EndTurn request) checks again.
                     return; // 아직 차단 유지
                 }
             }
 
-            _queueBlockCount = 0;
+            _queueBlockTimer = default;
 
             if (MatchEnded) return;
 

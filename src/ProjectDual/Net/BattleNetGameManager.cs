@@ -82,6 +82,7 @@ namespace ProjectDual.Net
         private bool _aiTurnProcessing;
         private int _aiActionsThisTurn;
         private const int MaxAIActionsPerTurn = 20;
+        private const float AITurnEndMarginSeconds = 5f;
 
         private bool _callbacksRegistered;
         private bool _loadingLobby;
@@ -100,8 +101,8 @@ namespace ProjectDual.Net
         private int _lastBoardHash0;
         private int _lastBoardHash1;
         private bool _boardSyncPending;
-        private int _queueBlockCount;
-        private const int MaxQueueBlockBeforeForceReset = 5;
+        private TickTimer _queueBlockTimer;
+        private const float MaxQueueBlockBeforeForceReset = 10f;
 
         private EffectQueueSystem _effectQueue;
         private const byte SearchSource_Deck = 0;
