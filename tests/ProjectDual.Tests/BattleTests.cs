@@ -65,6 +65,7 @@ namespace ProjectDual.Tests
         public void AIMatchLoadsBattleDealsFlipsTheCoinAndRunsTheMulligan()
         {
             using var w = World.Start();
+            Random.InitState(1);   // the coin flip's draw (0.25): Player1 goes first
             var gm = StartAIMatch(w);
             Assert.Equal("Battle", SceneManager.GetActiveScene().name);
             Assert.True(gm.HasStateAuthority);
@@ -72,9 +73,9 @@ namespace ProjectDual.Tests
 
             var coin = Object.FindFirstObjectByType<CoinFlipEffect>();
             w.RunUntil(() => coin.IsPlaying, 10f, "coin flip");
-            Assert.InRange(gm.FirstPlayerSide, 0, 1);
-            Assert.Equal(6, BattleStateManager.Instance.HandCount);  // dealt before the flip: side 0 gets the first hand
-            Assert.Equal(5, gm.GetHandCount(1));
+            Assert.Equal(1, gm.FirstPlayerSide);
+            Assert.Equal(5, BattleStateManager.Instance.HandCount);  // the hand sizes follow the flip
+            Assert.Equal(6, gm.GetHandCount(1));
 
             ConfirmMulligan(w);
             w.RunUntil(() => gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing, 5f, "playing");

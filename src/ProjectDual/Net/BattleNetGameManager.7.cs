@@ -384,6 +384,7 @@ namespace ProjectDual.Net
                 CurrentPhase = GamePhase.Setup;
 
                 InitEffectSystem();
+                FlipCoin();
                 InitDecksAndHandsIfAuthority();
 
                 // Caps are raised to at least StartingEnergy after the decks are set up, and

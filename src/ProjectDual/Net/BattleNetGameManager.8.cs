@@ -12,10 +12,12 @@ namespace ProjectDual.Net
 {
     public partial class BattleNetGameManager : NetworkBehaviour, IActionQueueContext, CardEffectExecutor.IGameContext
     {
-        System.Collections.IEnumerator PhaseTransitionSequence()
+        /// <summary>
+        /// The coin flip picks the first player (ActivePlayer). Spawned calls it before the hands
+        /// are dealt, so the hand sizes follow it.
+        /// </summary>
+        void FlipCoin()
         {
-            if (!HasStateAuthority) yield break;
-
             if (MatchContext.IsTutorial)
             {
                 if (log) Debug.Log("[Phase] Tutorial: Player goes first (forced)");
@@ -32,6 +34,11 @@ namespace ProjectDual.Net
                     if (log) Debug.Log("[Phase] Coin flip result: Player0 goes first");
                 }
             }
+        }
+
+        System.Collections.IEnumerator PhaseTransitionSequence()
+        {
+            if (!HasStateAuthority) yield break;
 
             CurrentPhase = GamePhase.Setup;
             FirstPlayerSide = GetSideOfPlayer(ActivePlayer);
