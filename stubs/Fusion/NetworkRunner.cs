@@ -9,6 +9,8 @@
 // raises OnSceneLoadDone. Reliable data to the local player arrives at the start of the next frame; to
 // anyone else it goes nowhere. Shutdown raises OnShutdown, then Despawned on each object. A runner
 // destroyed with its GameObject, and every runner at EngineLoop.Reset, stops at once without callbacks.
+// Tick starts at Time.realtimeSinceStartup counted at TickRate (the host's loop runs in real time), so, as
+// with a real runner, the tick a scene spawns at depends on when its session started.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -119,11 +121,11 @@ namespace Fusion
             MaxPlayers = GameMode == GameMode.Single ? 1 : Math.Max(2, args.PlayerCount ?? 2);
             SessionOpen = args.IsOpen ?? true;
             SessionVisible = args.IsVisible ?? true;
-            Tick = 0;
+            Tick = (int)(Time.realtimeSinceStartup * Rate);
             _accumulator = 0;
             LocalPlayer = PlayerRef.FromEncoded(1);
             _players.Add(LocalPlayer);
-            if (GameMode == GameMode.Shared) _remoteJoinTick = Rate;
+            if (GameMode == GameMode.Shared) _remoteJoinTick = Tick.Raw + Rate;
             AddCallbacks(GetComponents<INetworkRunnerCallbacks>());
             if (transform.parent == null) DontDestroyOnLoad(gameObject);
             _running.Add(this);

@@ -32,6 +32,7 @@ namespace ProjectDual.Tests
         /// <summary>Through the mulligan to the local player's turn, with the board ready for input.</summary>
         private static BattleNetGameManager StartAndReachMyTurn(World w)
         {
+            Random.InitState(2);   // the coin flip's draw (0.77): the player goes first, before any AI unit
             var gm = StartAIMatch(w);
             ConfirmMulligan(w);
             WaitForMyTurn(w, gm);
@@ -110,7 +111,7 @@ namespace ProjectDual.Tests
             Summon(gm, 1, 2, CrimsonBlade);
             gm.GainEnergy(0, 2);
             int slot = GiveCard(w, gm, CourageFire);
-            int energy = gm.Energy0;
+            int energy = gm.Energy0, hand = BattleStateManager.Instance.HandCount;
 
             w.Do($"click HandView/HandCard_{slot}/button");
             w.Do($"click {Cell("EnemyBoard", 2)}");
@@ -118,7 +119,7 @@ namespace ProjectDual.Tests
 
             Assert.False(gm.IsOccupied(1, 2));
             Assert.Equal(energy - 2, gm.Energy0);
-            Assert.Equal(-1, FindCard(CourageFire));
+            Assert.Equal(hand - 1, BattleStateManager.Instance.HandCount);
         }
 
         [Fact]
