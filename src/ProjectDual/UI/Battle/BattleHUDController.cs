@@ -240,6 +240,9 @@ namespace ProjectDual.UI.Battle
         // 게임 시작 시퀀스 진행 중 (코인플립/멀리건)
         private bool _localSequenceStarted = false;
 
+        // The portraits' max HP is set from the first base HP read
+        private bool _portraitMaxHpSet;
+
         // ★ Campaign 결과 캐시
         private StageResult _campaignResult;
         private string _campaignStageId;
@@ -369,6 +372,14 @@ namespace ProjectDual.UI.Battle
 
             int myHp = local.MyBaseHP;
             int enemyHp = local.EnemyBaseHP;
+
+            // The first HP read above 0 is each base's HP at the match start: the portraits' max.
+            if (!_portraitMaxHpSet && myHp > 0)
+            {
+                _portraitMaxHpSet = true;
+                if (myPortraitView != null) myPortraitView.SetMaxHp(myHp);
+                if (enemyPortraitView != null) enemyPortraitView.SetMaxHp(enemyHp);
+            }
 
             // 초상화 시스템 업데이트
             if (myPortraitView != null)
