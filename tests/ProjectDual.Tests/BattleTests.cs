@@ -33,6 +33,7 @@ namespace ProjectDual.Tests
         /// <summary>Through the mulligan to the local player's turn, with the board ready for input.</summary>
         private static BattleNetGameManager StartAndReachMyTurn(World w)
         {
+            Random.InitState(2);   // the coin flip's draw (0.77): the player goes first, before any AI unit
             var gm = StartAIMatch(w);
             ConfirmMulligan(w);
             WaitForMyTurn(w, gm);
@@ -66,6 +67,7 @@ namespace ProjectDual.Tests
         public void AIMatchLoadsBattleDealsFlipsTheCoinAndRunsTheMulligan()
         {
             using var w = World.Start();
+            Random.InitState(1);   // the coin flip's draw (0.25): Player1 goes first
             var gm = StartAIMatch(w);
             Assert.Equal("Battle", SceneManager.GetActiveScene().name);
             Assert.True(gm.HasStateAuthority);
@@ -73,9 +75,9 @@ namespace ProjectDual.Tests
 
             var coin = Object.FindFirstObjectByType<CoinFlipEffect>();
             w.RunUntil(() => coin.IsPlaying, 10f, "coin flip");
-            Assert.InRange(gm.FirstPlayerSide, 0, 1);
-            Assert.Equal(6, BattleStateManager.Instance.HandCount);  // dealt before the flip: side 0 gets the first hand
-            Assert.Equal(5, gm.GetHandCount(1));
+            Assert.Equal(1, gm.FirstPlayerSide);
+            Assert.Equal(5, BattleStateManager.Instance.HandCount);  // the hand sizes follow the flip
+            Assert.Equal(6, gm.GetHandCount(1));
 
             ConfirmMulligan(w);
             w.RunUntil(() => gm.CurrentPhase == BattleNetGameManager.GamePhase.Playing, 5f, "playing");
@@ -110,7 +112,7 @@ namespace ProjectDual.Tests
             Summon(gm, 1, 2, CrimsonBlade);
             gm.GainEnergy(0, 2);
             int slot = GiveCard(w, gm, CourageFire);
-            int energy = gm.Energy0;
+            int energy = gm.Energy0, hand = BattleStateManager.Instance.HandCount;
 
             w.Do($"click HandView/HandCard_{slot}/button");
             w.Do($"click {Cell("EnemyBoard", 2)}");
@@ -118,7 +120,7 @@ namespace ProjectDual.Tests
 
             Assert.False(gm.IsOccupied(1, 2));
             Assert.Equal(energy - 2, gm.Energy0);
-            Assert.Equal(-1, FindCard(CourageFire));
+            Assert.Equal(hand - 1, BattleStateManager.Instance.HandCount);
 
             gm.GainEnergy(0, 2);
             int hp = gm.BaseHP1;
