@@ -233,8 +233,9 @@ namespace ProjectDual.Backend
             }
             int index = Decks.FindIndex(d => d.Id == deck.Id);
             // 목록에는 저장된 상태의 사본을 둔다 (편집 중인 덱의 미저장 변경이 섞이지 않도록)
-            if (index >= 0) Decks[index] = deck.Clone();
-            else Decks.Add(deck.Clone());
+            var saved = deck.Clone();
+            if (index >= 0) Decks[index] = saved;
+            else Decks.Add(saved);
             if (logStatus) Debug.Log($"[UserDataManager] Deck saved: {deck.Name} ({deck.CardCount} cards)");
             return true;
         }

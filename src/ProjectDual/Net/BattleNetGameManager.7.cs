@@ -684,7 +684,7 @@ namespace ProjectDual.Net
             // The end of turn waits while the queue resolves (the timer calls again each tick).
             if (IsQueueProcessing)
             {
-                if (!_queueBlockTimer.RemainingTicks(Runner).HasValue)
+                if (!_queueBlockTimer.IsRunning)
                 {
                     _queueBlockTimer = TickTimer.CreateFromSeconds(Runner, MaxQueueBlockBeforeForceReset);
                     if (log) Debug.Log($"[GM] EndTurnInternal blocked - queue still processing (waiting up to {MaxQueueBlockBeforeForceReset}s)");
