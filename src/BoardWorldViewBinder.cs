@@ -92,7 +92,7 @@ public class BoardWorldViewBinder : MonoBehaviour
                     }
 
                     // 보조: Side가 비정상/미설정이면 순서로라도 채움
-                    if (localView == null && views.Length > 0) localView = views[0];
+                    if (localView == null && views.Length > 0) localView = views[0] != enemyView ? views[0] : views[1];
 
                     // The enemy board falls back to the first view that isn't local, so both
                     // fields never point at the same object.
