@@ -59,6 +59,8 @@ namespace ProjectDual.Achievement
         // ════════════════════════════════════════════
 
         private readonly Dictionary<string, AchievementStatus> _statusCache = new Dictionary<string, AchievementStatus>();
+        /// <summary>Achievement ids whose reward grant is still running.</summary>
+        private readonly HashSet<string> _claimsInFlight = new HashSet<string>();
         /// <summary>
         /// Maps each condition to its definitions, so each event only visits the achievements that
         /// can react to it.
@@ -548,7 +550,7 @@ namespace ProjectDual.Achievement
                 return false;
             }
 
-            if (!status.CanClaim)
+            if (!status.CanClaim || _claimsInFlight.Contains(achievementId))
             {
                 Debug.LogWarning($"[Achievement] ClaimReward: cannot claim '{achievementId}' " +
                                  $"(completed={status.IsCompleted}, claimed={status.IsClaimed})");
@@ -560,15 +562,23 @@ namespace ProjectDual.Achievement
             // Rewards are granted before anything is marked claimed. If the grant fails, the
             // achievement stays claimable and the claim can be retried. With no rewards, the claim
             // goes through without calling the service.
-            if (rewards != null && rewards.Length > 0)
+            _claimsInFlight.Add(achievementId);
+            try
             {
-                var result = await RewardService.GrantRewardsAsync(rewards,
-                    $"Achievement:{achievementId}");
-                if (!result.Success)
+                if (rewards != null && rewards.Length > 0)
                 {
-                    Debug.LogError($"[Achievement] RewardService grant failed for '{achievementId}'");
-                    return false;
+                    var result = await RewardService.GrantRewardsAsync(rewards,
+                        $"Achievement:{achievementId}");
+                    if (!result.Success)
+                    {
+                        Debug.LogError($"[Achievement] RewardService grant failed for '{achievementId}'");
+                        return false;
+                    }
                 }
+            }
+            finally
+            {
+                _claimsInFlight.Remove(achievementId);
             }
 
             // 標記已領取

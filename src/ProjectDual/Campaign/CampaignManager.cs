@@ -452,12 +452,13 @@ namespace ProjectDual.Campaign
       if (Profile == null || milestone == null) return false;
       if (!CanClaimMilestone(milestone.requiredStars)) return false;
 
-      // Rewards are granted before the claim is recorded, and both happen before the save.
-      await GrantRewards(new[] { milestone.reward });
-
+      // The claim is recorded before the rewards are granted, so a second call during the grant
+      // finds it claimed; both happen before the save.
       if (Profile.ClaimedStarMilestones == null)
         Profile.ClaimedStarMilestones = new List<int>();
       Profile.ClaimedStarMilestones.Add(milestone.requiredStars);
+
+      await GrantRewards(new[] { milestone.reward });
 
       await SaveCampaignProgressAsync();
 
