@@ -87,6 +87,7 @@ namespace ProjectDual.ActionQueue
             _gameManager.CardPlayedFx += OnCardPlayedFx;
             
             AutoFindBoardViews();
+            _localSide = _gameManager.GetLocalSide();
             
             if (log) Debug.Log($"[ActionVisualizer] DelayedAutoInit complete: board0={_boardView0?.name}, board1={_boardView1?.name}, localSide={_localSide}, CardPlayedFx subscribed");
         }
