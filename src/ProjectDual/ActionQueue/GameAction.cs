@@ -165,7 +165,8 @@ namespace ProjectDual.ActionQueue
         public bool RequiresTargetSelection =>
             Type == GameActionType.Effect
             && TargetingMode == TargetingMode.Select
-            && TargetIndex < 0;
+            && TargetIndex < 0
+            && TargetSide < 0;
 
         /// <summary>
         /// Record an action derived from this one during execution.
@@ -740,7 +741,7 @@ namespace ProjectDual.ActionQueue
         {
             return new GameAction((GameActionType)type)
             {
-                SourceSide = srcSide,
+                SourceSide = srcSide == 255 ? -1 : srcSide,
                 SourceIndex = srcIdx == 255 ? -1 : srcIdx,
                 TargetSide = tgtSide,
                 TargetIndex = tgtIdx == 255 ? -1 : tgtIdx,

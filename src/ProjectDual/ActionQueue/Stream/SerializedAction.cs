@@ -154,7 +154,7 @@ namespace ProjectDual.ActionQueue.Stream
         {
             return new GameAction((GameActionType)Type)
             {
-                SourceSide = SourceSide,
+                SourceSide = ByteToInt(SourceSide),
                 SourceIndex = ByteToInt(SourceIndex),
                 TargetSide = TargetSide,
                 TargetIndex = ByteToInt(TargetIndex),
