@@ -121,8 +121,17 @@ namespace ProjectDual.Backend
             // may touch Unity objects directly.
             FirebaseApp.CheckAndFixDependenciesAsync().ContinueWithOnMainThread(task =>
             {
-                // task.Result rethrows if the dependency check faulted. In that case neither flag
-                // is set and OnInitialized never fires.
+                // task.Result rethrows if the dependency check faulted, so that case is handled
+                // first and reported as a failed initialization.
+                if (task.IsFaulted || task.IsCanceled)
+                {
+                    IsAvailable = false;
+                    IsInitialized = true;
+                    InitError = $"Firebase dependency check failed: {task.Exception?.GetBaseException().Message}";
+                    Debug.LogError($"[Firebase] ❌ {InitError}");
+                    OnInitialized?.Invoke(false);
+                    return;
+                }
                 var dependencyStatus = task.Result;
 
                 if (dependencyStatus == DependencyStatus.Available)
@@ -155,8 +164,7 @@ namespace ProjectDual.Backend
         /// </summary>
         public async Task<bool> WaitForInitializationAsync()
         {
-            // Polls every 100 ms. The wait never ends if initialization is never started or its
-            // task faults.
+            // Polls every 100 ms. The wait never ends if initialization is never started.
             while (!IsInitialized)
             {
                 await Task.Delay(100);
