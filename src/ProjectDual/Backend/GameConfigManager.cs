@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 using Firebase;
 using Firebase.Firestore;
@@ -443,6 +444,8 @@ namespace ProjectDual.Backend
                     cacheData.cardOverrides[kvp.Key.ToString()] = kvp.Value;
                 foreach (var kvp in UnitOverrides)
                     cacheData.unitOverrides[kvp.Key.ToString()] = kvp.Value;
+                cacheData.cardEntries = ToEntries(CardOverrides);
+                cacheData.unitEntries = ToEntries(UnitOverrides);
 
                 string json = JsonUtility.ToJson(cacheData);
                 PlayerPrefs.SetString("PatchCache", json);
@@ -490,6 +493,9 @@ namespace ProjectDual.Backend
                     }
                 }
 
+                FromEntries(cacheData.cardEntries, CardOverrides);
+                FromEntries(cacheData.unitEntries, UnitOverrides);
+
                 Log($"Loaded from cache: v{CurrentPatchVersion}");
             }
             catch (Exception ex)
@@ -511,6 +517,61 @@ namespace ProjectDual.Backend
             public string patchNotes;
             public Dictionary<string, Dictionary<string, object>> cardOverrides;
             public Dictionary<string, Dictionary<string, object>> unitOverrides;
+            public List<OverrideEntry> cardEntries;
+            public List<OverrideEntry> unitEntries;
+        }
+
+        [Serializable]
+        private class OverrideEntry
+        {
+            public int id;
+            public string field;
+            public string type;
+            public string value;
+            public string[] items;
+        }
+
+        private static List<OverrideEntry> ToEntries(Dictionary<int, Dictionary<string, object>> map)
+        {
+            var list = new List<OverrideEntry>();
+            foreach (var kvp in map)
+            {
+                foreach (var f in kvp.Value)
+                {
+                    var e = new OverrideEntry { id = kvp.Key, field = f.Key };
+                    switch (f.Value)
+                    {
+                        case bool b: e.type = "bool"; e.value = b ? "true" : "false"; break;
+                        case long l: e.type = "long"; e.value = l.ToString(CultureInfo.InvariantCulture); break;
+                        case int i: e.type = "long"; e.value = i.ToString(CultureInfo.InvariantCulture); break;
+                        case double d: e.type = "double"; e.value = d.ToString("R", CultureInfo.InvariantCulture); break;
+                        case List<object> objs: e.type = "list"; e.items = objs.ConvertAll(o => o?.ToString() ?? "").ToArray(); break;
+                        default: e.type = "string"; e.value = f.Value?.ToString() ?? ""; break;
+                    }
+                    list.Add(e);
+                }
+            }
+            return list;
+        }
+
+        private static void FromEntries(List<OverrideEntry> entries, Dictionary<int, Dictionary<string, object>> map)
+        {
+            if (entries == null) return;
+            foreach (var e in entries)
+            {
+                if (!map.TryGetValue(e.id, out var fields))
+                    map[e.id] = fields = new Dictionary<string, object>();
+                object v;
+                switch (e.type)
+                {
+                    case "bool": v = e.value == "true"; break;
+                    case "long": v = long.Parse(e.value, CultureInfo.InvariantCulture); break;
+                    case "double": v = double.Parse(e.value, CultureInfo.InvariantCulture); break;
+                    case "list": v = new List<object>(e.items ?? new string[0]); break;
+                    default: v = e.value; break;
+                }
+                fields[e.field] = v;
+            }
         }
     }
 }
