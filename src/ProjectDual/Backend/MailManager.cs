@@ -336,7 +336,28 @@ namespace ProjectDual.Backend
                         });
                 }
 
-                await GrantRewards(mail);
+                try
+                {
+                    await GrantRewards(mail);
+                }
+                catch
+                {
+                    // 보상 지급 실패 시 수령 상태 되돌림
+                    if (mail.IsGlobal)
+                    {
+                        await _db.Collection("users").Document(_userId)
+                            .Collection("claimedGlobalMail").Document(mailId)
+                            .DeleteAsync();
+                        _claimedGlobalIds.Remove(mailId);
+                    }
+                    else
+                    {
+                        await _db.Collection("users").Document(_userId)
+                            .Collection("mail").Document(mailId)
+                            .UpdateAsync("claimed", false);
+                    }
+                    throw;
+                }
 
                 mail.Claimed = true;
                 mail.Read = true;
@@ -395,7 +416,10 @@ namespace ProjectDual.Backend
 
             var result = await RewardService.GrantRewardsAsync(entries, $"Mail:{mail.Id}");
             if (!result.Success)
+            {
                 Debug.LogError($"[Mail] RewardService grant failed for mail: {mail.Id}");
+                throw new Exception($"RewardService grant failed for mail: {mail.Id}");
+            }
             else if (logStatus)
                 Debug.Log($"[Mail] Rewards granted via RewardService: G+{result.Gold} D+{result.Dust} Gem+{result.Gems} Pack+{result.Packs}");
         }
