@@ -107,6 +107,7 @@ namespace ProjectDual.Backend
         private int _myProfileIconId;
         private string _myDeckId;
         private bool _timeoutHandled = false;
+        private bool _cancelRequested = false;
 
         private const double STALE_THRESHOLD_SECONDS = 180.0; // 3분 초과 → 만료
 
@@ -222,6 +223,7 @@ namespace ProjectDual.Backend
             _myDeckId = deckId ?? UserDataManager.Instance?.Profile?.SelectedDeckId ?? "";
             // Cleared here so that a new wait can time out again after an earlier timeout set it.
             _timeoutHandled = false;
+            _cancelRequested = false;
 
             SetState(MatchmakingState.Registering);
 
@@ -232,6 +234,8 @@ namespace ProjectDual.Backend
 
                 // 2. 대기 중인 상대 검색
                 var opponentId = await FindWaitingOpponentAsync();
+                // A cancelled start is not a failure: the cancel handler reports it.
+                if (_cancelRequested) return true;
 
                 if (!string.IsNullOrEmpty(opponentId))
                 {
@@ -257,6 +261,12 @@ namespace ProjectDual.Backend
 
                 // 3b. 상대 없음 → 큐 등록 + 대기
                 await RegisterToQueueAsync();
+                if (_cancelRequested)
+                {
+                    await CleanupMyEntryAsync();
+                    SetState(MatchmakingState.Cancelled);
+                    return true;
+                }
                 // The listener starts before State becomes Waiting; a matched snapshot arriving in
                 // that short gap is ignored by the Waiting check in the callback.
                 StartListening();
@@ -288,6 +298,7 @@ namespace ProjectDual.Backend
                 return;
 
             Log("Cancelling matchmaking");
+            _cancelRequested = true;
             // Stopping the listener before the delete means the removal of our own document is not
             // observed as a state change.
             StopListening();
