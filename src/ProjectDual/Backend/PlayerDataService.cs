@@ -45,13 +45,13 @@ namespace ProjectDual.Backend
                 
                 // WhenAll rethrows the first failure, which lands in the catch below and makes the
                 // whole load return null.
-                await UniTask.WhenAll(cardsTask, decksTask, statsTask);
+                var results = await UniTask.WhenAll(cardsTask, decksTask, statsTask);
                 
-                // The tasks have already completed, so GetResult only reads the values and does
-                // not block.
-                var cards = cardsTask.GetAwaiter().GetResult();
-                var decks = decksTask.GetAwaiter().GetResult();
-                var stats = statsTask.GetAwaiter().GetResult();
+                // WhenAll returns the three values as a tuple, so each one is read from it
+                // without awaiting the tasks again.
+                var cards = results.Item1;
+                var decks = results.Item2;
+                var stats = results.Item3;
                 
                 // Try to load Settings from subcollection (V2) or keep from profile (V1)
                 var settings = await _settingsService.LoadSettingsAsync();
