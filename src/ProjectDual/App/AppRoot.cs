@@ -164,6 +164,10 @@ namespace ProjectDual.App
                         // 점검도 하드스톱
                         yield break;
 
+                    // Only reached with allowOnFailure off; a failed check then stops the boot too.
+                    case VersionCheckResult.CheckFailed:
+                        yield break;
+
                     case VersionCheckResult.UpdateAvailable:
                         // 소프트 업데이트 (진행 가능)
                         UnityEngine.Debug.Log("[AppRoot] Optional update available (continuing)");

@@ -193,11 +193,12 @@ namespace ProjectDual.Backend
 
         /// <summary>
         /// 플레이 가능 여부 확인.
-        /// Maintenance / ForceUpdate → false, 나머지 → true
+        /// Maintenance / ForceUpdate / CheckFailed → false, 나머지 → true
         /// </summary>
         public bool CanProceed =>
             Result != VersionCheckResult.Maintenance &&
-            Result != VersionCheckResult.ForceUpdate;
+            Result != VersionCheckResult.ForceUpdate &&
+            Result != VersionCheckResult.CheckFailed;
 
         // =====================================================
         // 버전 비교
