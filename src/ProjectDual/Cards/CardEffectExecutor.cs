@@ -1042,8 +1042,9 @@ namespace ProjectDual.Cards
             finalResult.damagedPositions = new List<(int, int)>();
             finalResult.healedPositions = new List<(int, int)>();
             
-            // Unlike ExecuteCard, _previousResult is neither reset nor updated here, so
-            // IfPrevious* conditions see whatever the last card play left behind.
+            // As in ExecuteCard, _previousResult is reset here and updated after each entry, so
+            // IfPrevious* conditions see only the preceding trigger entry.
+            _previousResult.Reset();
             foreach (var entry in effects)
             {
                 if (!entry.IsValid || entry.trigger != trigger) continue;
@@ -1071,6 +1072,7 @@ namespace ProjectDual.Cards
                     if (entryResult.damagedPositions != null) finalResult.damagedPositions.AddRange(entryResult.damagedPositions);
                     if (entryResult.healedPositions != null) finalResult.healedPositions.AddRange(entryResult.healedPositions);
                 }
+                _previousResult = entryResult;
             }
             
             return finalResult;
