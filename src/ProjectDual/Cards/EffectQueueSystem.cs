@@ -291,9 +291,16 @@ namespace ProjectDual.Cards
             if (_log)
                 Debug.Log($"[EffectQueue] ✓ {request.effect.type} hits={result.targetsHit}");
 
-            // Always returns to Idle afterward; the next ProcessNext on an empty queue then does
-            // not fire OnQueueEmpty.
+            // Always returns to Idle afterward; when nothing is left queued, OnQueueEmpty fires
+            // here, since the next ProcessNext on an empty queue stays silent.
             _state = EffectQueueState.Idle;
+            if (_queue.Count == 0)
+            {
+                OnQueueEmpty?.Invoke();
+
+                if (_log)
+                    Debug.Log("[EffectQueue] ✓ Queue empty");
+            }
         }
 
         // ====================================================================
