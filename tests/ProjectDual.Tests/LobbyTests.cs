@@ -354,7 +354,7 @@ namespace ProjectDual.Tests
             Assert.All(slots, s => Assert.False(string.IsNullOrEmpty(Text($"Card{s.SlotIndex + 1}/nameText"))));
             var rarities = slots.Select(s => s.CardResult.rarity).ToList();
             Assert.Contains(Rarity.Legendary, rarities);                 // pity
-            Assert.True(rarities[4] >= Rarity.Rare);                     // last slot
+            Assert.Contains(rarities, r => r != Rarity.Legendary);      // on one slot only
             Assert.True(Udm.Collection.TotalCardCount > cards || Udm.Profile.Dust > dust);
             Assert.Equal(1L, System.Convert.ToInt64(Stored("data/profile").GetValue<System.Collections.Generic.Dictionary<string, object>>("gachaPity")["totalPacks"]));
             Assert.True(Shown("Shop/summaryText"));

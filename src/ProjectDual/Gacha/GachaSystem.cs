@@ -117,6 +117,7 @@ namespace ProjectDual.Gacha
 
             // Rare 보장 여부 추적
             bool hasRareOrBetter = false;
+            bool pityApplied = false;
 
             for (int i = 0; i < CardsPerPack; i++)
             {
@@ -127,11 +128,11 @@ namespace ProjectDual.Gacha
                 if (i == CardsPerPack - 1 && !hasRareOrBetter)
                 {
                     // 마지막 슬롯이고 아직 Rare 이상이 없으면 보장
-                    rarity = RollRarityWithMinimum(Rarity.Rare, pity);
+                    rarity = RollRarityWithMinimum(Rarity.Rare, pityApplied ? null : pity);
                 }
                 else
                 {
-                    rarity = RollRarity(pity);
+                    rarity = RollRarity(pityApplied ? null : pity);
                 }
 
                 // Epic and Legendary also count here, because rarities are compared by their enum
@@ -139,6 +140,10 @@ namespace ProjectDual.Gacha
                 if (rarity >= Rarity.Rare)
                 {
                     hasRareOrBetter = true;
+                }
+                if (rarity >= Rarity.Epic)
+                {
+                    pityApplied = true;
                 }
 
                 // 해당 희귀도에서 카드 선택
@@ -198,8 +203,8 @@ namespace ProjectDual.Gacha
             // 천장 보장 (Pity System)
             if (pity != null)
             {
-                // The pity flags are read again for every slot. Until the counters reset after the
-                // pack, each of the five slots can be forced to the guaranteed rarity.
+                // The pity flags are read for each slot that receives pity. OpenPack stops passing
+                // pity once the pack holds an Epic or better, so only one slot is forced.
                 if (pity.IsLegendaryGuaranteed)
                 {
                     return Rarity.Legendary;
