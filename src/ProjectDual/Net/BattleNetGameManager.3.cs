@@ -280,6 +280,7 @@ namespace ProjectDual.Net
 
             PlayerRef src = info.Source;
             if (src == PlayerRef.None && Runner != null) src = Runner.LocalPlayer;
+            if (ActivePlayer != PlayerRef.None && src != ActivePlayer) return;
             int casterSide = GetSideOfPlayer(src);
             if (casterSide < 0) return;
 
