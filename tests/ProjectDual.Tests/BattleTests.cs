@@ -86,6 +86,17 @@ namespace ProjectDual.Tests
         }
 
         [Fact]
+        public void ADrawOnAnEmptyDeckDealsOneFatigueHit()
+        {
+            using var w = World.Start();
+            var gm = StartAndReachMyTurn(w);
+            gm.ApplyReceivedDeckForSide(0, new ushort[] { 100, 101, 102, 103, 104, 105 });   // all six in the opening hand, none left to draw
+            int hp = gm.BaseHP0;
+            gm.DrawCards(0, 1);
+            Assert.Equal(hp - 1, gm.BaseHP0);
+        }
+
+        [Fact]
         public void PlayingAUnitCardSummonsItToTheChosenCell()
         {
             using var w = World.Start();

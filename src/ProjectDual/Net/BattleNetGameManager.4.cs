@@ -13,9 +13,10 @@ namespace ProjectDual.Net
         #region Deck Init
 
         /// <summary>
-        /// Rebuilds one side's draw and discard piles from its deck list. Tutorial sides and the
-        /// campaign AI load a fixed order with no shuffle. Every other case copies the deck list
-        /// and shuffles it with the given seed, so the same seed always gives the same order.
+        /// Rebuilds one side's draw and discard piles from its deck list. Tutorial sides and a
+        /// campaign AI with a stage deck load a fixed order with no shuffle. Every other case
+        /// copies the deck list and shuffles it with the given seed, so the same seed always gives
+        /// the same order.
         /// </summary>
         void ResetRuntimePilesFromDeckList(int side, int seed)
         {
@@ -33,7 +34,8 @@ namespace ProjectDual.Net
 
             bool isTutorialPlayer = MatchContext.IsTutorial && side == 0;
             bool isTutorialAI = MatchContext.IsTutorial && side == 1;
-            bool isCampaignAI = MatchContext.IsCampaignStage && side == 1;
+            bool isCampaignAI = MatchContext.IsCampaignStage && side == 1
+                && CampaignDecks.GetStageDeck(MatchContext.CampaignStageId) != null;
 
             if (isTutorialPlayer)
             {
@@ -71,8 +73,6 @@ namespace ProjectDual.Net
             else if (isCampaignAI)
             {
                 var stageDeck = CampaignDecks.GetStageDeck(MatchContext.CampaignStageId);
-                // If the stage has no fixed deck, the piles are left unset here and the counts are
-                // not reset. The log below still reports the count taken from the deck list.
                 if (stageDeck != null)
                 {
                     count = Mathf.Min(stageDeck.Length, GetDeckLimitClamped());
@@ -329,9 +329,10 @@ namespace ProjectDual.Net
                     continue;
                 }
 
-                // The hand is full here, because TryDrawOne returns false only when no slot is
-                // free, or when the deck ran dry and fatigue was already applied. In that second
-                // case this call adds another fatigue hit before the break.
+                // TryDrawOne returns false only when no slot is free, or when the deck ran dry and
+                // fatigue was already applied. In that second case a slot is still free, so the
+                // loop stops without another draw.
+                if (FindFirstEmptyHandSlot(side) >= 0) break;
                 var id = DrawOne(side);
                 if (id == CardId.None) break;
 
@@ -812,8 +813,10 @@ namespace ProjectDual.Net
                     continue;
                 }
 
-                // A None result here means the deck is empty and fatigue was applied. The loop
-                // keeps going, so later iterations each add another fatigue hit.
+                // A failed draw with a free slot means the deck is empty and fatigue was applied,
+                // so no overflow draw follows. The loop keeps going, so later iterations each add
+                // another fatigue hit.
+                if (FindFirstEmptyHandSlot(side) >= 0) continue;
                 var overflow = DrawOne(side);
                 if (overflow != CardId.None)
                 {
