@@ -252,6 +252,11 @@ namespace ProjectDual.Net
 
             if (MatchEnded) return;
             if (IsResolving) return;
+            if (ActivePlayer != PlayerRef.None && sender != ActivePlayer)
+            {
+                if (log) Debug.LogWarning($"[Card] Reject: not sender's turn. sender={sender} active={ActivePlayer}");
+                return;
+            }
 
             CardId id = (CardId)cardId;
             if (!CardContent.TryGet(id, out var card))
