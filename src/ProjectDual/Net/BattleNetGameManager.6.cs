@@ -168,6 +168,12 @@ namespace ProjectDual.Net
                 return;
             }
 
+            if (!CanUnitAttack(attackerSide, attackerIndex))
+            {
+                if (log) Debug.LogWarning($"[Combat] Attack REJECTED: Unit cannot attack yet at attackerIndex={attackerIndex}");
+                return;
+            }
+
             // Any out-of-range target index is read as a request to hit the enemy base rather than
             // rejected, so clients can send -1 (or any negative) for a base attack.
             if (targetIndex < 0 || targetIndex >= CellCount)
