@@ -136,6 +136,22 @@ namespace ProjectDual.Tests
         }
 
         [Fact]
+        public void LosingTheConnectionMidMatchShowsTheWinUntilItIsConfirmed()
+        {
+            using var w = World.Start(Seeded());
+            var gm = MatchAndLoadBattle(w);
+            ReachMyTurn(w, gm);
+
+            var runner = AppRoot.I.Net.Runner;
+            w.Wait(runner.Shutdown(shutdownReason: ShutdownReason.PhotonCloudTimeout));
+            gm.OnDisconnectedFromServer(runner, Fusion.Sockets.NetDisconnectReason.Timeout);   // the second callback of one loss
+            w.RunUntil(() => Text("resultTitleText") == "VICTORY!", 5f, "victory shown");
+            w.Run(1f);
+            Assert.Equal("Battle", SceneManager.GetActiveScene().name);
+            Assert.Equal("VICTORY!", Text("resultTitleText"));
+        }
+
+        [Fact]
         public void TheOpponentLeavingMidMatchGivesTheWinAndTheNextAIMatchIsNotRated()
         {
             using var w = World.Start(Seeded());

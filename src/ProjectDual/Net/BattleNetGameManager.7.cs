@@ -104,7 +104,7 @@ namespace ProjectDual.Net
 
         public void OnShutdown(NetworkRunner runner, ShutdownReason shutdownReason)
         {
-            if (MatchEnded || _matchEndedLocally)
+            if ((MatchEnded || _matchEndedLocally) && !LastMatchWasDisconnect)
             {
                 LoadLobbyLocal($"Shutdown: {shutdownReason}");
                 return;
@@ -122,7 +122,7 @@ namespace ProjectDual.Net
 
         public void OnDisconnectedFromServer(NetworkRunner runner, NetDisconnectReason reason)
         {
-            if (MatchEnded || _matchEndedLocally)
+            if ((MatchEnded || _matchEndedLocally) && !LastMatchWasDisconnect)
             {
                 LoadLobbyLocal($"Disconnected: {reason}");
                 return;
@@ -555,6 +555,7 @@ namespace ProjectDual.Net
                             {
                                 LoadLobbyLocal("ReturnLobbyTimer expired (client)");
                             }
+                            autoReturnToLobby = false;
                         }
                     }
                 }
