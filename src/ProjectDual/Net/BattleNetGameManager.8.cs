@@ -186,6 +186,7 @@ namespace ProjectDual.Net
             if (count == 0) return;
 
             CardId[] oldIds = new CardId[count];
+            int removed = 0;
             for (int i = 0; i < count; i++)
             {
                 int handIdx = handIndices[i];
@@ -193,10 +194,11 @@ namespace ProjectDual.Net
                 {
                     oldIds[i] = GetHandId(side, handIdx);
                     SetHandId(side, handIdx, CardId.None);
+                    if (oldIds[i] != CardId.None) removed++;
                 }
             }
 
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < removed; i++)
             {
                 int emptySlot = FindFirstEmptyHandSlot(side);
                 if (emptySlot < 0) break;
