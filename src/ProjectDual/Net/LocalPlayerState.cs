@@ -553,7 +553,7 @@ namespace ProjectDual.Net
                     Debug.Log($"[LocalPlayerState] ★ MatchEnded detected: winner={_gm?.Winner}, mySide={_mySide}, didIWin={didIWin}");
 
                 NotifyMatchEnded(didIWin);
-                return;
+                if (!turnChanged) return;
             }
             else
             {
