@@ -73,6 +73,7 @@ namespace ProjectDual.Tutorial
         private int _pageCount;
         private Tween _glowTween;
         private Tween _toastTween;
+        private Tween _modalTween;
 
         public event Action OnModalClosed;
 
@@ -149,9 +150,10 @@ namespace ProjectDual.Tutorial
                 // Alpha is reset to 0 each time so a second ShowModal call replays the fade
                 // instead of starting from a visible panel.
                 modalGroup.alpha = 0f;
-                // This fade tween is not stored, so it is not killed by HideAll or OnDestroy the
-                // way the glow and toast tweens are.
-                modalGroup.DOFade(1, fadeInDuration).SetEase(Ease.OutQuad);
+                // This fade tween is stored so a later show or close replaces it; it is not killed
+                // by HideAll or OnDestroy the way the glow and toast tweens are.
+                _modalTween?.Kill();
+                _modalTween = modalGroup.DOFade(1, fadeInDuration).SetEase(Ease.OutQuad);
             }
         }
 
@@ -164,7 +166,8 @@ namespace ProjectDual.Tutorial
                 // close clicks land during the fade-out.
                 modalGroup.blocksRaycasts = false;
                 modalGroup.interactable = false;
-                modalGroup.DOFade(0, fadeOutDuration).SetEase(Ease.InQuad).OnComplete(() =>
+                _modalTween?.Kill();
+                _modalTween = modalGroup.DOFade(0, fadeOutDuration).SetEase(Ease.InQuad).OnComplete(() =>
                 {
                     if (modalPanel != null) modalPanel.gameObject.SetActive(false);
                     if (dimBackground != null) dimBackground.gameObject.SetActive(false);
