@@ -603,6 +603,7 @@ namespace ProjectDual.UI.Battle
             HideElementBackground();
             HideTribeIcon();
             HideEffectIcons();
+            HideRarity();
 
             SetMulliganSelected(false);
 
