@@ -2580,6 +2580,8 @@ namespace ProjectDual.UI.Battle
             }
 
             _previewedUnitCellIndex = -1;
+            _spellTargetCondition = EffectCondition.Always;
+            _spellTargetConditionValue = 0;
             ClearTargetHighlights();
             stateManager.SelectCard(uiIndex);
             if (TutorialManager.Instance != null)
@@ -4555,7 +4557,7 @@ namespace ProjectDual.UI.Battle
                             {
                                 // 2회 클릭: 실행
                                 ClearSpellPatternPreview();
-                                stateManager.SetTarget(boardSide, cellIndex);
+                                stateManager.SetTarget(boardSide, actualTargetIndex);
                                 ExecuteSummonCard();
                             }
                             else
@@ -4567,7 +4569,7 @@ namespace ProjectDual.UI.Battle
                         }
                     }
                     // 단일 타겟이면 즉시 실행
-                    stateManager.SetTarget(boardSide, cellIndex);
+                    stateManager.SetTarget(boardSide, actualTargetIndex);
                     ExecuteSummonCard();
                     break;
 
@@ -5268,7 +5270,15 @@ namespace ProjectDual.UI.Battle
                 && sel.TargetFilter == TargetFilter.EnemyUnitOrBase)
             {
                 int enemySide = 1 - stateManager.MySide;
-                ExecuteSpellCard(enemySide, 255);
+                if (sel.TargetingType == TargetingType.Play)
+                {
+                    stateManager.SetTarget(enemySide, 255);
+                    ExecuteSummonCard();
+                }
+                else
+                {
+                    ExecuteSpellCard(enemySide, 255);
+                }
                 Debug.Log($"[Input] Portrait → base target (255)");
                 return;
             }
@@ -5371,6 +5381,8 @@ namespace ProjectDual.UI.Battle
         public void CancelAction()
         {
             stateManager?.CancelCurrentAction();
+            _spellTargetCondition = EffectCondition.Always;
+            _spellTargetConditionValue = 0;
             ClearTargetHighlights();
             RefreshHandUI();
             Debug.Log("[Input] Action cancelled");
