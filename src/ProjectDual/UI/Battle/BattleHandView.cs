@@ -94,6 +94,7 @@ namespace ProjectDual.UI.Battle
         private int             _selectedIndex = -1;
         private Sequence        _seq;
         private bool            _isAnimating = false;
+        private bool            _layoutWasEnabled = false;
         /// <summary>
         /// This stays true from BeginAnimationState until EndAnimationState or KillSeqSafe.
         /// OnStateManagerHandChanged checks it so it does not restart the layout in the middle of a
@@ -790,6 +791,7 @@ namespace ProjectDual.UI.Battle
         private void BeginAnimationState(ProjectDual.Net.BattleStateManager.AnimationState state)
         {
             _isAnimating = true;
+            _layoutWasEnabled = layoutGroup != null && layoutGroup.enabled;
             if (useStateManager && _stateManager != null && !isEnemyHand)
                 _stateManager.BeginAnimation(state);
         }
@@ -937,7 +939,8 @@ namespace ProjectDual.UI.Battle
         private void KillSeqSafe()
         {
             // Kill(false) skips the completion callbacks, so the layout and state restore in
-            // OnComplete do not run.
+            // OnComplete do not run; they are done at the end of this method instead.
+            bool wasAnimating = _isAnimating;
             if (_seq != null) { _seq.Kill(false); _seq = null; }
 
             if (_rts != null)
@@ -955,6 +958,12 @@ namespace ProjectDual.UI.Battle
                     }
 
             _isAnimating = false;
+            if (wasAnimating)
+            {
+                if (disableLayoutWhileAnimating && layoutGroup != null)
+                    layoutGroup.enabled = _layoutWasEnabled;
+                EndAnimationState();
+            }
         }
 
         private void RestoreCanvasGroup(CanvasGroup cg)
