@@ -161,6 +161,7 @@ namespace ProjectDual.UI.Battle
             {
                 // Alpha is reset to 0 each time so the fade always starts from invisible, even
                 // after an interrupted Hide.
+                canvasGroup.DOKill();
                 canvasGroup.alpha = 0f;
                 canvasGroup.interactable = true;
                 canvasGroup.blocksRaycasts = true;
@@ -180,7 +181,7 @@ namespace ProjectDual.UI.Battle
         public void Hide()
         {
             // Clears _isShowing before the fade completes, so a Show during the fade-out starts a
-            // new fade-in while the old fade may still deactivate the object when it finishes.
+            // new fade-in after killing the old fade, which then never deactivates the object.
             if (!_isShowing) return;
             _isShowing = false;
             HideConfirmDialog();
