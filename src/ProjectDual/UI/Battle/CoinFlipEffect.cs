@@ -264,7 +264,7 @@ namespace ProjectDual.UI.Battle
             );
 
             // Joined to the rise but running for rise + fall, so the spin continues through the
-            // fall that is appended after it; the rotation ends on a whole number of turns and the
+            // fall that is inserted after it; the rotation ends on a whole number of turns and the
             // coin lands face-on.
             _flipSequence.Join(
                 coinTransform.DOLocalRotate(new Vector3(360f * flipCount, 0, 0), totalFlipTime, RotateMode.FastBeyond360)
@@ -295,9 +295,9 @@ namespace ProjectDual.UI.Battle
                 });
             }
 
-            // Append starts after the rise tween, not after the longer rotation, so the fall
+            // Inserted at the end of the rise tween, not after the longer rotation, so the fall
             // overlaps the remaining spin.
-            _flipSequence.Append(
+            _flipSequence.Insert(riseTime,
                 coinTransform.DOLocalMove(endPosition, fallTime).SetEase(Ease.InQuad)
             );
 
