@@ -90,14 +90,21 @@ namespace ProjectDual.UI.Battle
         }
 
         /// <summary>
-        /// Scene lookups happen in Start, after OnEnable has already run, so a gm found here is not
-        /// subscribed to events until the component is disabled and enabled again.
+        /// Scene lookups happen in Start, after OnEnable has already run, so a gm found here is
+        /// subscribed to events here directly.
         /// </summary>
         private void Start()
         {
             // gm, local이 없으면 씬에서 찾기
             if (gm == null)
+            {
                 gm = FindFirstObjectByType<BattleNetGameManager>();
+                if (gm != null)
+                {
+                    gm.CardPlayedFx += OnCardPlayed;
+                    gm.DiscardRemovedFx += OnDiscardRemoved;
+                }
+            }
             if (local == null)
                 local = FindFirstObjectByType<LocalPlayerState>();
 
