@@ -519,6 +519,7 @@ namespace ProjectDual.UI.Battle
                     // 패널 표시 시점에는 변동 전 레이팅 표시
                     int preRating = profile.Rating - ratingChange;
                     ratingValueText.text = preRating.ToString();
+                    ratingValueText.gameObject.SetActive(true);
                 }
                 else
                 {
@@ -533,6 +534,7 @@ namespace ProjectDual.UI.Battle
                 {
                     var rank = EloRatingSystem.GetDetailedRank(profile.Rating);
                     rankNameText.text = rank.DisplayNameEN;
+                    rankNameText.gameObject.SetActive(true);
                 }
                 else
                 {
