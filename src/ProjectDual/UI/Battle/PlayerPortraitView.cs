@@ -298,6 +298,7 @@ namespace ProjectDual.UI.Battle
         {
             if (!animate || !animateHpChange)
             {
+                _hpTween?.Kill();
                 _displayedHp = targetHp;
                 if (hpText != null) hpText.text = targetHp.ToString();
                 if (hpFill != null) hpFill.fillAmount = (float)targetHp / maxHp;
