@@ -180,6 +180,7 @@ namespace ProjectDual.UI.Battle
         /// </summary>
         public void Show(in CardDef cardDef)
         {
+            StopAutoHide();
             _currentMode = DisplayMode.Info;
             _currentCardId = cardDef.Id;
 
@@ -213,6 +214,7 @@ namespace ProjectDual.UI.Battle
 
         public void ShowInstant(in CardDef cardDef)
         {
+            StopAutoHide();
             _currentMode = DisplayMode.Info;
             _currentCardId = cardDef.Id;
 
@@ -248,6 +250,7 @@ namespace ProjectDual.UI.Battle
         /// </summary>
         public void Show(in CardDef cardDef, int currentHp, int maxHp, int currentAtk, int baseAtk)
         {
+            StopAutoHide();
             _currentMode = DisplayMode.Info;
             _currentCardId = cardDef.Id;
 
@@ -274,6 +277,7 @@ namespace ProjectDual.UI.Battle
         /// </summary>
         public void ShowUnitOnly(string unitName, Sprite unitSprite, int currentHp, int maxHp, int currentAtk, int baseAtk, Tribe tribe = Tribe.None)
         {
+            StopAutoHide();
             _currentMode = DisplayMode.Info;
             _currentCardId = CardId.None;
 
@@ -297,6 +301,7 @@ namespace ProjectDual.UI.Battle
             SetTribe(tribe);
             SetUnitStats(currentHp, maxHp, currentAtk, baseAtk);
             HideRarity();
+            HideEffectIcons();
 
             ShowInternal();
         }
@@ -402,11 +407,11 @@ namespace ProjectDual.UI.Battle
             switch (_currentMode)
             {
                 case DisplayMode.PlayedCard:
-                    StartCoroutine(TriggerAfterDelay(ANIM_TRIGGER_DISCARD, playedCardHoldDuration));
+                    _autoHideCoroutine = StartCoroutine(TriggerAfterDelay(ANIM_TRIGGER_DISCARD, playedCardHoldDuration));
                     break;
 
                 case DisplayMode.Overflow:
-                    StartCoroutine(TriggerAfterDelay(ANIM_TRIGGER_BURN, overflowHoldDuration));
+                    _autoHideCoroutine = StartCoroutine(TriggerAfterDelay(ANIM_TRIGGER_BURN, overflowHoldDuration));
                     break;
 
                 case DisplayMode.Info:
