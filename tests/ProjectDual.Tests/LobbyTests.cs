@@ -323,6 +323,15 @@ namespace ProjectDual.Tests
             Assert.Equal(2, StoredCount(cardId));
             Assert.Equal(dust + preview.TotalDust, Udm.Profile.Dust);
             Assert.Equal(Udm.Profile.Dust, Stored("data/profile").GetValue<int>("dust"));
+
+            // after the result, the panel opens again on new extras and disenchants them too
+            Click(w, "bulkDisenchantPanel/cancelButton", 1f);
+            add = Udm.AddCardsAsync(cardId, 3);
+            w.RunUntil(() => add.IsCompleted, 5f);
+            foreach (var c in new[] { "deckManager/closeButton", "deckManagerButton", "DeckSlot2", "editDeckButton", "disenchantAllButton" })
+                Click(w, c);
+            Click(w, "bulkDisenchantPanel/confirmButton", 1f);
+            Assert.Equal(2, Udm.Collection.GetCardCount(cardId));
         }
 
         // ------------------------------------------------------------ shop

@@ -101,9 +101,8 @@ namespace ProjectDual.UI.DeckBuilder
         {
             // Each Show resets the processing flag and rebuilds every row from the new preview.
             _preview = preview;
-            // Only confirm's interactable state is reset on Show; after a successful disenchant,
-            // the confirm button stays inactive and the cancel text stays changed until something
-            // else restores them.
+            // The refresh below reactivates the confirm button and restores the button texts
+            // after a successful disenchant.
             _isProcessing = false;
 
             RefreshDisplay();
@@ -159,7 +158,10 @@ namespace ProjectDual.UI.DeckBuilder
             // Confirm is disabled when the preview has no extras; OnConfirmClicked checks
             // HasExtras again.
             if (confirmButton != null)
+            {
+                confirmButton.gameObject.SetActive(true);
                 confirmButton.interactable = _preview.HasExtras;
+            }
 
             if (confirmButtonText != null)
                 confirmButtonText.text = Loc.Format("bulk.confirm_btn", _preview.TotalDust);
