@@ -774,27 +774,31 @@ namespace ProjectDual.UI.DeckBuilder
             }
 
             var cost = RarityHelper.GetCraftCost(_currentCard.rarity);
+            var card = _currentCard;
             // Awaited inside an async void handler, so an exception here is not returned to any
             // caller. Only the success flag drives the UI update below.
             bool success = await ProjectDual.Backend.UserDataManager.Instance.CraftCardAsync(
-                _currentCard.cardId,
-                _currentCard.rarity);
+                card.cardId,
+                card.rarity);
 
             if (success)
             {
                 // Update owned count immediately for UI feedback
-                _ownedCount++;
-                RefreshDisplay();
-                RefreshButtons();
+                if (_currentCard.cardId == card.cardId)
+                {
+                    _ownedCount++;
+                    RefreshDisplay();
+                    RefreshButtons();
+                }
                 RefreshDustBalance();
                 // Listeners get the card id only after a successful craft, never on failure or
                 // early return.
-                OnCardCrafted?.Invoke(_currentCard.cardId);
-                Debug.Log($"[CardDetailPanel] Crafted {_currentCard.name} for {cost} dust");
+                OnCardCrafted?.Invoke(card.cardId);
+                Debug.Log($"[CardDetailPanel] Crafted {card.name} for {cost} dust");
             }
             else
             {
-                Debug.LogWarning($"[CardDetailPanel] Failed to craft {_currentCard.name}");
+                Debug.LogWarning($"[CardDetailPanel] Failed to craft {card.name}");
             }
         }
 
@@ -808,23 +812,27 @@ namespace ProjectDual.UI.DeckBuilder
             }
 
             var value = RarityHelper.GetDisenchantValue(_currentCard.rarity);
+            var card = _currentCard;
             bool success = await ProjectDual.Backend.UserDataManager.Instance.DisenchantCardAsync(
-                _currentCard.cardId,
-                _currentCard.rarity);
+                card.cardId,
+                card.rarity);
 
             if (success)
             {
                 // Update owned count immediately for UI feedback
-                _ownedCount--;
-                RefreshDisplay();
-                RefreshButtons();
+                if (_currentCard.cardId == card.cardId)
+                {
+                    _ownedCount--;
+                    RefreshDisplay();
+                    RefreshButtons();
+                }
                 RefreshDustBalance();
-                OnCardDisenchanted?.Invoke(_currentCard.cardId);
-                Debug.Log($"[CardDetailPanel] Disenchanted {_currentCard.name} for {value} dust");
+                OnCardDisenchanted?.Invoke(card.cardId);
+                Debug.Log($"[CardDetailPanel] Disenchanted {card.name} for {value} dust");
             }
             else
             {
-                Debug.LogWarning($"[CardDetailPanel] Failed to disenchant {_currentCard.name}");
+                Debug.LogWarning($"[CardDetailPanel] Failed to disenchant {card.name}");
             }
         }
 
