@@ -488,8 +488,10 @@ namespace ProjectDual.UI.DeckBuilder
                     // slideDistance 100, old cards move 100 left and new cards start 100 right of
                     // their saved spot.
                     rt.anchoredPosition = new Vector2(initialPos.x + offset, initialPos.y);
-                    // cg is non-null here only for slots that went through the fade-out loop; a
-                    // slot hidden then and shown now has no CanvasGroup unless it had one already.
+                    // A slot hidden during the fade-out and shown now may have no CanvasGroup yet,
+                    // so one is added here as in the fade-out loop.
+                    if (cg == null)
+                        cg = slot.gameObject.AddComponent<CanvasGroup>();
                     cg.alpha = 0f;
 
                     seq2.Join(cg.DOFade(1f, transitionDuration * 0.5f));
