@@ -268,7 +268,11 @@ namespace ProjectDual.UI.DeckBuilder
             if (!_elementPanelOpen) return;
             _elementPanelOpen = false;
             // The tribe group only makes sense with the element group open, so it closes first.
-            if (_tribePanelOpen) CloseTribePanel();
+            if (_tribePanelOpen)
+            {
+                _tribePanelOpen = false;
+                HideButtonsImmediate(tribeButtons);
+            }
             SlideButtonsOut(elementButtons);
         }
 
@@ -415,13 +419,9 @@ namespace ProjectDual.UI.DeckBuilder
                 _selectedElementIndex = index;
                 _selectedTribeIndex = -1;
 
-                // Any non-negative index opens the tribe panel, so the element-0 branch below is
-                // reached only when the tribe panel is already open, and picking element 0 then
-                // hides it.
+                // Any element opens the tribe panel or keeps it open.
                 if (index >= 0 && !_tribePanelOpen)
                     OpenTribePanel();
-                else if (index == 0 && _tribePanelOpen)
-                    CloseTribePanel();  
             }
 
             UpdateElementButtonColors();
