@@ -526,8 +526,8 @@ namespace ProjectDual.UI.Lobby
         {
             Debug.Log($"[LobbyUI] Challenge selected: {element} diff={difficulty}");
             if (challengePanel != null) challengePanel.gameObject.SetActive(false);
-            // The loading panel is shown before the AI match starts. StartAIMatch's failure paths
-            // do not hide it.
+            // The loading panel is shown before the AI match starts. StartAIMatch hides it if the
+            // session fails to start or throws.
             if (loadingPanel != null) loadingPanel.SetActive(true);
 
             _selectedAiDeckElement = element;
@@ -963,6 +963,7 @@ namespace ProjectDual.UI.Lobby
                 {
                     SetStatus("AI Match failed.");
                     SetBusy(false);
+                    HideLoadingPanel();
                     return;
                 }
 
@@ -995,6 +996,7 @@ namespace ProjectDual.UI.Lobby
             {
                 SetStatus("Exception: " + e.Message);
                 SetBusy(false);
+                HideLoadingPanel();
             }
         }
 
