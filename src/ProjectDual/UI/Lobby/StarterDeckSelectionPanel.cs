@@ -85,6 +85,7 @@ namespace ProjectDual.UI.Lobby
                 // adding to avoid one click calling OnSlotClicked several times.
                 deckButtons[i].onClick.RemoveAllListeners();
                 deckButtons[i].onClick.AddListener(() => OnSlotClicked(index));
+                deckButtons[i].interactable = true;
             }
 
             // 확인 버튼 리스너
@@ -177,8 +178,8 @@ namespace ProjectDual.UI.Lobby
         }
 
         /// <summary>
-        /// Buttons stay non-interactable after close; the OnEnable that follows only re-enables the
-        /// confirm button through SetConfirmState(false), which keeps it off until a slot is
+        /// Buttons stay non-interactable after close; the OnEnable that follows re-enables the deck
+        /// buttons, and SetConfirmState(false) keeps the confirm button off until a slot is
         /// picked.
         /// </summary>
         void LockAllButtons()
