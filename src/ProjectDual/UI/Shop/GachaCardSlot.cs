@@ -415,6 +415,7 @@ namespace ProjectDual.UI.Shop
             {
                 tribeBadgeImage.sprite = sprite;
                 tribeBadgeImage.enabled = true;
+                tribeBadgeImage.gameObject.SetActive(true);
             }
             else
             {
