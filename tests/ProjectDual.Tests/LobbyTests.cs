@@ -337,6 +337,21 @@ namespace ProjectDual.Tests
         // ------------------------------------------------------------ shop
 
         [Fact]
+        public void ShopBackBetweenOpenAllFlipsStopsThemAndTheShopSellsAgain()
+        {
+            using var w = Onboarded();
+            Udm.Profile.Gold = 1000;
+            int packs = Udm.Profile.GachaPity.TotalPacks;
+            Click(w, "Shop/purchaseButton", 3f);
+            Click(w, "openAllButton", 0.4f);   // the first flip is done, the next not begun
+            Click(w, "Shop/backButton", 0.1f);
+            Assert.False(Shown("Shop"));
+            Click(w, "ShopButton", 2f);
+            Click(w, "Shop/purchaseButton", 3f);
+            Assert.Equal(packs + 2, Udm.Profile.GachaPity.TotalPacks);
+        }
+
+        [Fact]
         public void ShopOpensPacksWithAFreePackThenGoldAndRefusesWithoutGold()
         {
             using var w = Onboarded();

@@ -521,6 +521,7 @@ namespace ProjectDual.UI.Shop
             });
 
             var seq = DOTween.Sequence();
+            _currentSequence = seq;
             foreach (int i in unrevealedIndices)
             {
                 int captured = i;
