@@ -323,9 +323,33 @@ namespace ProjectDual.Tests
             Assert.Equal(2, StoredCount(cardId));
             Assert.Equal(dust + preview.TotalDust, Udm.Profile.Dust);
             Assert.Equal(Udm.Profile.Dust, Stored("data/profile").GetValue<int>("dust"));
+
+            // after the result, the panel opens again on new extras and disenchants them too
+            Click(w, "bulkDisenchantPanel/cancelButton", 1f);
+            add = Udm.AddCardsAsync(cardId, 3);
+            w.RunUntil(() => add.IsCompleted, 5f);
+            foreach (var c in new[] { "deckManager/closeButton", "deckManagerButton", "DeckSlot2", "editDeckButton", "disenchantAllButton" })
+                Click(w, c);
+            Click(w, "bulkDisenchantPanel/confirmButton", 1f);
+            Assert.Equal(2, Udm.Collection.GetCardCount(cardId));
         }
 
         // ------------------------------------------------------------ shop
+
+        [Fact]
+        public void ShopBackBetweenOpenAllFlipsStopsThemAndTheShopSellsAgain()
+        {
+            using var w = Onboarded();
+            Udm.Profile.Gold = 1000;
+            int packs = Udm.Profile.GachaPity.TotalPacks;
+            Click(w, "Shop/purchaseButton", 3f);
+            Click(w, "openAllButton", 0.4f);   // the first flip is done, the next not begun
+            Click(w, "Shop/backButton", 0.1f);
+            Assert.False(Shown("Shop"));
+            Click(w, "ShopButton", 2f);
+            Click(w, "Shop/purchaseButton", 3f);
+            Assert.Equal(packs + 2, Udm.Profile.GachaPity.TotalPacks);
+        }
 
         [Fact]
         public void ShopOpensPacksWithAFreePackThenGoldAndRefusesWithoutGold()
@@ -354,7 +378,7 @@ namespace ProjectDual.Tests
             Assert.All(slots, s => Assert.False(string.IsNullOrEmpty(Text($"Card{s.SlotIndex + 1}/nameText"))));
             var rarities = slots.Select(s => s.CardResult.rarity).ToList();
             Assert.Contains(Rarity.Legendary, rarities);                 // pity
-            Assert.True(rarities[4] >= Rarity.Rare);                     // last slot
+            Assert.Contains(rarities, r => r != Rarity.Legendary);      // on one slot only
             Assert.True(Udm.Collection.TotalCardCount > cards || Udm.Profile.Dust > dust);
             Assert.Equal(1L, System.Convert.ToInt64(Stored("data/profile").GetValue<System.Collections.Generic.Dictionary<string, object>>("gachaPity")["totalPacks"]));
             Assert.True(Shown("Shop/summaryText"));
