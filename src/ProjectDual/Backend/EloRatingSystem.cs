@@ -58,7 +58,7 @@ namespace ProjectDual.Backend
             newRating = Mathf.Clamp(newRating, MinRating, MaxRating);
 
             // Bronze 구간(400 미만)에서는 레이팅이 내려가지 않음
-            if (myRating < TierWidth && newRating < myRating)
+            if (myRating < SilverFloor && newRating < myRating)
                 return myRating;
 
             return newRating;
