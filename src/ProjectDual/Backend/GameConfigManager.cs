@@ -119,7 +119,7 @@ namespace ProjectDual.Backend
             try {
                 // Source.Default reads from the server when it can be reached and otherwise from
                 // Firestore's local cache.
-                var snapshot = await db.Collection("config").Document("pvp_schedule").GetSnapshotAsync(Source.Default);
+                var snapshot = await db.Collection(COLLECTION_CONFIG).Document("pvp_schedule").GetSnapshotAsync(Source.Default);
                 if (snapshot.Exists) {
                     PvpSchedule.LoadFromFirestore(snapshot);
                     Log($"PvP schedule loaded from Firestore: " +
@@ -172,7 +172,7 @@ namespace ProjectDual.Backend
             try
             {
                 Log("Checking for balance patch...");
-                var docRef = db.Collection("config").Document("card_balance");
+                var docRef = db.Collection(COLLECTION_CONFIG).Document(DOC_CARD_BALANCE);
                 var snapshot = await docRef.GetSnapshotAsync();
 
                 if (!snapshot.Exists)
@@ -192,7 +192,7 @@ namespace ProjectDual.Backend
 
                 // This key is written only in ApplyPatch. A check alone never advances it, so
                 // HasNewPatch stays true on every boot until the patch is applied.
-                int localVersion = PlayerPrefs.GetInt("PatchVersion", 0);
+                int localVersion = PlayerPrefs.GetInt(PREF_PATCH_VERSION, 0);
 
                 Log($"Patch version: server={serverVersion}, local={localVersion}");
 
@@ -367,7 +367,7 @@ namespace ProjectDual.Backend
             }
 
             // 버전 저장
-            PlayerPrefs.SetInt("PatchVersion", CurrentPatchVersion);
+            PlayerPrefs.SetInt(PREF_PATCH_VERSION, CurrentPatchVersion);
             PlayerPrefs.Save();
 
             PatchApplied = true;
@@ -382,8 +382,8 @@ namespace ProjectDual.Backend
         {
             // The cache is deleted together with the version, so the next boot has no offline
             // fallback until a fetch succeeds.
-            PlayerPrefs.DeleteKey("PatchVersion");
-            PlayerPrefs.DeleteKey("PatchCache");
+            PlayerPrefs.DeleteKey(PREF_PATCH_VERSION);
+            PlayerPrefs.DeleteKey(PREF_PATCH_CACHE);
             PlayerPrefs.Save();
             Log("Patch version reset");
         }
@@ -448,7 +448,7 @@ namespace ProjectDual.Backend
                 cacheData.unitEntries = ToEntries(UnitOverrides);
 
                 string json = JsonUtility.ToJson(cacheData);
-                PlayerPrefs.SetString("PatchCache", json);
+                PlayerPrefs.SetString(PREF_PATCH_CACHE, json);
                 PlayerPrefs.Save();
             }
             catch (Exception ex)
@@ -461,7 +461,7 @@ namespace ProjectDual.Backend
         {
             try
             {
-                string json = PlayerPrefs.GetString("PatchCache", "");
+                string json = PlayerPrefs.GetString(PREF_PATCH_CACHE, "");
                 // With no cache saved yet, the overrides are left exactly as they were.
                 if (string.IsNullOrEmpty(json)) return;
 

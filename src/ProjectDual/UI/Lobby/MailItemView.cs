@@ -96,7 +96,7 @@ namespace ProjectDual.UI.Lobby
             if (unreadDot != null)
                 unreadDot.SetActive(_data.CanClaim);
             if (expiryIcon != null)
-                expiryIcon.SetActive(!_data.IsExpired && !_data.Claimed && _data.DaysUntilExpiry <= 3);
+                expiryIcon.SetActive(!_data.IsExpired && !_data.Claimed && _data.DaysUntilExpiry <= MailManager.EXPIRY_WARNING_DAYS);
             if (claimedIcon != null)
                 claimedIcon.SetActive(_data.Claimed);
         }
@@ -110,7 +110,7 @@ namespace ProjectDual.UI.Lobby
                 background.color = selectedColor;
             else if (_data.Claimed)
                 background.color = claimedColor;
-            else if (!_data.IsExpired && _data.DaysUntilExpiry <= 3)
+            else if (!_data.IsExpired && _data.DaysUntilExpiry <= MailManager.EXPIRY_WARNING_DAYS)
                 background.color = expiryColor;
             else
                 background.color = normalColor;
@@ -121,7 +121,7 @@ namespace ProjectDual.UI.Lobby
             // Expiry checks come before age, so mail close to expiry shows a countdown such as
             // "D-2" and not its age.
             if (mail.IsExpired) return Loc.Get("mail.expired");
-            if (mail.DaysUntilExpiry <= 3) return $"<color=#FF8844>D-{mail.DaysUntilExpiry}</color>";
+            if (mail.DaysUntilExpiry <= MailManager.EXPIRY_WARNING_DAYS) return $"<color=#FF8844>D-{mail.DaysUntilExpiry}</color>";
 
             // Assumes CreatedAt is UTC. A local time would shift the age by the zone offset.
             var elapsed = DateTime.UtcNow - mail.CreatedAt;
