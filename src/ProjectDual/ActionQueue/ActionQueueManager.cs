@@ -527,7 +527,6 @@ namespace ProjectDual.ActionQueue
             int cardId = action.CardId;
             // ★ ExecutePlayCard에서는 효과만 생성
 
-            int side = action.SourceSide;
             int summonIndex = action.SummonIndex;
             int targetSide = action.SelectedTargetSide;
             int targetIndex = action.SelectedTargetIndex;
@@ -2742,11 +2741,9 @@ namespace ProjectDual.ActionQueue
         {
             if (_context == null) yield break;
 
-            int side = action.SourceSide;
             int targetSide = action.TargetSide;
             int targetIndex = action.TargetIndex;
             int effectValue = action.EffectValue;
-            int effectValue2 = action.EffectValue2;
 
             if (log) Debug.Log($"[ActionQueue] ExecuteEffect: {action.EffectType} " +
                               $"Src=({action.SourceSide},{action.SourceIndex}) Tgt=({targetSide},{targetIndex}) Val={effectValue}");
