@@ -151,7 +151,7 @@ public class BoardWorldView : MonoBehaviour
         if (manager == null || !manager.IsNetSpawned) return;
         if (!_autoSyncEnabled) return;
         // ★ 액션 중에는 RedrawAll 건너뛰기 (애니메이션과 충돌 방지)
-        if (!manager.HasStateAuthority && (bool)manager.IsQueueProcessing)
+        if (!manager.HasStateAuthority && manager.IsQueueProcessing)
             return;
 
         // With refreshInterval at or below zero, the board redraws every frame.

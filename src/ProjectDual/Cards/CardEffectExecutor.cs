@@ -882,7 +882,7 @@ namespace ProjectDual.Cards
                 // 種族データから最大HPを取得
                 int maxHp = context.GetUnitMaxHp(unitType);
                 // 現在HPが最大HPを上回っている場合は現在HPを上限とする
-                maxHp = Mathf.Max(maxHp, (int)currentHp);
+                maxHp = Mathf.Max(maxHp, currentHp);
                 int newHp = Mathf.Min(currentHp + healAmount, maxHp);
                 // A lower bound of 1 keeps a healed unit alive, and 255 fits the byte HP.
                 newHp = Mathf.Clamp(newHp, 1, 255);

@@ -871,7 +871,7 @@ namespace ProjectDual.Net
             // passes the hand count after the draw, built from the count before it. For example,
             // prevHandCount 3 and drawCount 2 give 5, and listeners get 5 - 2 = 3, the slot right
             // after the existing cards.
-            OnDrawFx?.Invoke(fakeHandCount, (int)drawCount);
+            OnDrawFx?.Invoke(fakeHandCount, drawCount);
         }
 
         /// <summary>
@@ -888,7 +888,7 @@ namespace ProjectDual.Net
             // The card-play sound above plays before the side check, so the opponent's plays are
             // heard too. Only the local side's plays raise this event, and the hand index refers
             // to the local hand.
-            OnCardPlayedFx?.Invoke((int)handIndex, (CardId)cardId);
+            OnCardPlayedFx?.Invoke(handIndex, (CardId)cardId);
         }
 
         // ========================================================================
