@@ -337,7 +337,7 @@ public class BoardWorldView : MonoBehaviour
                         baseAtk = def.atk;
                     }
 
-                    // ★ Phase 1: 원본 CardId 전달 (Enhancement/Act 처리)
+                    // ★ 원본 CardId 전달 (Enhancement/Act 처리)
                     var cardId = CardContent.GetCardIdByUnitType(unitTypeId);
                     unit.SetSourceCardId(cardId);
 

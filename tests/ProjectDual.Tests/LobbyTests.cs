@@ -14,7 +14,7 @@ using static ProjectDual.Tests.World;
 
 namespace ProjectDual.Tests
 {
-    /// <summary>The Lobby jobs of issue 7, from the start through the Lobby scene's own controllers and the typed commands.</summary>
+    /// <summary>The Lobby jobs, from the start through the Lobby scene's own controllers and the typed commands.</summary>
     public class LobbyTests
     {
         // ------------------------------------------------------------ helpers

@@ -111,7 +111,7 @@ namespace ProjectDual.ActionQueue
         /// </summary>
         public int EffectValue2;
 
-        // --- Phase 7: Card Movement Fields ---
+        // --- Card Movement Fields ---
         
         /// <summary>
         /// Filter parameters for card search actions (keywords, element, unit type, cost range).
@@ -298,7 +298,7 @@ namespace ProjectDual.ActionQueue
 
         /// <summary>
         /// Create a PlayCard action for spell (from hand) or Play (from deck).
-        /// Phase 3: PlayCard owns the play ceremony + effect resolution.
+        /// PlayCard owns the play ceremony + effect resolution.
         /// Caster selects its own targets (no interrupt flow for own-caster).
         /// </summary>
         public static GameAction PlayCard(int casterSide, int cardId,

@@ -112,7 +112,7 @@ namespace ProjectDual.Net
         #region Initialization
 
         // ──────────────────────────────────────────────────────────────────
-        // ActionStream Methods (Phase 2 Infrastructure)
+        // ActionStream Methods
         // ──────────────────────────────────────────────────────────────────
 
         /// <summary>액션 스트림 초기화 (Spawned에서 호출)</summary>

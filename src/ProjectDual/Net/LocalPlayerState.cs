@@ -93,7 +93,7 @@ namespace ProjectDual.Net
         [System.Obsolete("Phase 2: BattleStateManager.GetCard() 사용")]
         public CardId GetCard(int index)
         {
-            // Phase 2: BattleStateManager로 위임
+            // BattleStateManager로 위임
             var bsm = BattleStateManager.Instance;
             // The BattleStateManager answer wins when it exists. The local array is read only when
             // that singleton is absent.
@@ -124,7 +124,7 @@ namespace ProjectDual.Net
         [System.Obsolete("Phase 2: BattleStateManager.CanAfford() 사용")]
         public bool CanAfford(CardId id)
         {
-            // Phase 2: BattleStateManager로 위임
+            // BattleStateManager로 위임
             var bsm = BattleStateManager.Instance;
             if (bsm != null)
             {
@@ -139,7 +139,7 @@ namespace ProjectDual.Net
         [System.Obsolete("Phase 2: BattleStateManager.CanAfford() 사용")]
         public bool CanPlayCard(int handIndex)
         {
-            // Phase 2: BattleStateManager로 위임
+            // BattleStateManager로 위임
             var bsm = BattleStateManager.Instance;
             if (bsm != null)
             {
@@ -275,7 +275,7 @@ namespace ProjectDual.Net
 
             OnConnected?.Invoke();
 
-            // ⭐ Phase 2: BattleStateManager 직접 초기화
+            // ⭐ BattleStateManager 직접 초기화
             var bsm = BattleStateManager.Instance;
             // The BattleStateManager is initialized after OnConnected fires. Handlers of
             // OnConnected that read it may therefore see its previous state.
@@ -302,7 +302,7 @@ namespace ProjectDual.Net
 
             _gm = null;
 
-            // ⭐ Phase 2: BattleStateManager 상태 초기화
+            // ⭐ BattleStateManager 상태 초기화
             var bsm = BattleStateManager.Instance;
             if (bsm != null)
             {
@@ -408,7 +408,7 @@ namespace ProjectDual.Net
             if (logStateChanges)
                 Debug.Log($"[LocalPlayerState] Side confirmed: {_mySide}");
 
-            // ⭐ Phase 2: BattleStateManager에 Side 전달
+            // ⭐ BattleStateManager에 Side 전달
             var bsm = BattleStateManager.Instance;
             if (bsm != null)
             {
@@ -460,7 +460,7 @@ namespace ProjectDual.Net
             // the manager here still sees the previous hand.
             OnHandChanged?.Invoke();
 
-            // ⭐ Phase 2: BattleStateManager에 핸드 전달 (직접 호출)
+            // ⭐ BattleStateManager에 핸드 전달 (직접 호출)
             var bsm = BattleStateManager.Instance;
             if (bsm != null)
             {
@@ -564,7 +564,7 @@ namespace ProjectDual.Net
 
             if (turnChanged)
             {
-                // ⭐ Phase 2: BattleStateManager 업데이트
+                // ⭐ BattleStateManager 업데이트
                 var bsm = BattleStateManager.Instance;
                 if (bsm != null)
                 {
@@ -585,7 +585,7 @@ namespace ProjectDual.Net
 
             if (changed)
             {
-                // ⭐ Phase 2: BattleStateManager 업데이트
+                // ⭐ BattleStateManager 업데이트
                 var bsm = BattleStateManager.Instance;
                 if (bsm != null)
                 {
@@ -638,7 +638,7 @@ namespace ProjectDual.Net
                 return false;
             }
 
-            // Phase 2: BattleStateManager에서 카드 ID 가져오기
+            // BattleStateManager에서 카드 ID 가져오기
             var bsm = BattleStateManager.Instance;
             // CanPlayCard has already bounds-checked handIndex on the fallback path, so the direct
             // array access is in range there.

@@ -144,7 +144,7 @@ namespace ProjectDual.UI.Battle
         }
 
         // ---------------- State Manager Integration ----------------
-        // (Phase 1: 인스펙터에서 Off 상태가 기본값)
+        // (인스펙터에서 Off 상태가 기본값)
         [Header("State Manager Integration")]
         [SerializeField] private bool useStateManager = false;
         /// <summary>
