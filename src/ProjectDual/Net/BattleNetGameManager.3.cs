@@ -675,9 +675,9 @@ namespace ProjectDual.Net
 
         private int GetDeckLimitClamped()
         {
-            // In speed mode the deck size is MaxAIActionsPerTurn. Otherwise it is maxDeckSize, but
+            // In speed mode the deck size is SpeedModeConfig.DeckSize. Otherwise it is maxDeckSize, but
             // at least 1.
-            if (MatchContext.IsSpeedMode) return MaxAIActionsPerTurn;
+            if (MatchContext.IsSpeedMode) return SpeedModeConfig.DeckSize;
             return Mathf.Max(1, maxDeckSize);
         }
 

@@ -480,9 +480,9 @@ namespace ProjectDual.Net
         }
 
         [Rpc(sources: RpcSources.StateAuthority, targets: RpcTargets.All)]
-        private void RPC_DrawHandFx(byte side, byte drawCount, byte prevHandCount, byte reserved, RpcInfo info = default)
+        private void RPC_DrawHandFx(byte side, byte drawCount, byte prevHandCount, byte drawFxFlag, RpcInfo info = default)
         {
-            DrawHandFx?.Invoke(side, drawCount, prevHandCount, reserved);
+            DrawHandFx?.Invoke(side, drawCount, prevHandCount, drawFxFlag);
         }
 
         /// <summary>

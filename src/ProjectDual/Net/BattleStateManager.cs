@@ -857,7 +857,7 @@ namespace ProjectDual.Net
         /// <summary>
         /// GM DrawHandFx → BSM OnDrawFx (UI FX for draw highlight).
         /// </summary>
-        private void OnGM_DrawHandFx(byte side, byte drawCount, byte prevHandCount, byte reserved)
+        private void OnGM_DrawHandFx(byte side, byte drawCount, byte prevHandCount, byte drawFxFlag)
         {
             // Only for my side
             if (side != _mySide) return;

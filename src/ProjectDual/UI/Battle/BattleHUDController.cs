@@ -2376,7 +2376,7 @@ namespace ProjectDual.UI.Battle
         // ------------------------------------------------------------
         // GM draw FX
         // ------------------------------------------------------------
-        private void OnGM_DrawHandFx(byte side, byte drawCount, byte prevHandCount, byte reserved)
+        private void OnGM_DrawHandFx(byte side, byte drawCount, byte prevHandCount, byte drawFxFlag)
         {
             // Draw events are ignored until this player's side is known.
             if (stateManager == null || stateManager.MySide < 0)
