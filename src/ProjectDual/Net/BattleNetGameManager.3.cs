@@ -65,9 +65,9 @@ namespace ProjectDual.Net
         /// <summary>
         /// Each side has a 3x4 board indexed row-major. For example, row 1, column 2 gives index 6.
         /// </summary>
-        private static int ToIndex(int row, int col) => row * 4 + col;
-        public static int ToRow(int index) => index / 4;
-        public static int ToCol(int index) => index % 4;
+        private static int ToIndex(int row, int col) => row * BoardCols + col;
+        public static int ToRow(int index) => index / BoardCols;
+        public static int ToCol(int index) => index % BoardCols;
 
         /// <summary>
         /// Server-only. Every attacker's damage is added up first and applied afterwards, so units
@@ -92,7 +92,7 @@ namespace ProjectDual.Net
             // board. It is found once, before any damage is applied.
             int cross = enemyHasUnit ? FindFrontTargetAnyCellByFront(defenderSide) : -1;
 
-            for (int r = 0; r < 3; r++)
+            for (int r = 0; r < BoardRows; r++)
             {
                 // The row target is fixed per row, so every attacker in that row hits the same
                 // enemy cell.
@@ -165,12 +165,12 @@ namespace ProjectDual.Net
         {
             int start = FrontCol(side);
             int step = StepFromFrontCol(side);
-            for (int k = 0; k < 4; k++)
+            for (int k = 0; k < BoardCols; k++)
             {
                 int col = start + step * k;
                 // With a start of 0 or 3 and four steps this check never fails. It only guards
                 // against the grid constants changing.
-                if (col < 0 || col >= 4) continue;
+                if (col < 0 || col >= BoardCols) continue;
                 yield return ToIndex(row, col);
             }
         }
@@ -179,10 +179,10 @@ namespace ProjectDual.Net
         {
             int start = FrontRow(side);
             int step = StepFromFront(side);
-            for (int k = 0; k < 3; k++)
+            for (int k = 0; k < BoardRows; k++)
             {
                 int row = start + step * k;
-                if (row < 0 || row >= 3) continue;
+                if (row < 0 || row >= BoardRows) continue;
                 yield return ToIndex(row, col);
             }
         }
@@ -191,10 +191,10 @@ namespace ProjectDual.Net
         {
             int start = FrontCol(side);
             int step = StepFromFrontCol(side);
-            for (int k = 0; k < 4; k++)
+            for (int k = 0; k < BoardCols; k++)
             {
                 int col = start + step * k;
-                if (col < 0 || col >= 4) continue;
+                if (col < 0 || col >= BoardCols) continue;
                 int idx = ToIndex(row, col);
                 if (IsOccupied(GetCellInternal(side, idx))) return idx;
             }
@@ -205,10 +205,10 @@ namespace ProjectDual.Net
         {
             int start = FrontRow(enemySide);
             int step = StepFromFront(enemySide);
-            for (int k = 0; k < 3; k++)
+            for (int k = 0; k < BoardRows; k++)
             {
                 int row = start + step * k;
-                if (row < 0 || row >= 3) continue;
+                if (row < 0 || row >= BoardRows) continue;
                 int idx = ToIndex(row, col);
                 if (IsOccupied(GetCellInternal(enemySide, idx))) return idx;
             }
@@ -223,11 +223,11 @@ namespace ProjectDual.Net
         {
             int start = FrontCol(side);
             int step = StepFromFrontCol(side);
-            for (int k = 0; k < 4; k++)
+            for (int k = 0; k < BoardCols; k++)
             {
                 int col = start + step * k;
-                if (col < 0 || col >= 4) continue;
-                for (int row = 0; row < 3; row++)
+                if (col < 0 || col >= BoardCols) continue;
+                for (int row = 0; row < BoardRows; row++)
                 {
                     int idx = ToIndex(row, col);
                     if (IsOccupied(GetCellInternal(side, idx))) return idx;

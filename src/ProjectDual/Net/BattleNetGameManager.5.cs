@@ -145,8 +145,8 @@ namespace ProjectDual.Net
         /// </summary>
         public bool HasUnitInRow(int side, int row)
         {
-            if (row < 0 || row >= 3) return false;
-            for (int col = 0; col < 4; col++)
+            if (row < 0 || row >= BoardRows) return false;
+            for (int col = 0; col < BoardCols; col++)
             {
                 int idx = ToIndex(row, col);
                 if (IsOccupied(side, idx)) return true;
@@ -197,8 +197,8 @@ namespace ProjectDual.Net
 
         public bool HasTauntInRow(int side, int row)
         {
-            if (row < 0 || row >= 3) return false;
-            for (int col = 0; col < 4; col++)
+            if (row < 0 || row >= BoardRows) return false;
+            for (int col = 0; col < BoardCols; col++)
             {
                 int idx = ToIndex(row, col);
                 // ★ v3: 스텔스 유닛의 도발은 효과 없음
@@ -222,7 +222,7 @@ namespace ProjectDual.Net
             int enemySide = 1 - attackerSide;
             int attackerRow = ToRow(attackerIndex);
 
-            for (int col = 0; col < 4; col++)
+            for (int col = 0; col < BoardCols; col++)
             {
                 int idx = ToIndex(attackerRow, col);
                 // ★ v3: 스텔스 유닛의 도발은 필수 공격 대상에서 제외

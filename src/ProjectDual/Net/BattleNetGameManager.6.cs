@@ -30,7 +30,7 @@ namespace ProjectDual.Net
             // The base is blocked only by a visible, non-taunt-protected enemy in the attacker's
             // own row; units in other rows never block it. With 4 columns a row spans indices
             // ToIndex(row,0..3).
-            for (int col = 0; col < 4; col++)
+            for (int col = 0; col < BoardCols; col++)
             {
                 int enemyIndex = ToIndex(attackerRow, col);
                 if (IsOccupied(GetCell(targetSide, enemyIndex)) &&
@@ -47,8 +47,8 @@ namespace ProjectDual.Net
         public bool HasTargetableUnitInRow(int side, int row)
         {
             // Rows outside 0..2 have no cells, so they never hold a target.
-            if (row < 0 || row >= 3) return false;
-            for (int col = 0; col < 4; col++)
+            if (row < 0 || row >= BoardRows) return false;
+            for (int col = 0; col < BoardCols; col++)
             {
                 int index = ToIndex(row, col);
                 BoardCell cell = GetCell(side, index);
@@ -288,7 +288,7 @@ namespace ProjectDual.Net
             int enemySide = 1 - attackerSide;
             int autoAttackCount = 0;
 
-            for (int row = 0; row < 3; row++)
+            for (int row = 0; row < BoardRows; row++)
             {
                 // Front-to-back order means front units claim targets first; each queued attack
                 // may change which target the next unit picks.
@@ -320,7 +320,7 @@ namespace ProjectDual.Net
         private int FindAutoAttackTarget(int enemySide, int row)
         {
             // A visible taunt unit anywhere in the row is chosen first, scanning columns 0..3.
-            for (int col = 0; col < 4; col++)
+            for (int col = 0; col < BoardCols; col++)
             {
                 int idx = ToIndex(row, col);
                 if (IsOccupied(GetCell(enemySide, idx))
@@ -333,10 +333,10 @@ namespace ProjectDual.Net
             int step = StepFromFrontCol(enemySide);
             // Otherwise the row is scanned from the enemy's front column inward; e.g. front column
             // 3 with step -1 visits columns 3,2,1,0. Columns outside 0..3 are skipped.
-            for (int k = 0; k < 4; k++)
+            for (int k = 0; k < BoardCols; k++)
             {
                 int col = frontCol + (step * k);
-                if (col < 0 || col >= 4) continue;
+                if (col < 0 || col >= BoardCols) continue;
                 int idx = ToIndex(row, col);
                 if (IsOccupied(GetCell(enemySide, idx))
                     && !IsCellStealthed(enemySide, idx)

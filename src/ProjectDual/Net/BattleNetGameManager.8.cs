@@ -374,8 +374,8 @@ namespace ProjectDual.Net
         // ================================================================
 
         int CardEffectExecutor.IGameContext.CellCount => CellCount;
-        int CardEffectExecutor.IGameContext.BoardCols => 4;
-        int CardEffectExecutor.IGameContext.BoardRows => 3;
+        int CardEffectExecutor.IGameContext.BoardCols => BoardCols;
+        int CardEffectExecutor.IGameContext.BoardRows => BoardRows;
 
         (ushort unitType, byte owner, byte hp, byte atk) CardEffectExecutor.IGameContext.GetCell(int side, int cellIndex)
         {

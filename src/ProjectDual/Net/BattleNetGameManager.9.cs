@@ -297,16 +297,16 @@ namespace ProjectDual.Net
 
             // The board is 3 rows of 4 cells, numbered row by row. For example, cell 6 is row 1,
             // column 2, and its neighbours are 2, 10, 5 and 7.
-            int r = originCell / 4;
-            int c = originCell % 4;
+            int r = originCell / BoardCols;
+            int c = originCell % BoardCols;
             var candidates = new List<int>(4);
 
             void TryAddEmpty(int rr, int cc)
             {
                 // Bounds are checked per row and column. Without this, column 3 plus one would
                 // wrap into column 0 of the next row.
-                if (rr < 0 || rr >= 3 || cc < 0 || cc >= 4) return;
-                int adj = rr * 4 + cc;
+                if (rr < 0 || rr >= BoardRows || cc < 0 || cc >= BoardCols) return;
+                int adj = rr * BoardCols + cc;
                 if (!this.IsOccupied(side, adj)) candidates.Add(adj);
             }
 
