@@ -236,11 +236,11 @@ namespace ProjectDual.Net
 
         // AI 배치 후보 버퍼 재사용
         private readonly List<(int cellIdx, float score)> _placementCandidates =
-            new List<(int cellIdx, float score)>(12);
+            new List<(int cellIdx, float score)>(CellCount);
 
         // ★ Host AI 카드 후보 버퍼
         private readonly List<(int index, ProjectDual.Cards.CardId cardId, float score)> _cardCandidates =
-            new List<(int, ProjectDual.Cards.CardId, float)>(10);
+            new List<(int, ProjectDual.Cards.CardId, float)>(MaxHandSize);
 
         [Header("Deck/Hand")]
         [SerializeField] private int startingHandFirst = 6;
@@ -260,9 +260,9 @@ namespace ProjectDual.Net
         /// <summary>
         /// Hands hold at most 10 cards per side, indexed [side, slot].
         /// </summary>
-        private readonly CardId[,] _hand = new CardId[2, 10];
+        private readonly CardId[,] _hand = new CardId[2, MaxHandSize];
         private readonly bool[] _hasLastHand = new bool[2];
-        private readonly ushort[,] _lastHand = new ushort[2, 10];
+        private readonly ushort[,] _lastHand = new ushort[2, MaxHandSize];
 
         private readonly CardId[][] _drawStack = new CardId[2][];
         private readonly CardId[][] _discardStack = new CardId[2][];

@@ -722,7 +722,7 @@ namespace ProjectDual.Net
         /// The noise goes from 4 at skill 0 to PlacementNoiseMin at skill 1. Lerp clamps the skill
         /// to 0..1, so values outside that range do not push past either end.
         /// </summary>
-        float PlacementNoise => Mathf.Lerp(4f, PlacementNoiseMin, _aiSkillLevel);
+        float PlacementNoise => Mathf.Lerp(PlacementNoiseMax, PlacementNoiseMin, _aiSkillLevel);
 
     }
 }

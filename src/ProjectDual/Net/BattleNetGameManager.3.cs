@@ -56,7 +56,7 @@ namespace ProjectDual.Net
             var newCell = MakeUnit(cell.owner, (ushort)newUnitType);
             // Clears the bit with value 2 on the new unit and keeps its other flags. Owner is
             // taken over from the old cell; the new unit gets fresh stats from MakeUnit.
-            newCell.flags &= 253;
+            newCell.flags &= unchecked((byte)~CellFlags.JustSummoned);
             SetCellInternal(side, index, newCell);
 
             if (log) Debug.Log($"[Board] TransformUnit: ({side},{index}) -> type={newUnitType}");
@@ -480,7 +480,7 @@ namespace ProjectDual.Net
             var payload = new byte[BattleNetGameManager.ReliableHandMsgSize];
             // Payload layout: byte 0 is 1, byte 1 is the side, and from byte 2 each hand slot is a
             // little-endian ushort. For example, id 0x0102 is written as 02 01.
-            payload[0] = 1;
+            payload[0] = ReliableMsg_HandSyncPrivate;
             payload[1] = (byte)side;
             for (int i = 0; i < BattleNetGameManager.MaxHandSize; i++)
             {
@@ -498,7 +498,7 @@ namespace ProjectDual.Net
             else
             {
                 // The reliable key carries 1 and the side, matching payload bytes 0 and 1.
-                var key = ReliableKey.FromInts(1, side, 0, 0);
+                var key = ReliableKey.FromInts(ReliableMsg_HandSyncPrivate, side, 0, 0);
                 Runner.SendReliableDataToPlayer(target, key, payload);
                 UpdateHandCountIfAuthority(side);
                 if (log) Debug.Log($"[SendHandSyncPrivate] Sent to {target} (side={side})");

@@ -359,7 +359,7 @@ namespace ProjectDual.Net
                 RPC_DrawHandFx((byte)side,
                                (byte)actuallyDrawn,
                                (byte)handCountBefore,
-                               (byte)0);
+                               DrawFxFlag_None);
 
                 if (log) Debug.Log($"[DrawCards] side={side} requested={count} actual={actuallyDrawn} overflow={overflowCount}");
             }
@@ -399,7 +399,7 @@ namespace ProjectDual.Net
                 RPC_DrawHandFx((byte)side,
                                (byte)1,
                                (byte)(handCount - 1),
-                               (byte)0);
+                               DrawFxFlag_None);
                 return true;
             }
 
@@ -834,7 +834,7 @@ namespace ProjectDual.Net
             int afterCount = CountHandCards(side);
             // The value is clamped at 0 so a shrinking count cannot wrap when cast to byte.
             byte addedCount = (byte)Mathf.Max(0, afterCount - beforeCount);
-            byte overflowFlag = anyOverflow ? (byte)1 : (byte)0;
+            byte overflowFlag = anyOverflow ? DrawFxFlag_Burn : DrawFxFlag_None;
 
             RPC_DrawHandFx((byte)side, addedCount, (byte)beforeCount, overflowFlag);
 
@@ -861,7 +861,7 @@ namespace ProjectDual.Net
 
             if (IsResolving)
             {
-                if (_playQueue.Count < 5)
+                if (_playQueue.Count < MaxQueueSize)
                 {
                     _playQueue.Enqueue(new PendingPlayRequest
                     {

@@ -576,7 +576,7 @@ namespace ProjectDual.Net
             // ushort card ids starting at byte 2; e.g. id 0x0102 in slot 0 gives msg[2]=0x02,
             // msg[3]=0x01.
             byte[] msg = new byte[ReliableHandMsgSize];
-            msg[0] = 1;
+            msg[0] = ReliableMsg_HandSyncPrivate;
             msg[1] = (byte)side;
 
             for (int i = 0; i < MaxHandSize; i++)
@@ -593,7 +593,7 @@ namespace ProjectDual.Net
                 ReceiveHandSyncPrivate((byte)side, msg, 2);
                 if (alsoBroadcastDrawFx)
                 {
-                    RPC_DrawHandFx((byte)side, 0, 0, 0);
+                    RPC_DrawHandFx((byte)side, 0, 0, DrawFxFlag_None);
                 }
                 return;
             }
@@ -602,7 +602,7 @@ namespace ProjectDual.Net
             Runner.SendReliableDataToPlayer(player, default(ReliableKey), msg);
             if (alsoBroadcastDrawFx)
             {
-                RPC_DrawHandFx((byte)side, 0, 0, 0);
+                RPC_DrawHandFx((byte)side, 0, 0, DrawFxFlag_None);
             }
         }
 

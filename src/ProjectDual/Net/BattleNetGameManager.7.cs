@@ -56,7 +56,7 @@ namespace ProjectDual.Net
             {
                 _pendingHandSyncForPlayer1 = true;
                 _pendingHandSyncTimer = 0f;
-                if (log) Debug.Log($"[OnPlayerJoined] Will send hand to {player} after {0.3f}s delay");
+                if (log) Debug.Log($"[OnPlayerJoined] Will send hand to {player} after {PendingHandSyncDelay}s delay");
             }
 
             if (log) Debug.Log($"[BattleNetGameManager] OnPlayerJoined: {player} (order={_turnOrder.Count}) Active={ActivePlayer}");
@@ -191,7 +191,7 @@ namespace ProjectDual.Net
             
             if (log) Debug.Log($"[OnReliableDataReceived] type={msgType}, from={player}, count={data.Count}");
             
-            if (msgType == 1) // HandSyncPrivate
+            if (msgType == ReliableMsg_HandSyncPrivate) // HandSyncPrivate
             {
                 int expectedSize = ReliableHandMsgSize;
                 // Shorter messages are dropped so ReceiveHandSyncPrivate never reads beyond the
@@ -470,7 +470,7 @@ namespace ProjectDual.Net
             if (Object.HasStateAuthority && _pendingHandSyncForPlayer1 && Player1 != PlayerRef.None)
             {
                 _pendingHandSyncTimer += Runner.DeltaTime;
-                if (_pendingHandSyncTimer >= 0.3f)
+                if (_pendingHandSyncTimer >= PendingHandSyncDelay)
                 {
                     _pendingHandSyncForPlayer1 = false;
                     SendCurrentHandToPlayerIfAuthority(Player1);
@@ -480,17 +480,17 @@ namespace ProjectDual.Net
             
             // The client retries at most five times, every 0.5 s while its hand is empty; setting
             // the count to 5 stops it.
-            if (!Object.HasStateAuthority && _handSyncRetryCount < 5) 
+            if (!Object.HasStateAuthority && _handSyncRetryCount < MaxHandSyncRetries) 
             {
                 // ★★★ FIX: 배치 완료 확인 로직 강화 ★★★
                 if (TryApplyPendingHandSync())
                 {
-                     _handSyncRetryCount = 5; // 적용 성공 시 재시도 중단
+                     _handSyncRetryCount = MaxHandSyncRetries; // 적용 성공 시 재시도 중단
                      if (log) Debug.Log($"[FixedUpdateNetwork] Pending hand sync applied, stopping retries");
                 }
                 
                 _handSyncRetryTimer += Runner.DeltaTime;
-                if (_handSyncRetryTimer >= 0.5f) 
+                if (_handSyncRetryTimer >= HandSyncRetryInterval) 
                 {
                     _handSyncRetryTimer = 0f;
                     

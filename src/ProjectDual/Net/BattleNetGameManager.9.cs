@@ -480,7 +480,7 @@ namespace ProjectDual.Net
                 if (log)
                     Debug.Log($"[SearchDeck] side={side} found and added: {selected}");
                 // The card id is cast to byte here, so ids above 255 arrive truncated at clients.
-                RPC_CardSearchedFx((byte)side, (byte)(ushort)selected, 0);
+                RPC_CardSearchedFx((byte)side, (byte)(ushort)selected, SearchSource_Deck);
                 return selected;
             }
 
@@ -575,7 +575,7 @@ namespace ProjectDual.Net
             {
                 if (log)
                     Debug.Log($"[SearchDiscard] side={side} recovered: {selected}");
-                RPC_CardSearchedFx((byte)side, (byte)(ushort)selected, 1);
+                RPC_CardSearchedFx((byte)side, (byte)(ushort)selected, SearchSource_Discard);
                 return selected;
             }
 
@@ -679,7 +679,7 @@ namespace ProjectDual.Net
             if (log)
                 Debug.Log($"[SummonFromDeck] side={side} cell={cell} unit={unitType} (from {selected})");
 
-            RPC_SummonedFx((byte)side, (byte)cell, (ushort)unitType, 0);
+            RPC_SummonedFx((byte)side, (byte)cell, (ushort)unitType, SearchSource_Deck);
             return unitType;
         }
 
@@ -737,7 +737,7 @@ namespace ProjectDual.Net
             if (log)
                 Debug.Log($"[SummonFromDiscard] side={side} cell={cell} unit={unitType} (from {selected})");
 
-            RPC_SummonedFx((byte)side, (byte)cell, (ushort)unitType, 1);
+            RPC_SummonedFx((byte)side, (byte)cell, (ushort)unitType, SearchSource_Discard);
             return unitType;
         }
 
