@@ -95,9 +95,9 @@ namespace ProjectDual.Net
         }
 
         /// <summary>現在のエネルギーを取得</summary>
-        public int GetCurrentEnergy(int side) => side == 0 ? (int)Energy0 : (int)Energy1;
+        public int GetCurrentEnergy(int side) => side == 0 ? Energy0 : Energy1;
         /// <summary>最大エネルギーを取得</summary>
-        public int GetMaxEnergy(int side) => side == 0 ? (int)EnergyCap0 : (int)EnergyCap1;
+        public int GetMaxEnergy(int side) => side == 0 ? EnergyCap0 : EnergyCap1;
         int ActionQueue.IActionQueueContext.GetCurrentEnergy(int side) => GetCurrentEnergy(side);
         int ActionQueue.IActionQueueContext.GetMaxEnergy(int side) => GetMaxEnergy(side);
 
@@ -378,7 +378,7 @@ namespace ProjectDual.Net
             IncrementAttacksUsed(attackerSide, attackerIndex);
             // Damage is the attacker's attack at the moment of queuing; buffs applied before
             // resolution do not change this queued hit.
-            int atk = (int)attacker.atk;
+            int atk = attacker.atk;
             ProjectDual.ActionQueue.GameAction act = ProjectDual.ActionQueue.GameAction.Attack(attackerSide, attackerIndex, targetSide, targetIndex, atk);
             _actionQueue.EnqueueAction(act);
             BoardCell target = GetCellInternal(targetSide, targetIndex);
@@ -406,7 +406,7 @@ namespace ProjectDual.Net
             // As with unit attacks, the attack count and damage are fixed when the action is
             // queued.
             IncrementAttacksUsed(attackerSide, attackerIndex);
-            int atk = (int)attacker.atk;
+            int atk = attacker.atk;
             ProjectDual.ActionQueue.GameAction act = ProjectDual.ActionQueue.GameAction.AttackBase(attackerSide, attackerIndex, atk);
             _actionQueue.EnqueueAction(act);
 

@@ -508,7 +508,7 @@ namespace ProjectDual.Net
         private void ReceiveHandSyncPrivate(byte side, byte[] src, int srcOffset)
         {
             // Out-of-range sides are clamped to 0 or 1 so that _lastHand indexing stays in bounds.
-            int s = Mathf.Clamp((int)side, 0, 1);
+            int s = Mathf.Clamp(side, 0, 1);
             _hasLastHand[s] = true;
 
             var sb = new StringBuilder();

@@ -397,7 +397,7 @@ namespace ProjectDual.Net
                 // The count is taken after the insert, so subtracting 1 gives the hand size before
                 // the new card arrived.
                 RPC_DrawHandFx((byte)side,
-                               (byte)1,
+                               1,
                                (byte)(handCount - 1),
                                DrawFxFlag_None);
                 return true;

@@ -517,7 +517,7 @@ namespace ProjectDual.Net
                 return;
             }
 
-            int targetSide = (int)caster;
+            int targetSide = caster;
             TargetFilter filter = card.GetTargetFilter();
 
             switch (filter)
@@ -526,13 +526,13 @@ namespace ProjectDual.Net
                 case TargetFilter.EnemyEmpty:
                 case TargetFilter.EnemyCell:
                 case TargetFilter.EnemyBase:
-                    int enemySide = 1 - (int)caster;
+                    int enemySide = 1 - caster;
                     targetSide = enemySide;
                     break;
             }
 
             // 카드 효과를 액션 큐를 통해 실행
-            ExecuteCardViaQueue(card, (int)caster, tgtIdx, targetSide);
+            ExecuteCardViaQueue(card, caster, tgtIdx, targetSide);
 
             if (log) Debug.Log($"[Resolve] Card executed: {card.name} target=({targetSide},{tgtIdx})");
         }

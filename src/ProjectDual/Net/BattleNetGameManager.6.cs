@@ -222,13 +222,13 @@ namespace ProjectDual.Net
         private void RPC_AttackFx(byte attackerSide, byte attackerIndex, byte targetSide, byte targetIndex, byte damage, bool killed, byte targetUnitType)
         {
             int tIdx = (targetIndex == 255) ? -1 : targetIndex;
-            OnAttackExecuted?.Invoke((int)attackerSide, (int)attackerIndex, (int)targetSide, tIdx, (int)damage, killed, (int)targetUnitType);
+            OnAttackExecuted?.Invoke(attackerSide, attackerIndex, targetSide, tIdx, damage, killed, targetUnitType);
         }
 
         [Rpc(RpcSources.StateAuthority, RpcTargets.All)]
         private void RPC_BaseAttackFx(byte attackerSide, byte attackerIndex, byte damage)
         {
-            OnBaseAttacked?.Invoke((int)attackerSide, (int)attackerIndex, (int)damage);
+            OnBaseAttacked?.Invoke(attackerSide, attackerIndex, damage);
         }
 
         // ========================

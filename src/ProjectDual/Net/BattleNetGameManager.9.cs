@@ -198,7 +198,7 @@ namespace ProjectDual.Net
             // An empty cell reports unit type 0.
             if (!this.IsOccupied(side, cellIndex)) return 0;
             BoardCell cell = GetCellInternal(side, cellIndex);
-            return (int)cell.unitType;
+            return cell.unitType;
         }
 
         void CardEffectExecutor.IGameContext.GrantKeyword(int side, int cellIndex, int keywordId)
@@ -413,7 +413,7 @@ namespace ProjectDual.Net
             for (int i = 0; i < _drawCount[side]; i++)
             {
                 CardId id = _drawStack[side][i];
-                if ((ushort)id == 0) continue;
+                if (id == CardId.None) continue;
 
                 if (CardContent.TryGet(id, out CardDef def) && filter.Matches(def))
                 {
@@ -527,7 +527,7 @@ namespace ProjectDual.Net
             for (int i = 0; i < _discardCount[side]; i++)
             {
                 CardId id = _discardStack[side][i];
-                if ((ushort)id == 0) continue;
+                if (id == CardId.None) continue;
 
                 if (CardContent.TryGet(id, out CardDef def) && filter.Matches(def))
                 {
@@ -799,7 +799,7 @@ namespace ProjectDual.Net
             CardId topCard = PopDraw(side);
             // A popped id of 0 is treated as nothing drawn, and in that case the hand and discard
             // pile are left untouched.
-            if ((ushort)topCard == 0)
+            if (topCard == CardId.None)
                 return CardId.None;
 
             if (TryAddGeneratedCardToHandIfAuthority(side, topCard))
@@ -824,7 +824,7 @@ namespace ProjectDual.Net
         public void ShuffleCardIntoDeck(int side, CardId cardId)
         {
             if (!HasStateAuthority) return;
-            if ((ushort)cardId == 0) return;
+            if (cardId == CardId.None) return;
             side = ClampSide(side);
 
             // The stack is grown before writing so the new card fits at index count. The count is
