@@ -509,12 +509,12 @@ namespace ProjectDual.Net
                     if (battleState.HandCount == 0)
                     {
                         _handSyncRetryCount++;
-                        if (log) Debug.Log($"[BattleNetGameManager] Client hand empty, retrying sync ({_handSyncRetryCount}/{5})");
+                        if (log) Debug.Log($"[BattleNetGameManager] Client hand empty, retrying sync ({_handSyncRetryCount}/{MaxHandSyncRetries})");
                         RPC_RequestHandSync();
                     }
                     else
                     {
-                        _handSyncRetryCount = 5; // 받았으면 중단
+                        _handSyncRetryCount = MaxHandSyncRetries; // 받았으면 중단
                         if (log) Debug.Log($"[BattleNetGameManager] Client hand received ({battleState.HandCount} cards), stopping retries");
                     }
                 }
