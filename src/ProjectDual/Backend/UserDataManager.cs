@@ -169,17 +169,9 @@ namespace ProjectDual.Backend
 
         public Task<bool> SaveProfileAsync() => SaveDataAsync("profile", Profile, () => OnProfileUpdated?.Invoke(Profile));
 
-        public Task<bool> SaveCollectionAsync() => SaveDataAsync("collection", Collection, OnCollectionChanged);
-
-        /// <summary>컬렉션 변경 → 수집 업적 (총 장수, 전설 장수)</summary>
-        private void OnCollectionChanged()
-        {
-            int legendaryCount = 0;
-            foreach (var kvp in Collection.Cards)
-                if (int.TryParse(kvp.Key, out int cardId) && CardContent.Get(cardId).rarity == Rarity.Legendary)
-                    legendaryCount += kvp.Value;
-            AchievementManager.Instance?.OnCardCollectionChanged(Collection.TotalCardCount, legendaryCount);
-        }
+        /// <summary>저장 후 수집 업적 갱신 (총 장수, 전설 카드 수)</summary>
+        public Task<bool> SaveCollectionAsync() => SaveDataAsync("collection", Collection,
+            () => AchievementManager.Instance?.OnCardCollectionChanged(Collection.TotalCardCount, Collection.LegendaryCount));
 
         private Task<bool> SaveStatsAsync() => SaveDataAsync("stats", StatsData);
 
