@@ -29,7 +29,7 @@ namespace ProjectDual.Tests
     {
         private const int MyRating = 1000, RivalRating = 1100;
 
-        private static string Seeded()
+        private static string Seeded(int rivalRating = RivalRating)
         {
             string now = "{\"__timestamp\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}";
             return World.Folder(
@@ -42,12 +42,12 @@ namespace ProjectDual.Tests
                 + "\"users/me/decks/d1\":{\"id\":\"d1\",\"name\":\"Fire\",\"createdAt\":" + now + ",\"cards\":[101,101,113,113,100,100,102,102,103,103,"
                 + "104,104,105,105,140,140,155,155,128,128,1001,1001,1059,1059,1032,1032,1033,1033,1046,1046]},"
                 + "\"matchmaking_queue/rival\":{\"userId\":\"rival\",\"displayName\":\"Rival\",\"profileIconId\":3,\"selectedDeckId\":\"r1\","
-                + "\"rating\":" + RivalRating + ",\"status\":\"waiting\",\"matchedWith\":\"\",\"opponentRating\":0,\"opponentProfileIconId\":0,"
+                + "\"rating\":" + rivalRating + ",\"status\":\"waiting\",\"matchedWith\":\"\",\"opponentRating\":0,\"opponentProfileIconId\":0,"
                 + "\"sessionName\":\"\",\"createdAt\":" + now + ",\"updatedAt\":" + now + "}}"));
         }
 
         /// <summary>Title → Lobby → the deck's play button → PvP (the matching panel searches at once), to the battle loaded through the runner.</summary>
-        private static BattleNetGameManager MatchAndLoadBattle(World w)
+        private static BattleNetGameManager MatchAndLoadBattle(World w, float searchSeconds = 10f)
         {
             w.RunUntil(() => SceneManager.GetActiveScene().name == "Title" && UserDataManager.Instance.IsLoaded, 20f, "title");
             w.Do("tap");
@@ -58,7 +58,7 @@ namespace ProjectDual.Tests
             w.Do("click DeckBrowserController/playButton");
             w.Do("click playModePanel/pvpButton");
             BattleNetGameManager gm = null;
-            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, 10f, "battle spawned");
+            w.RunUntil(() => (gm = Object.FindFirstObjectByType<BattleNetGameManager>()) != null && gm.IsNetSpawned, searchSeconds, "battle spawned");
             return gm;
         }
 
@@ -133,6 +133,15 @@ namespace ProjectDual.Tests
                 Assert.Equal((win ? 1 : 0, win ? 0 : 1, 0, 0), (u.StatsData.PvpWins, u.StatsData.PvpLosses, u.StatsData.PveWins, u.StatsData.PveLosses));
                 Assert.Equal(win ? 30 : 10, u.Profile.Gold);
             }
+        }
+
+        [Fact]
+        public void AnOpponentOutsideTheBaseRangeIsMatchedOnceTheWaitWidensTheRange()
+        {
+            using var w = World.Start(Seeded(MyRating + 500));   // base range 300, +100 each 10 s waited
+            MatchAndLoadBattle(w, 30f);
+            var rival = Stored("matchmaking_queue/rival");
+            Assert.Equal(("matched", "me"), (rival.GetValue<string>("status"), rival.GetValue<string>("matchedWith")));
         }
 
         [Fact]

@@ -108,6 +108,7 @@ namespace ProjectDual.Backend
         private string _myDeckId;
         private bool _timeoutHandled = false;
         private bool _cancelRequested = false;
+        private int _searchedIntervals = 0;
 
         private const double STALE_THRESHOLD_SECONDS = 180.0; // 3분 초과 → 만료
 
@@ -153,6 +154,44 @@ namespace ProjectDual.Backend
                     _timeoutHandled = true;
                     HandleTimeout();
                 }
+            }
+
+            // While waiting, the search runs again at each expansion interval, with the range
+            // widened by the time waited.
+            if (State == MatchmakingState.Waiting && rangeExpansionInterval > 0f
+                && WaitElapsed >= (_searchedIntervals + 1) * rangeExpansionInterval)
+            {
+                _searchedIntervals++;
+                SearchWhileWaitingAsync();
+            }
+        }
+
+        /// <summary>
+        /// 대기 중 재검색 — 범위 안에 들어온 대기 상대와 매칭
+        /// </summary>
+        private async void SearchWhileWaitingAsync()
+        {
+            try
+            {
+                var opponentId = await FindWaitingOpponentAsync();
+                // A match by the other side or a cancel may have come in during the search.
+                if (State != MatchmakingState.Waiting || string.IsNullOrEmpty(opponentId)) return;
+
+                Log($"Found waiting opponent: {opponentId}");
+                SetState(MatchmakingState.Matching);
+                if (await TryMatchWithAsync(opponentId))
+                {
+                    StopListening();
+                    return;
+                }
+                // The listener ignored our entry while Matching; started again, its first snapshot
+                // picks up a match that the other side made meanwhile.
+                SetState(MatchmakingState.Waiting);
+                StartListening();
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning($"[Matchmaking] Search while waiting: {e.Message}");
             }
         }
 
@@ -224,6 +263,7 @@ namespace ProjectDual.Backend
             // Cleared here so that a new wait can time out again after an earlier timeout set it.
             _timeoutHandled = false;
             _cancelRequested = false;
+            _searchedIntervals = 0;
 
             SetState(MatchmakingState.Registering);
 
@@ -448,8 +488,8 @@ namespace ProjectDual.Backend
             foreach (var doc in snapshot.Documents)
             {
                 var oppId = doc.Id;
-                // Our own entry was deleted just before this, but a write that is still pending
-                // could show up here and would otherwise pair us with ourselves.
+                // Our own entry is queued while we wait, and at start a write that is still
+                // pending could show up here; either would otherwise pair us with ourselves.
                 if (oppId == _myUserId) continue; // 자기 자신 제외
 
                 // 만료 체크
@@ -535,6 +575,12 @@ namespace ProjectDual.Backend
                     if (!oppSnap.TryGetValue("status", out string oppStatus) || oppStatus != STATUS_WAITING)
                         throw new InvalidOperationException($"Opponent status: {oppStatus}");
 
+                    // Our own entry, when still queued, must be waiting too, so a match that the
+                    // other side made with us meanwhile is not overwritten.
+                    var mySnap = await transaction.GetSnapshotAsync(myRef);
+                    if (mySnap.Exists && (!mySnap.TryGetValue("status", out string myStatus) || myStatus != STATUS_WAITING))
+                        throw new InvalidOperationException($"Own status: {myStatus}");
+
                     // 상대 정보 읽기
                     oppSnap.TryGetValue("displayName", out oppName);
                     if (oppSnap.TryGetValue("profileIconId", out long oppIcon)) oppIconId = (int)oppIcon;
@@ -558,7 +604,7 @@ namespace ProjectDual.Backend
                         { "profileIconId", _myProfileIconId },
                         { "updatedAt", FieldValue.ServerTimestamp }
                     };
-                    // Set creates our document in full, since it was deleted at start;
+                    // Set writes our document in full, whether deleted at start or still waiting;
                     // opponentProfileIconId is not written here because only the listener side
                     // reads it.
                     transaction.Set(myRef, myData);
